@@ -1,0 +1,43 @@
+using Melteria.DistributedEventArgs;
+using Melteria.Ris.OrderService;
+using Microsoft.Extensions.Logging;
+using System.Threading.Tasks;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.Uow;
+
+namespace Melteria.Ris.DistributedEventHandlers
+{
+    /// <summary>
+    /// Applies a study's suspension flag to the matching worklist entry.
+    /// </summary>
+    public class StudySuspensionChangedEventHandler : DistributedEventHandlerBase<StudySuspensionChangedEventHandler, StudySuspensionChangedDistributedEventEto>
+    {
+        private readonly IAbpLazyServiceProvider LazyServiceProvider;
+        private ILogger<StudySuspensionChangedEventHandler> Logger;
+
+        public StudySuspensionChangedEventHandler(IAbpLazyServiceProvider lazyServiceProvider,
+            ILogger<StudySuspensionChangedEventHandler> logger)
+        {
+            LazyServiceProvider = lazyServiceProvider;
+            Logger = logger;
+        }
+
+        /// <summary>
+        /// Runs inside one unit of work so the suspension change is committed when the handler
+        /// finishes.
+        /// </summary>
+        [UnitOfWork]
+        public async override Task ProcessEventAsync(StudySuspensionChangedDistributedEventEto eventData)
+        {
+            var orderServiceManager = LazyServiceProvider.LazyGetRequiredService<IOrderServiceManager>();
+
+            //Update Workorder Suspension
+            var result = await orderServiceManager.UpdateWorklistSuspensionAsync(eventData.StudyUid, eventData.AccessionNumber, eventData.IsSuspended);
+            // Only success is logged; a failed result is dropped silently and the event counts as
+            // processed.
+            if (result.IsSuccess)
+                Logger.LogInformation("Worklist Study Suspension updated Successfully, Service: {service}, Method: {method}", nameof(StudySuspensionChangedEventHandler), nameof(HandleEventAsync));
+
+        }
+    }
+}

@@ -1,0 +1,125 @@
+namespace Melteria.Ris.PatientRefund;
+
+using AbpEx.GeneralLedger.Account;
+using FluentResults;
+using global::AbpEx.GeneralLedger.Account;
+using global::Melteria.Ris.Args.Account;
+using global::Melteria.Ris.Args.PatientRefund;
+using global::Melteria.Ris.Args.Refund;
+using global::Melteria.Ris.Customers;
+using global::Melteria.Ris.Defintions.Defination_Development.Applications.Query;
+using global::Melteria.Ris.LedgerPool;
+using global::Melteria.Ris.Order;
+using global::Melteria.Ris.RefundReasons;
+using global::Melteria.Ris.UserShift;
+using global::Melteria.Shared.Common;
+using Melteria.Ris.Order;
+using Melteria.Ris.RefundReasons;
+using Melteria.Shared.Common;
+using Microsoft.EntityFrameworkCore;
+using Volo.Abp.Application.Dtos;
+using Volo.Abp.Application.Services;
+
+public class PatientRefundAppService : ApplicationService, IPatientRefundAppService
+{
+    private readonly AccountManager _accountManager;
+    private readonly IPatientRefundReasonManager RefundReasonManager;
+    private readonly IOrderManager _orderManager;
+
+    public PatientRefundAppService( IOrderManager orderManager, IPatientRefundReasonManager refundReasonManager, AccountManager accountManager)
+    {
+        _accountManager = accountManager;
+        RefundReasonManager = refundReasonManager;
+        _orderManager = orderManager;
+    }
+
+    public async Task<ResultDto<PagedResultDto<PatientRefundDto>>> GetListAsync(PatientRefundGetListDto input)
+    {
+        var accountResult = await _accountManager.CreatePatientRefundAccountFilteredQuery(input.PatientId, input.PatientCode);
+        var filteredQuery = accountResult.Value!;
+
+        int totalCount = await AsyncExecuter.CountAsync(filteredQuery);
+
+
+        // Apply pagination + sorting
+        filteredQuery = filteredQuery.ApplySorting(input.Sorting);
+        filteredQuery = filteredQuery.ApplyPaging(input.SkipCount, input.MaxResultCount);
+
+        var entities = await AsyncExecuter.ToListAsync(filteredQuery);
+
+        var dtoItems = new PagedResultDto<PatientRefundDto>
+        {
+            TotalCount = totalCount,
+            Items = entities.Select(x => x.ToPatientRefundDto()).ToList()
+        };
+
+        return Result.Ok(dtoItems).ToResultDto();
+    }
+
+    // to save the refund transactions between the patiet and our custome
+    public async Task<ResultDto> RefundAsync(Guid accountId, decimal amount, Guid reasonId, string reason, string comment)
+    {
+        // step 1 : get the current shift
+        var userShiftId = (await LazyServiceProvider.LazyGetRequiredService<UserShiftManager>().EnsureActiveShiftAsync(CurrentUser.Id.Value)).Id;
+
+        var result = await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>()
+                    .CreateRefundedJournalEntriesAsync(accountId, amount, userShiftId, reasonId, reason, comment);
+
+        // this method is to impact the account ledger, which will impact the patient balance. 
+
+        // step2 : insert the reasons  
+
+        var patientId = await GetPatientId(accountId); // get the patient Id
+        var patientName = await _orderManager.GetPatientNameAsync(patientId); // get patient 
+
+        var reasons = new PatientRefundReasonDto(GuidGenerator.Create(), patientId, patientName, reasonId, reason, comment, amount);
+
+        var reasonResult = await CreateRefundAsync(reasons);
+
+        // this method is to insert the reasons, with a single entity. 
+        return result.IsSuccess && reasonResult.IsSuccess ? Result.Ok().ToResultDto() : Result.Fail(result.Errors.Union(reasonResult.Errors)).ToResultDto();
+
+
+
+    }
+
+    // get the patient id based on the account Id
+    private async Task<Guid> GetPatientId(Guid accountId)
+    {
+
+        var account = await LazyServiceProvider.LazyGetRequiredService<IAccountAppService>().GetAsync(accountId);
+
+        return Guid.Parse(account.Value.Identifier);
+
+    }
+
+
+    // used to impact BL_RIS_PATIENTS_DEPOSITS_REASONS
+    public async Task<ResultDto<PatientRefundReasonDto>> CreateRefundAsync(PatientRefundReasonDto input)
+    {
+
+        var args = new CreateReasonsArgs
+        {
+            Id = Guid.NewGuid(),
+            PatientId = input.PatientId,
+            PatientName = input.PatientName,
+            ReasonId = input.ReasonId,
+            Reason = input.Reason,
+            Comment = input.Comment,
+            Amount = input.Amount
+        };
+
+        var entity = PatientRefundReasonsEntity.Create(args);
+
+        var createdEntity = await RefundReasonManager.CreateAsync(entity);
+
+        if (createdEntity.IsFailed)
+
+            return Result.Fail<PatientRefundReasonDto>(createdEntity.Errors).ToResultDto();
+
+        return Result.Ok(createdEntity.ValueOrDefault.ToRefundReasonDto()).ToResultDto();
+
+    }
+
+
+}
