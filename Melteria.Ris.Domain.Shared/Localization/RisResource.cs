@@ -1,0 +1,8 @@
+using Volo.Abp.Localization;
+
+namespace Melteria.Ris.Localization;
+
+[LocalizationResourceName("Ris")]
+public class RisResource
+{
+}

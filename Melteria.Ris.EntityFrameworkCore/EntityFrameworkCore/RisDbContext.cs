@@ -1,0 +1,17 @@
+using Microsoft.EntityFrameworkCore;
+using Volo.Abp.EntityFrameworkCore;
+
+namespace Melteria.Ris.EntityFrameworkCore;
+
+public class RisDbContext : AbpDbContext<RisDbContext>
+{
+    public RisDbContext(DbContextOptions<RisDbContext> options) : base(options)
+    {
+    }
+
+    protected override void OnModelCreating(ModelBuilder builder)
+    {
+        builder.ConfigureRis();
+        base.OnModelCreating(builder);
+    }
+}
