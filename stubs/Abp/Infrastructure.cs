@@ -131,10 +131,12 @@ namespace Volo.Abp.BackgroundWorkers
     {
         private readonly List<IBackgroundWorker> _workers = new();
         private readonly AbpBackgroundWorkerOptions _options;
+        private readonly ILogger<BackgroundWorkerManager> _logger;
 
-        public BackgroundWorkerManager(IOptions<AbpBackgroundWorkerOptions> options)
+        public BackgroundWorkerManager(IOptions<AbpBackgroundWorkerOptions> options, ILogger<BackgroundWorkerManager> logger)
         {
             _options = options.Value;
+            _logger = logger;
         }
 
         public async Task AddAsync(IBackgroundWorker worker, CancellationToken cancellationToken = default)
@@ -142,7 +144,9 @@ namespace Volo.Abp.BackgroundWorkers
             _workers.Add(worker);
             if (_options.RunOnStart && worker is AsyncPeriodicBackgroundWorkerBase periodic)
             {
+                _logger.LogInformation("Running background worker {Worker} once at start", worker.GetType().Name);
                 await periodic.DoWorkAsync();
+                _logger.LogInformation("Background worker {Worker} finished its start run", worker.GetType().Name);
             }
             await worker.StartAsync(cancellationToken);
         }

@@ -36,3 +36,33 @@ public class OcrAppServiceTests : IClassFixture<RisTestFixture>
         Assert.True(result.IsFailed);
     }
 }
+
+public class NoOcrEngineFixture : RisTestFixture
+{
+    protected override Dictionary<string, string> Overrides => new()
+    {
+        ["Ocr:UseFakeEngine"] = "false",
+        ["Ocr:BaseUrl"] = ""
+    };
+}
+
+public class OcrNotConfiguredTests : IClassFixture<NoOcrEngineFixture>
+{
+    private readonly NoOcrEngineFixture _fixture;
+
+    public OcrNotConfiguredTests(NoOcrEngineFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    [Fact]
+    public async Task Without_an_engine_the_call_succeeds_with_engine_not_configured()
+    {
+        var result = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOcrAppService>()
+            .ExtractPatientIdAsync(new RemoteStreamContent(new MemoryStream(Encoding.ASCII.GetBytes("card")), "card.png")));
+
+        Assert.True(result.IsSuccess);
+        Assert.False(result.Value.EngineConfigured);
+        Assert.Null(result.Value.NationalId);
+    }
+}
