@@ -1,3 +1,5 @@
+using Melteria.Ris.DoseUnit;
+using Melteria.Ris.PatientDoseBalance;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore;
 
@@ -5,6 +7,10 @@ namespace Melteria.Ris.EntityFrameworkCore;
 
 public class RisDbContext : AbpDbContext<RisDbContext>
 {
+    public DbSet<DoseUnitEntity> DoseUnits { get; set; }
+
+    public DbSet<PatientDoseBalanceEntity> PatientDoseBalances { get; set; }
+
     public RisDbContext(DbContextOptions<RisDbContext> options) : base(options)
     {
     }
