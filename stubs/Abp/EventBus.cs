@@ -105,16 +105,17 @@ namespace Volo.Abp.EventBus
 
     public class AbpEventBusModule : AbpModule
     {
-        public override void PreConfigureServices(ServiceConfigurationContext context)
+        /// <summary>
+        /// Every registered class that handles events is subscribed, once all modules have
+        /// registered their services.
+        /// </summary>
+        public override void PostConfigureServices(ServiceConfigurationContext context)
         {
-            var handlers = new List<Type>();
-            context.Services.OnRegistered(registration =>
-            {
-                if (typeof(IEventHandler).IsAssignableFrom(registration.ImplementationType) && !registration.ImplementationType.IsAbstract)
-                {
-                    handlers.Add(registration.ImplementationType);
-                }
-            });
+            var handlers = context.Services
+                .Select(d => d.IsKeyedService ? null : d.ImplementationType)
+                .Where(t => t != null && typeof(IEventHandler).IsAssignableFrom(t) && !t.IsAbstract)
+                .Distinct()
+                .ToList();
             context.Services.Configure<AbpEventBusOptions>(options => options.Handlers.AddRange(handlers));
         }
     }

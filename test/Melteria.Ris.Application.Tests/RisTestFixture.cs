@@ -8,6 +8,14 @@ using Xunit;
 namespace Melteria.Ris;
 
 /// <summary>
+/// The host's module graph, plus this assembly's handlers that record what tests publish.
+/// </summary>
+[Volo.Abp.Modularity.DependsOn(typeof(RisHttpApiHostModule))]
+public class RisTestModule : Volo.Abp.Modularity.AbpModule
+{
+}
+
+/// <summary>
 /// Starts the module graph the host starts, on a database of its own that is dropped at the end.
 /// The server comes from RIS_TEST_CONNECTION (else the host's connection string).
 /// </summary>
@@ -45,7 +53,7 @@ public class RisTestFixture : IAsyncLifetime
             .AddInMemoryCollection(settings)
             .Build();
 
-        Application = await AbpApplicationFactory.CreateAsync<RisHttpApiHostModule>(options =>
+        Application = await AbpApplicationFactory.CreateAsync<RisTestModule>(options =>
         {
             options.UsePropertyInjection();
             options.Services.ReplaceConfiguration(configuration);
