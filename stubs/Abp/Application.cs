@@ -86,6 +86,11 @@ namespace Volo.Abp.Application.Dtos
 
     public class PagedAndSortedResultRequestDto : PagedResultRequestDto
     {
+        /// <summary>
+        /// A request for the first and largest page, unsorted.
+        /// </summary>
+        public static PagedAndSortedResultRequestDto Empty => new() { MaxResultCount = MaxMaxResultCount };
+
         public virtual string Sorting { get; set; }
     }
 }

@@ -1,5 +1,8 @@
 // Stand-in for the fixed assets of the maker's general ledger module: straight-line monthly
-// depreciation of each active asset.
+// depreciation of each active asset, posted to the ledger as depreciation expense against
+// accumulated depreciation.
+using AbpEx.GeneralLedger.Account;
+using AbpEx.GeneralLedger.Journal;
 using FluentResults;
 using Melteria.Shared.Common;
 using Microsoft.EntityFrameworkCore;
@@ -80,37 +83,72 @@ namespace AbpEx.GeneralLedger.FixedAssets
     {
         private readonly IRepository<FixedAssetEntity, Guid> _assetRepository;
         private readonly IRepository<FixedAssetDepreciationEntity, Guid> _depreciationRepository;
+        private readonly IAccountAppService _accountAppService;
+        private readonly IJournalAppService _journalAppService;
 
         public FixedAssetDepreciationAppService(IRepository<FixedAssetEntity, Guid> assetRepository,
-            IRepository<FixedAssetDepreciationEntity, Guid> depreciationRepository)
+            IRepository<FixedAssetDepreciationEntity, Guid> depreciationRepository,
+            IAccountAppService accountAppService,
+            IJournalAppService journalAppService)
         {
             _assetRepository = assetRepository;
             _depreciationRepository = depreciationRepository;
+            _accountAppService = accountAppService;
+            _journalAppService = journalAppService;
         }
 
         /// <summary>
         /// Posts, for every active asset of the current tenant, each month that has ended before
         /// asOf (today when null) and is not yet posted; the last month takes only what is left
-        /// above the salvage value.
+        /// above the salvage value. Each month is also journaled, dated its last day: debit
+        /// DepreciationExpense, credit AccumulatedDepreciation. When the ledger refuses an asset's
+        /// journals the run stops with its errors, leaving that asset unposted.
         /// </summary>
         public virtual async Task<ResultDto<DepreciationRunResultDto>> RunDueDepreciationAsync(DateTime? asOf)
         {
             var currentMonth = FirstOfMonth(asOf ?? Clock.Now);
             var result = new DepreciationRunResultDto();
             var assets = await _assetRepository.GetListAsync(x => x.Status == FixedAssetStatus.Active);
+            Guid? expenseAccountId = null;
+            Guid? accumulatedAccountId = null;
             foreach (var asset in assets)
             {
                 var period = asset.LastDepreciatedPeriod?.AddMonths(1) ?? FirstOfMonth(asset.InServiceDate);
                 var depreciable = asset.Cost - asset.SalvageValue;
-                while (period < currentMonth && asset.AccumulatedDepreciation < depreciable)
+                var accumulated = asset.AccumulatedDepreciation;
+                var months = new List<(DateTime Period, decimal Amount)>();
+                while (period < currentMonth && accumulated < depreciable)
                 {
-                    var amount = Math.Min(asset.MonthlyDepreciation, depreciable - asset.AccumulatedDepreciation);
-                    await _depreciationRepository.InsertAsync(new FixedAssetDepreciationEntity(GuidGenerator.Create(), asset.TenantId, asset.Id, period, amount));
+                    var amount = Math.Min(asset.MonthlyDepreciation, depreciable - accumulated);
+                    months.Add((period, amount));
+                    accumulated += amount;
+                    period = period.AddMonths(1);
+                }
+
+                if (months.Count > 0)
+                {
+                    expenseAccountId ??= await GetAccountIdAsync("DepreciationExpense");
+                    accumulatedAccountId ??= await GetAccountIdAsync("AccumulatedDepreciation");
+                    var legs = new List<CreateJournalDto>();
+                    foreach (var (month, amount) in months)
+                    {
+                        legs.Add(NewLeg(expenseAccountId.Value, amount, null, asset, month));
+                        legs.Add(NewLeg(accumulatedAccountId.Value, null, amount, asset, month));
+                    }
+                    var posted = await _journalAppService.CreateAsync(legs);
+                    if (posted.IsFailed)
+                    {
+                        return Result.Fail<DepreciationRunResultDto>(posted.Errors).ToResultDto();
+                    }
+                }
+
+                foreach (var (month, amount) in months)
+                {
+                    await _depreciationRepository.InsertAsync(new FixedAssetDepreciationEntity(GuidGenerator.Create(), asset.TenantId, asset.Id, month, amount));
                     asset.AccumulatedDepreciation += amount;
-                    asset.LastDepreciatedPeriod = period;
+                    asset.LastDepreciatedPeriod = month;
                     result.PeriodsPosted++;
                     result.TotalAmountPosted += amount;
-                    period = period.AddMonths(1);
                 }
                 if (asset.AccumulatedDepreciation >= depreciable)
                 {
@@ -120,6 +158,29 @@ namespace AbpEx.GeneralLedger.FixedAssets
             }
             return Result.Ok(result).ToResultDto();
         }
+
+        private async Task<Guid> GetAccountIdAsync(string identifier)
+        {
+            var account = await _accountAppService.GetOrCreateByIdentifierAsync(identifier, identifier, identifier);
+            if (account.IsFailed)
+            {
+                throw new InvalidOperationException($"Ledger account {identifier} is unavailable: {string.Join(", ", account.Errors.Select(e => e.Message))}");
+            }
+            return account.Value.Id;
+        }
+
+        private static CreateJournalDto NewLeg(Guid accountId, decimal? debit, decimal? credit, FixedAssetEntity asset, DateTime period) => new()
+        {
+            AccountId = accountId,
+            Debit = debit,
+            Credit = credit,
+            RequestDate = period.AddMonths(1).AddDays(-1),
+            ReferenceId = $"DEPR_{asset.Id}_{period:yyyyMM}",
+            Notes = $"Depreciation of {asset.Name} for {period:yyyy-MM}",
+            EntryType = EntryTypeEnum.Depreciation,
+            TransactionType = debit.HasValue ? TransactionTypeEnum.Debit : TransactionTypeEnum.Credit,
+            Status = JournalStatusEnum.Posted
+        };
 
         private static DateTime FirstOfMonth(DateTime date) => new(date.Year, date.Month, 1);
     }
