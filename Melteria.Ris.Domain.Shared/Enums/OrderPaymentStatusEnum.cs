@@ -1,0 +1,8 @@
+namespace Melteria.Ris.Enums;
+
+public enum OrderPaymentStatusEnum
+{
+    Unknown = 0,
+    PartiallyPaid = 1,
+    Paid = 2
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Melteria.Ris.LocalEventArgs;
+
+public class OrderMedicalAttachmentsUpdatedLocalEto : RisLocalEto
+{
+    public Guid OrderId { get; set; }
+}
