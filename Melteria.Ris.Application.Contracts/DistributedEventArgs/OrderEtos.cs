@@ -1,3 +1,4 @@
+using Melteria.Shared.Common;
 namespace Melteria.Ris.DistributedEventArgs;
 
 /// <summary>Asks for an approval request for an order service that needs pre-authorisation.</summary>
@@ -5,7 +6,7 @@ public class OrderPreAuthApprovalRequestedEto
 {
     public Guid? TenantId { get; set; }
 
-    public CurrentUserEto CurrentUser { get; set; }
+    public CustomCurrentUser CurrentUser { get; set; }
 
     public Guid OrderId { get; set; }
 
@@ -24,7 +25,7 @@ public class OrderMedicalAttachmentsUpdatedDistributedEventEto
 {
     public Guid? TenantId { get; set; }
 
-    public CurrentUserEto CurrentUser { get; set; }
+    public CustomCurrentUser CurrentUser { get; set; }
 
     public Guid OrderId { get; set; }
 
@@ -35,25 +36,4 @@ public class OrderMedicalAttachmentsUpdatedDistributedEventEto
     public string StudyUid { get; set; }
 
     public List<MedicalAttachedFileDto> MedicalAttachedFiles { get; set; }
-}
-
-public class OrderVisitInfoUpdatedDistributedEventEto
-{
-    public Guid? TenantId { get; set; }
-
-    public CurrentUserEto CurrentUser { get; set; }
-
-    public Guid OrderId { get; set; }
-
-    public string OrderCode { get; set; }
-
-    public string Comments { get; set; }
-
-    public string[] Diagnosis { get; set; } = Array.Empty<string>();
-
-    public string ClinicalNotes { get; set; }
-
-    public Melteria.Ris.Enums.PriorityEnum Priority { get; set; }
-
-    public string ReferringPhysicianName { get; set; }
 }

@@ -1,4 +1,3 @@
-using Melteria.DistributedEventArgs;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Shared;
 using Volo.Abp.Application.Dtos;
