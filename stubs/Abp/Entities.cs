@@ -118,6 +118,10 @@ namespace Volo.Abp.Domain.Entities
 
         public object Id { get; }
 
+        public EntityNotFoundException(string message) : base(message)
+        {
+        }
+
         public EntityNotFoundException(Type entityType, object id = null)
             : base(id == null
                 ? $"There is no such an entity given id. Entity type: {entityType.FullName}"

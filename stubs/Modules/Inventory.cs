@@ -104,3 +104,37 @@ namespace Melteria.Inventory.Alerts
         }
     }
 }
+
+namespace Melteria.Inventory.DistributedEvents
+{
+    /// <summary>Goods of a purchase order were received into stock.</summary>
+    public class PurchaseOrderReceivedEto
+    {
+        public Guid? TenantId { get; set; }
+        public string ReferenceId { get; set; }
+        public Guid PurchaseOrderId { get; set; }
+        public Guid? SupplierId { get; set; }
+        public string SupplierName { get; set; }
+        public Guid? BranchId { get; set; }
+        public decimal Amount { get; set; }
+        public DateTime ReceiptDate { get; set; }
+    }
+
+    /// <summary>Stock was consumed at its cost.</summary>
+    public class StockConsumedEto
+    {
+        public Guid? TenantId { get; set; }
+        public string ReferenceId { get; set; }
+        public decimal CogsAmount { get; set; }
+        public DateTime ConsumptionDate { get; set; }
+    }
+
+    /// <summary>A consumption was undone; its ReferenceId is the reversal's own.</summary>
+    public class StockConsumptionReversedEto
+    {
+        public Guid? TenantId { get; set; }
+        public string ReferenceId { get; set; }
+        public decimal CogsAmount { get; set; }
+        public DateTime ReversalDate { get; set; }
+    }
+}
