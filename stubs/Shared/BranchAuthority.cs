@@ -1,0 +1,34 @@
+// Stand-in for the maker's branch authority package (AbpExt.BranchAuthority.Abstractions): the
+// branch the current user acts for, read from the X-Branch-Id request header, else the user's
+// "branchid" claim.
+using Microsoft.AspNetCore.Http;
+using Volo.Abp.DependencyInjection;
+
+namespace AbpExt.BranchAuthority.Abstractions
+{
+    public interface ICurrentAuthorityBranch
+    {
+        Guid? Id { get; }
+    }
+
+    public class CurrentAuthorityBranch : ICurrentAuthorityBranch, ITransientDependency
+    {
+        private readonly IServiceProvider _serviceProvider;
+
+        public CurrentAuthorityBranch(IServiceProvider serviceProvider)
+        {
+            _serviceProvider = serviceProvider;
+        }
+
+        public Guid? Id
+        {
+            get
+            {
+                var http = ((IHttpContextAccessor)_serviceProvider.GetService(typeof(IHttpContextAccessor)))?.HttpContext;
+                var value = http?.Request.Headers["X-Branch-Id"].FirstOrDefault()
+                            ?? http?.User.FindFirst("branchid")?.Value;
+                return Guid.TryParse(value, out var id) ? id : null;
+            }
+        }
+    }
+}

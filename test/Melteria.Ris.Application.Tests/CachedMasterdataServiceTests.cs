@@ -1,0 +1,41 @@
+using Melteria.Masterdata.Modality;
+using Melteria.Ris.Caching;
+using Melteria.Stubs;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.EventBus.Distributed;
+using Xunit;
+
+namespace Melteria.Ris;
+
+public class CachedMasterdataServiceTests : IClassFixture<RisTestFixture>
+{
+    private static readonly Guid CtScannerId = Guid.Parse("3b000000-0000-4000-8000-000000000001");
+
+    private readonly RisTestFixture _fixture;
+
+    public CachedMasterdataServiceTests(RisTestFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    [Fact]
+    public async Task Modality_is_served_from_the_cache_until_a_change_event_drops_it()
+    {
+        var cached = _fixture.Services.GetRequiredService<ICachedMasterdataService>();
+        var stored = _fixture.Services.GetRequiredService<SeedStore>().List<ModalityDto>("modalities").Single(m => m.Id == CtScannerId);
+
+        var first = await cached.GetModalityAsync(CtScannerId);
+        // Masterdata renames the AE title; the cached entry keeps the old one.
+        stored.AEtitle = "CT128-B";
+        var second = await cached.GetModalityAsync(CtScannerId);
+
+        await _fixture.Services.GetRequiredService<IDistributedEventBus>()
+            .PublishAsync(new ModalityChangedDistributedEto { ModalityId = CtScannerId }, onUnitOfWorkComplete: false);
+        var third = await cached.GetModalityAsync(CtScannerId);
+
+        Assert.Equal("CT128", first.AEtitle);
+        Assert.Equal("CT", first.GroupName);
+        Assert.Equal("CT128", second.AEtitle);
+        Assert.Equal("CT128-B", third.AEtitle);
+    }
+}
