@@ -1,7 +1,7 @@
 namespace Melteria.Ris.PatientDoseBalance;
 
+using FluentResults;
 using global::Melteria.Ris.DoseUnit;
-using Melteria.Ris.Customers;
 using Melteria.Ris.DoseUnit;
 using Melteria.Shared.Common;
 using Microsoft.EntityFrameworkCore;
