@@ -1,0 +1,8 @@
+namespace Melteria.Ris.Shared;
+
+public enum Currency
+{
+    Egp = 0,
+    Usd = 1,
+    Eur = 2
+}

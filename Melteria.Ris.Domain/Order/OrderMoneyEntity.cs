@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Melteria.Ris.OrderService;
+using Melteria.Ris.Shared;
+using Volo.Abp.Domain.Entities.Auditing;
+using Volo.Abp.MultiTenancy;
+
+namespace Melteria.Ris.Order;
+
+/// <summary>
+/// The money record of an order. The totals are kept stored, recomputed whenever lines, the
+/// extra discount or the paid amount change, so queries can filter on them.
+/// </summary>
+public class OrderMoneyEntity : AuditedEntity<Guid>, IMultiTenant
+{
+    public Guid? TenantId { get; private set; }
+    public Guid OrderId { get; private set; }
+    public Guid? UserShiftId { get; private set; }
+    public List<OrderServiceLineItem> OrderServiceLineItems { get; private set; } = new();
+    public Discount ExtraDiscount { get; private set; }
+
+    /// <summary>Patient plus insurance amounts of all lines, before discounts.</summary>
+    public Money OrderTotalSales { get; private set; }
+    public Money OrderInsuranceTotalAmount { get; private set; }
+    /// <summary>Patient amounts of all lines, before discounts.</summary>
+    public Money OrderPatientTotalAmount { get; private set; }
+    /// <summary>Patient amounts after line and extra discounts.</summary>
+    public Money OrderPatientNetTotalAmount { get; private set; }
+    /// <summary>Line discounts plus the extra discount.</summary>
+    public Money TotalDiscount { get; private set; }
+    /// <summary>What the patient owes in total: the patient net total.</summary>
+    public Money OrderNetTotal { get; private set; }
+    public Money PaidAmount { get; private set; }
+    public Money RemainingAmount { get; private set; }
+
+    private OrderMoneyEntity()
+    {
+    }
+
+    public static OrderMoneyEntity Create(Guid id, Guid orderId, Guid? tenantId, IEnumerable<OrderServiceLineItem> lineItems, Guid? userShiftId, Discount extraDiscount)
+    {
+        var money = new OrderMoneyEntity
+        {
+            Id = id,
+            OrderId = orderId,
+            TenantId = tenantId,
+            UserShiftId = userShiftId,
+            ExtraDiscount = extraDiscount ?? EmptyDiscount.Zero,
+            PaidAmount = Money.Zero()
+        };
+        money.OrderServiceLineItems.AddRange(lineItems);
+        money.Recalculate();
+        return money;
+    }
+
+    public void AddServiceLines(IEnumerable<OrderServiceLineItem> lineItems)
+    {
+        OrderServiceLineItems.AddRange(lineItems);
+        Recalculate();
+    }
+
+    public void RemoveServiceLine(Guid serviceId)
+    {
+        OrderServiceLineItems.RemoveAll(l => l.ServiceId == serviceId);
+        Recalculate();
+    }
+
+    /// <summary>A positive amount is a payment, a negative one a refund.</summary>
+    public void AddPaidAmount(Money amount)
+    {
+        PaidAmount += amount;
+        Recalculate();
+    }
+
+    private void Recalculate()
+    {
+        var zero = Money.Zero();
+        OrderInsuranceTotalAmount = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.InsuranceAmount);
+        OrderPatientTotalAmount = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.PatientAmount);
+        OrderTotalSales = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.TotalSalesAmount);
+        var lineDiscounts = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.Discount.Value);
+        TotalDiscount = lineDiscounts + ExtraDiscount.Value;
+        OrderPatientNetTotalAmount = OrderPatientTotalAmount - TotalDiscount;
+        OrderNetTotal = OrderPatientNetTotalAmount;
+        RemainingAmount = OrderNetTotal - PaidAmount;
+    }
+}
