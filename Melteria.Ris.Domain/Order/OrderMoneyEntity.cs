@@ -73,16 +73,20 @@ public class OrderMoneyEntity : AuditedEntity<Guid>, IMultiTenant
         Recalculate();
     }
 
+    /// <summary>
+    /// Every total is a new Money: a value is never shared between two stored properties.
+    /// </summary>
     private void Recalculate()
     {
-        var zero = Money.Zero();
-        OrderInsuranceTotalAmount = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.InsuranceAmount);
-        OrderPatientTotalAmount = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.PatientAmount);
-        OrderTotalSales = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.TotalSalesAmount);
-        var lineDiscounts = OrderServiceLineItems.Aggregate(zero, (sum, l) => sum + l.Discount.Value);
-        TotalDiscount = lineDiscounts + ExtraDiscount.Value;
+        var currency = PaidAmount.Currency;
+        Money Sum(Func<OrderServiceLineItem, Money> amount) => new(OrderServiceLineItems.Sum(l => amount(l).Amount), currency);
+
+        OrderInsuranceTotalAmount = Sum(l => l.InsuranceAmount);
+        OrderPatientTotalAmount = Sum(l => l.PatientAmount);
+        OrderTotalSales = Sum(l => l.TotalSalesAmount);
+        TotalDiscount = Sum(l => l.Discount.Value) + ExtraDiscount.Value;
         OrderPatientNetTotalAmount = OrderPatientTotalAmount - TotalDiscount;
-        OrderNetTotal = OrderPatientNetTotalAmount;
+        OrderNetTotal = OrderPatientTotalAmount - TotalDiscount;
         RemainingAmount = OrderNetTotal - PaidAmount;
     }
 }

@@ -1,3 +1,6 @@
+using Melteria.Ris.Order;
+using Melteria.Ris.OrderService;
+using Melteria.Ris.Reservation;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore;
 
@@ -5,6 +8,22 @@ namespace Melteria.Ris.EntityFrameworkCore;
 
 public class RisDbContext : AbpDbContext<RisDbContext>
 {
+    public DbSet<OrderEntity> Orders { get; set; }
+
+    public DbSet<OrderMoneyEntity> OrderMoneys { get; set; }
+
+    public DbSet<OrderPaymentEntity> OrderPayments { get; set; }
+
+    public DbSet<OrderLog> OrderLogs { get; set; }
+
+    public DbSet<OrderServiceEntity> OrderServices { get; set; }
+
+    public DbSet<ReservationEntity> Reservations { get; set; }
+
+    public DbSet<ReservationServiceEntity> ReservationServices { get; set; }
+
+    public DbSet<ReservationPaymentEntity> ReservationPayments { get; set; }
+
     public RisDbContext(DbContextOptions<RisDbContext> options) : base(options)
     {
     }

@@ -35,7 +35,7 @@ public class OrderServiceLineItem : Entity<Guid>
         InsuranceAmount = unitServicePrice.InsuranceAmount * quantity;
         TotalSalesAmount = PatientAmount + InsuranceAmount;
         Discount = EmptyDiscount.Zero;
-        DiscountedPatientAmount = PatientAmount;
+        DiscountedPatientAmount = unitServicePrice.PatientAmount * quantity;
     }
 
     /// <summary>
