@@ -4,7 +4,7 @@ using System.Linq;
 using Melteria.Ris.Args.Order;
 using Melteria.Ris.Enums;
 using Melteria.Ris.LocalEventArgs;
-using Melteria.Ris.Shared;
+using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -187,6 +187,15 @@ public class OrderEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         var payment = OrderPaymentEntity.Create(paymentId, Id, TenantId, amount, paymentType, paymentMethod, userShiftId);
         OrderPayments.Add(payment);
         OrderMoney?.AddPaidAmount(amount);
+        AddLocalEvent(new OrderPaymentAddedLocalEto { OrderId = Id, PaymentId = paymentId, TenantId = TenantId ?? Guid.Empty });
+        return payment;
+    }
+
+    public OrderPaymentEntity AddRefund(Guid paymentId, Money refund, PaymentMethodEnum paymentMethod, Guid? userShiftId, Guid? refundReasonId, string refundReason, string comment)
+    {
+        var payment = OrderPaymentEntity.CreateRefund(paymentId, Id, TenantId, refund, paymentMethod, userShiftId, refundReasonId, refundReason, comment);
+        OrderPayments.Add(payment);
+        OrderMoney?.AddPaidAmount(payment.Amount);
         AddLocalEvent(new OrderPaymentAddedLocalEto { OrderId = Id, PaymentId = paymentId, TenantId = TenantId ?? Guid.Empty });
         return payment;
     }

@@ -1,6 +1,6 @@
 using System;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Shared;
+using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -14,6 +14,9 @@ public class OrderPaymentEntity : CreationAuditedEntity<Guid>, IMultiTenant
     public PaymentTypeEnum PaymentType { get; private set; }
     public PaymentMethodEnum PaymentMethod { get; private set; }
     public Guid? UserShiftId { get; private set; }
+    public Guid? RefundReasonId { get; private set; }
+    public string RefundReason { get; private set; }
+    public string Comment { get; private set; }
 
     private OrderPaymentEntity()
     {
@@ -31,6 +34,19 @@ public class OrderPaymentEntity : CreationAuditedEntity<Guid>, IMultiTenant
             PaymentMethod = paymentMethod,
             UserShiftId = userShiftId
         };
+    }
+
+    /// <summary>
+    /// A refund is a payment of type Refund with a negative amount.
+    /// </summary>
+    public static OrderPaymentEntity CreateRefund(Guid id, Guid orderId, Guid? tenantId, Money refund, PaymentMethodEnum paymentMethod, Guid? userShiftId,
+        Guid? refundReasonId, string refundReason, string comment)
+    {
+        var payment = Create(id, orderId, tenantId, new Money(-Math.Abs(refund.Amount), refund.Currency), PaymentTypeEnum.Refund, paymentMethod, userShiftId);
+        payment.RefundReasonId = refundReasonId;
+        payment.RefundReason = refundReason;
+        payment.Comment = comment;
+        return payment;
     }
 
     public void ChangePaymentMethod(PaymentMethodEnum paymentMethod)

@@ -1,5 +1,5 @@
 using System;
-using Melteria.Ris.Shared;
+using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities;
 
 namespace Melteria.Ris.OrderService;

@@ -1,6 +1,6 @@
 using System;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Shared;
+using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -18,6 +18,8 @@ public class ReservationPaymentEntity : CreationAuditedAggregateRoot<Guid>, IMul
     public Guid UserShiftId { get; private set; }
     public string Comment { get; private set; }
     public ReservationPaymentStatusEnum Status { get; private set; }
+    /// <summary>The order payment this downpayment was moved to, once it was.</summary>
+    public Guid? TransferredToOrderPaymentId { get; private set; }
 
     private ReservationPaymentEntity()
     {
@@ -53,6 +55,11 @@ public class ReservationPaymentEntity : CreationAuditedAggregateRoot<Guid>, IMul
         Amount = refund;
         Status = ReservationPaymentStatusEnum.Refunded;
         return remainder;
+    }
+
+    public void MarkTransferredToOrder(Guid orderPaymentId)
+    {
+        TransferredToOrderPaymentId = orderPaymentId;
     }
 
     public void UpdateComment(string comment)

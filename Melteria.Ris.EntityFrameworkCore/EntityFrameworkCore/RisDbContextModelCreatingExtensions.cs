@@ -2,7 +2,7 @@ using System.Text.Json;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
 using Melteria.Ris.Reservation;
-using Melteria.Ris.Shared;
+using Melteria.Ris.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 

@@ -5,7 +5,7 @@ using Melteria.Ris.Enums;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
 using Melteria.Ris.Reservation;
-using Melteria.Ris.Shared;
+using Melteria.Ris.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Domain.Repositories;

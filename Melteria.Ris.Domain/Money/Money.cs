@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
+using Melteria.Ris.Enums;
 using System.Text.Json.Serialization;
 using Volo.Abp.Domain.Values;
 
-namespace Melteria.Ris.Shared;
+namespace Melteria.Ris;
 
 /// <summary>
 /// An amount in one currency. Arithmetic keeps the left operand's currency.

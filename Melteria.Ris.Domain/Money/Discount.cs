@@ -1,8 +1,9 @@
 using System.Collections.Generic;
+using Melteria.Ris.Enums;
 using System.Text.Json.Serialization;
 using Volo.Abp.Domain.Values;
 
-namespace Melteria.Ris.Shared;
+namespace Melteria.Ris;
 
 /// <summary>
 /// A reduction of a patient amount. Value is the reduction in money; the kind is the subclass.

@@ -1,4 +1,4 @@
-namespace Melteria.Ris.Shared;
+namespace Melteria.Ris.Enums;
 
 public enum Currency
 {

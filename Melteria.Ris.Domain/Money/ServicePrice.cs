@@ -1,7 +1,8 @@
 using System.Collections.Generic;
+using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Values;
 
-namespace Melteria.Ris.Shared;
+namespace Melteria.Ris;
 
 /// <summary>
 /// The price of one unit of a service, split into the patient's and the insurer's share.
