@@ -110,7 +110,7 @@ public class DomainPersistenceTests : IClassFixture<RisTestFixture>
 
         var (order, services, reservation) = await _fixture.WithUnitOfWorkAsync(async sp =>
         {
-            var order = await (await sp.GetRequiredService<IRepository<OrderEntity, Guid>>().GetQueryableAsync())
+            var order = await (await sp.GetRequiredService<IOrderRepository>().GetQueryableAsync())
                 .Include(o => o.OrderMoney.OrderServiceLineItems).Include(o => o.OrderPayments)
                 .Include(o => o.ProviderExtraInputs).Include(o => o.Logs)
                 .SingleAsync(o => o.Id == orderId);
