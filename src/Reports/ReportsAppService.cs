@@ -1,4 +1,5 @@
 using FluentResults;
+using Melteria.Ris.Order;
 using Melteria.Shared.Common;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
