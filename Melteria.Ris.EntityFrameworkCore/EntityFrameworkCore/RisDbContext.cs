@@ -3,6 +3,7 @@ using Melteria.Ris.PatientDoseBalance;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
 using Melteria.Ris.Reservation;
+using Melteria.Ris.UserShift;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore;
 
@@ -13,6 +14,8 @@ public class RisDbContext : AbpDbContext<RisDbContext>
     public DbSet<DoseUnitEntity> DoseUnits { get; set; }
 
     public DbSet<PatientDoseBalanceEntity> PatientDoseBalances { get; set; }
+
+    public DbSet<UserShiftEntity> UserShifts { get; set; }
 
     public DbSet<OrderEntity> Orders { get; set; }
 

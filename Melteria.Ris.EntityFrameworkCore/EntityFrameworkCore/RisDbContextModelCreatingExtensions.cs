@@ -4,6 +4,7 @@ using System.Text.Json;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
 using Melteria.Ris.Reservation;
+using Melteria.Ris.UserShift;
 using Melteria.Ris.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -28,6 +29,12 @@ public static class RisDbContextModelCreatingExtensions
             b.ToTable(Prefix + "PatientDoseBalances");
             b.HasOne(x => x.DoseUnit).WithMany().HasForeignKey(x => x.DoseUnitId);
             b.HasIndex(x => new { x.PatientId, x.Year });
+        });
+
+        builder.Entity<UserShiftEntity>(b =>
+        {
+            b.ToTable(Prefix + "UserShifts");
+            b.HasIndex(x => new { x.UserId, x.Status });
         });
 
         builder.Entity<OrderEntity>(b =>

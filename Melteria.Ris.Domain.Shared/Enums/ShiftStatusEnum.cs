@@ -1,0 +1,7 @@
+namespace Melteria.Ris.Enums;
+
+public enum ShiftStatusEnum
+{
+    Open = 0,
+    Closed = 1
+}
