@@ -11,7 +11,7 @@ namespace Melteria.Shared.Common
 
         public bool IsFailed => !IsSuccess;
 
-        public List<string> Errors { get; set; } = new();
+        public List<IError> Errors { get; set; } = new();
     }
 
     public class ResultDto<T> : ResultDto
@@ -24,13 +24,13 @@ namespace Melteria.Shared.Common
         public static ResultDto ToResultDto(this ResultBase result) => new()
         {
             IsSuccess = result.IsSuccess,
-            Errors = result.Errors.Select(e => e.Message).ToList()
+            Errors = result.Errors.ToList()
         };
 
         public static ResultDto<T> ToResultDto<T>(this Result<T> result) => new()
         {
             IsSuccess = result.IsSuccess,
-            Errors = result.Errors.Select(e => e.Message).ToList(),
+            Errors = result.Errors.ToList(),
             Value = result.IsSuccess ? result.Value : default
         };
     }

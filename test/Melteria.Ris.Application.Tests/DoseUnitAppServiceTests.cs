@@ -41,6 +41,6 @@ public class DoseUnitAppServiceTests : IClassFixture<RisTestFixture>
         var result = await CallAsync(s => s.CreateAsync(new CreateUpdateDoseUnitDto { Name = " ", Symbol = "mSv" }));
 
         Assert.True(result.IsFailed);
-        Assert.Contains("name", result.Errors.Single());
+        Assert.Contains("name", result.Errors.Single().Message);
     }
 }

@@ -146,7 +146,7 @@ public class OcrHttpEngineTests : IClassFixture<OcrServiceFixture>
         var result = await _fixture.ExtractCardAsync();
 
         Assert.True(result.IsFailed);
-        Assert.Contains("No text", result.Errors.Single());
+        Assert.Contains("No text", result.Errors.Single().Message);
     }
 }
 
@@ -165,6 +165,6 @@ public class OcrHttpEngineUnreachableTests : IClassFixture<ClosedOcrServiceFixtu
         var result = await _fixture.ExtractCardAsync("Mohamed Ahmed Ali");
 
         Assert.True(result.IsFailed);
-        Assert.Contains("unavailable", result.Errors.Single());
+        Assert.Contains("unavailable", result.Errors.Single().Message);
     }
 }
