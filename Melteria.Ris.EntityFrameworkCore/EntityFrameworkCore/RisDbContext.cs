@@ -2,6 +2,7 @@ using Melteria.Ris.DoseUnit;
 using Melteria.Ris.PatientDoseBalance;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
+using Melteria.Ris.RefundReasons;
 using Melteria.Ris.Reservation;
 using Melteria.Ris.UserShift;
 using Microsoft.EntityFrameworkCore;
@@ -16,6 +17,8 @@ public class RisDbContext : AbpDbContext<RisDbContext>
     public DbSet<PatientDoseBalanceEntity> PatientDoseBalances { get; set; }
 
     public DbSet<UserShiftEntity> UserShifts { get; set; }
+
+    public DbSet<PatientRefundReasonsEntity> PatientRefundReasons { get; set; }
 
     public DbSet<OrderEntity> Orders { get; set; }
 

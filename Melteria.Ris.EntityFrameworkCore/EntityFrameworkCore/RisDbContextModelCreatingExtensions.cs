@@ -3,6 +3,7 @@ using Melteria.Ris.PatientDoseBalance;
 using System.Text.Json;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
+using Melteria.Ris.RefundReasons;
 using Melteria.Ris.Reservation;
 using Melteria.Ris.UserShift;
 using Melteria.Ris.Enums;
@@ -35,6 +36,12 @@ public static class RisDbContextModelCreatingExtensions
         {
             b.ToTable(Prefix + "UserShifts");
             b.HasIndex(x => new { x.UserId, x.Status });
+        });
+
+        builder.Entity<PatientRefundReasonsEntity>(b =>
+        {
+            b.ToTable(Prefix + "PatientRefundReasons");
+            b.OwnsMoney(x => x.Amount);
         });
 
         builder.Entity<OrderEntity>(b =>
