@@ -36,7 +36,8 @@ public class RisTestFixture : IAsyncLifetime
         var hostSettings = new ConfigurationBuilder()
             .AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
             .Build();
-        _serverConnection = Environment.GetEnvironmentVariable("RIS_TEST_CONNECTION") ?? hostSettings.GetConnectionString("Default");
+        _serverConnection = new NpgsqlConnectionStringBuilder(
+            Environment.GetEnvironmentVariable("RIS_TEST_CONNECTION") ?? hostSettings.GetConnectionString("Default")) { Database = "postgres" }.ConnectionString;
         var connection = new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _databaseName }.ConnectionString;
 
         var settings = new Dictionary<string, string>
