@@ -1,3 +1,4 @@
+using Melteria.Masterdata.Enums;
 using Melteria.Ris.Enums;
 using Melteria.Ris.OrderService;
 using Volo.Abp.Application.Dtos;

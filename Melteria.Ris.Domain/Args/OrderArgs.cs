@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Melteria.Masterdata.Enums;
 using Melteria.Ris.Enums;
 
 namespace Melteria.Ris.Args.Order;
@@ -15,8 +16,8 @@ public class CreateOrderArgs
     public bool VipPatient { get; set; }
     public OrderValueObjectArgs ReferringPhysician { get; set; }
     public DateTime OrderDate { get; set; }
-    public string Priority { get; set; }
-    public string PatientClass { get; set; }
+    public PriorityEnum Priority { get; set; }
+    public PatientClassEnum PatientClass { get; set; }
     public bool PendingApproval { get; set; }
     public bool UrgentRequest { get; set; }
     public bool SkipSMS { get; set; }
@@ -51,11 +52,11 @@ public class CreateUpdateOrderProviderExtraInputArgs
     public Guid OrderId { get; set; }
     public Guid ProviderId { get; set; }
     public string ProviderName { get; set; }
-    public Guid ExtraInputId { get; set; }
+    public int ExtraInputId { get; set; }
     public string FieldName { get; set; }
     public string FieldType { get; set; }
     public bool IsHidden { get; set; }
-    public Guid? SelectedOptionId { get; set; }
+    public int? SelectedOptionId { get; set; }
     public string SelectedOptionValue { get; set; }
 }
 
@@ -71,8 +72,8 @@ public class UpdateOrderServiceDataArgs
 
 public class UpdateOrderVisitInfoArgs
 {
-    public string Priority { get; set; }
-    public string PatientClass { get; set; }
+    public PriorityEnum Priority { get; set; }
+    public PatientClassEnum PatientClass { get; set; }
     public string Diagnosis { get; set; }
     public string Comments { get; set; }
     public string ClinicalNotes { get; set; }
@@ -115,12 +116,12 @@ public class OrderCreateFilteredQueryArgs
     public DateTime? OrderDateFrom { get; set; }
     public DateTime? OrderDateTo { get; set; }
     public OrderStatusEnum? Status { get; set; }
-    public string Priority { get; set; }
+    public PriorityEnum? Priority { get; set; }
     public Guid? ServiceId { get; set; }
     public Guid? ProviderId { get; set; }
     public Guid? CoveragePlanId { get; set; }
-    public Guid? ExtraInputId { get; set; }
-    public Guid? DDLOptionId { get; set; }
+    public int? ExtraInputId { get; set; }
+    public int? DDLOptionId { get; set; }
 }
 
 public class OrderServiceDirArgs

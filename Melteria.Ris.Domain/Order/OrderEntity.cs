@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Melteria.Masterdata.Enums;
 using Melteria.Ris.Args.Order;
 using Melteria.Ris.Enums;
 using Melteria.Ris.LocalEventArgs;
-using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 
@@ -23,8 +23,8 @@ public class OrderEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public bool PendingApproval { get; private set; }
     public bool UrgentRequest { get; private set; }
     public bool SkipSMS { get; private set; }
-    public string PatientClass { get; private set; }
-    public string Priority { get; private set; }
+    public PatientClassEnum PatientClass { get; private set; }
+    public PriorityEnum Priority { get; private set; }
     public OrderStatusEnum Status { get; private set; }
     public Guid? UserShiftId { get; private set; }
     public OrderCancellationReasonValueObject CancellationReason { get; private set; }
@@ -160,6 +160,37 @@ public class OrderEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         UrgentRequest = args.UrgentRequest;
         SkipSMS = args.SkipSMS;
         AddLocalEvent(new OrderUpdatedLocalEto { OrderId = Id, TenantId = TenantId ?? Guid.Empty });
+    }
+
+    /// <summary>
+    /// Replaces the order's copy of one service with the given status; false when the order has
+    /// no such service.
+    /// </summary>
+    public bool ChangeServiceStatus(Guid orderServiceId, OrderServiceStatusEnum status)
+    {
+        var index = Services.FindIndex(s => s.OrderServiceId == orderServiceId);
+        if (index < 0)
+        {
+            return false;
+        }
+        Services[index] = Services[index].WithStatus(status);
+        return true;
+    }
+
+    public bool ChangeServiceProcedureDates(Guid orderServiceId, DateTime? start, DateTime? end)
+    {
+        var index = Services.FindIndex(s => s.OrderServiceId == orderServiceId);
+        if (index < 0)
+        {
+            return false;
+        }
+        Services[index] = Services[index].WithProcedureDates(start, end);
+        return true;
+    }
+
+    public void ChangeReferringPhysician(Guid id, string name)
+    {
+        ReferringPhysician = OrderReferringPhysicianValueObject.Create(id, name);
     }
 
     public void Cancel(OrderCancellationReasonValueObject reason)

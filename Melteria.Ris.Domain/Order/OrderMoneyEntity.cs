@@ -66,6 +66,14 @@ public class OrderMoneyEntity : AuditedEntity<Guid>, IMultiTenant
         Recalculate();
     }
 
+    public void ChangeUserShift(Guid? userShiftId)
+    {
+        if (userShiftId.HasValue)
+        {
+            UserShiftId = userShiftId;
+        }
+    }
+
     /// <summary>A positive amount is a payment, a negative one a refund.</summary>
     public void AddPaidAmount(Money amount)
     {

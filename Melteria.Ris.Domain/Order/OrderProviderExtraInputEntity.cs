@@ -9,11 +9,11 @@ public class OrderProviderExtraInputEntity : Entity<Guid>
     public Guid OrderId { get; private set; }
     public Guid ProviderId { get; private set; }
     public string ProviderName { get; private set; }
-    public Guid ExtraInputId { get; private set; }
+    public int ExtraInputId { get; private set; }
     public string FieldName { get; private set; }
     public string FieldType { get; private set; }
     public bool IsHidden { get; private set; }
-    public Guid? SelectedOptionId { get; private set; }
+    public int? SelectedOptionId { get; private set; }
     public string SelectedOptionValue { get; private set; }
 
     private OrderProviderExtraInputEntity()

@@ -203,6 +203,21 @@ public class OrderServiceValueObject : ValueObject
         EndProcedureDate = args.EndProcedureDate
     };
 
+    public OrderServiceValueObject WithStatus(OrderServiceStatusEnum status)
+    {
+        var copy = (OrderServiceValueObject)MemberwiseClone();
+        copy.OrderServiceStatus = status;
+        return copy;
+    }
+
+    public OrderServiceValueObject WithProcedureDates(DateTime? start, DateTime? end)
+    {
+        var copy = (OrderServiceValueObject)MemberwiseClone();
+        copy.StartProcedureDate = start;
+        copy.EndProcedureDate = end;
+        return copy;
+    }
+
     protected override IEnumerable<object> GetAtomicValues()
     {
         yield return OrderServiceId;

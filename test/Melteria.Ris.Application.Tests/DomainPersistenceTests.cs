@@ -39,13 +39,13 @@ public class DomainPersistenceTests : IClassFixture<RisTestFixture>
                 VipPatient = true,
                 ReferringPhysician = new OrderValueObjectArgs(Guid.NewGuid(), "Dr. Samir"),
                 OrderDate = new DateTime(2026, 3, 15, 9, 30, 0),
-                Priority = "Routine",
-                PatientClass = "Outpatient",
+                Priority = Melteria.Masterdata.Enums.PriorityEnum.Normal,
+                PatientClass = PatientClassEnum.OutPatient,
                 Diagnosis = "Knee pain",
                 AttachedFiles = new() { new OrderValueObjectArgs(Guid.NewGuid(), "referral.pdf") },
                 MedicalAttachedFiles = new() { new OrderValueObjectArgs(Guid.NewGuid(), "old-xray.dcm") },
                 ProviderDocuments = new() { new OrderProviderDocumentArgs { OrderId = orderId, CoveragePlanId = Guid.NewGuid(), DocumentId = Guid.NewGuid(), Text = "Approval letter", Required = true, Checked = true } },
-                ProviderExtraInputs = new() { new CreateUpdateOrderProviderExtraInputArgs { OrderId = orderId, ProviderId = Guid.NewGuid(), ExtraInputId = Guid.NewGuid(), FieldName = "Card number", FieldType = "Text", SelectedOptionValue = "A-77" } }
+                ProviderExtraInputs = new() { new CreateUpdateOrderProviderExtraInputArgs { OrderId = orderId, ProviderId = Guid.NewGuid(), ExtraInputId = 7, FieldName = "Card number", FieldType = "Text", SelectedOptionValue = "A-77" } }
             });
 
             var services = serviceIds.Select((serviceId, i) =>
