@@ -1,3 +1,4 @@
+using Melteria.DistributedEventArgs;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Shared;
 using Volo.Abp.Application.Dtos;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Melteria.DistributedEventArgs;
 using Melteria.Ris.Enums;
 
 namespace Melteria.Ris.Args;
@@ -96,7 +97,7 @@ public class WorkListFilteredQueryArgs
 public class DeliverWorkListArgs
 {
     public Guid OrderServiceId { get; set; }
-    public Guid? StudyUid { get; set; }
+    public string StudyUid { get; set; }
     public string AccessionNumber { get; set; }
     public bool DeliveredPrintedFilms { get; set; }
     public bool DeliveredReport { get; set; }
@@ -108,7 +109,7 @@ public class DeliverWorkListArgs
 public class WorkListDirArgs
 {
     public Guid OrderServiceId { get; set; }
-    public Guid? StudyUid { get; set; }
+    public string StudyUid { get; set; }
     public string AccessionNumber { get; set; }
     public string OrderCode { get; set; }
     public string BranchName { get; set; }

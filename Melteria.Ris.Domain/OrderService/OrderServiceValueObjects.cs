@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Melteria.DistributedEventArgs;
 using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Values;
 

@@ -141,7 +141,7 @@ namespace Melteria.Ris.Order.EventHandlers
                 .Where(os => os.WorklistItems.Any(wl => wl.AccessionNumber == accessionNumber))
                 .ToListAsync();
             // With several matches the first is taken; none gives null.
-            return candidates.FirstOrDefault(x => x.WorklistItems.Any(wl => wl.StudyUid.Value == studyUid));
+            return candidates.FirstOrDefault(x => x.WorklistItems.Any(wl => wl.StudyUid.HasValue && string.Equals(wl.StudyUid.Value.ToString(), studyUid, StringComparison.OrdinalIgnoreCase)));
         }
 
         private async Task<Guid> ResolveRootAsync(string identifier)
