@@ -148,6 +148,23 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         CancellationReason = reason;
         OrderServiceStatus = OrderServiceStatusEnum.ServiceCancelled;
         AddLocalEvent(new OrderServiceCancelledLocalEto { TenantId = EventTenantId, OrderId = Order.OrderId, OrderServiceId = Id });
+        RaiseWorklistCancelled();
+    }
+
+    /// <summary>
+    /// Withdraws the worklist entries of a service that is being removed; a cancelled service has
+    /// withdrawn them already.
+    /// </summary>
+    public void WithdrawWorklist()
+    {
+        if (OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled)
+        {
+            RaiseWorklistCancelled();
+        }
+    }
+
+    private void RaiseWorklistCancelled()
+    {
         foreach (var item in WorklistItems)
         {
             AddLocalEvent(new OrderServiceWorklistCancelledLocalEto
@@ -177,9 +194,21 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         IsAuthorized = true;
     }
 
+    public void ChangeServiceComment(string comment)
+    {
+        ServiceComment = comment;
+    }
+
+    /// <summary>
+    /// Applies the editable fields; a changed priority is raised so the order's urgency follows.
+    /// </summary>
     public void Update(UpdateOrderServiceArgs args)
     {
         ServiceComment = args.ServiceComment;
+        if (Stat != args.Stat)
+        {
+            AddLocalEvent(new OrderServiceStatChangedLocalEto { TenantId = EventTenantId, OrderId = Order.OrderId, OrderServiceId = Id });
+        }
         Stat = args.Stat;
         Quantity = args.Quantity;
         PerformingPhysician = args.PerformingPhysicianId.HasValue
