@@ -54,7 +54,7 @@ public class CreateReservationServiceArgs
     public int TimeConsumed { get; set; }
     public bool Refundable { get; set; }
     public decimal RefundablePercentage { get; set; }
-    public decimal ReferenceServicePrice { get; set; }
+    public decimal? ReferenceServicePrice { get; set; }
     public string ProviderInactiveNotice { get; set; }
     public string CoveragePlanSuspensionNotes { get; set; }
     public string Preparation { get; set; }
@@ -84,8 +84,10 @@ public class ReservationCreateFilteredQueryArgs
     public List<Guid> Ids { get; set; }
     public List<Guid> ServiceIds { get; set; }
     public List<Guid> RoomIds { get; set; }
-    public DateTime? ReservationDateTo { get; set; }
-    public DateTime? ReservationDateFrom { get; set; }
+    /// <summary>"yyyy-MM-dd HH:mm:ss" or any date the invariant culture reads.</summary>
+    public string ReservationDateTo { get; set; }
+    /// <summary>"yyyy-MM-dd HH:mm:ss" or any date the invariant culture reads.</summary>
+    public string ReservationDateFrom { get; set; }
     public string Code { get; set; }
     public string PatientCode { get; set; }
     public Guid? ProviderId { get; set; }

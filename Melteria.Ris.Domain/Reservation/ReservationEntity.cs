@@ -56,49 +56,134 @@ public class ReservationEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         return Result.Ok(reservation);
     }
 
+    /// <summary>
+    /// Services, Ordered and EXIST: the reservation is held by an order, which drives it from then on.
+    /// </summary>
+    public bool IsHeldByOrder => Status is ReservationStatusEnum.Ordered or ReservationStatusEnum.EXIST;
+
+    /// <summary>
+    /// Args without a patient carry only a comment (the comment edit): that is allowed in any status.
+    /// A full update replaces patient, branch, services, documents and physician; it is refused once
+    /// the reservation is cancelled or held by an order.
+    /// </summary>
     public Result Update(UpdateReservationArgs args)
     {
-        if (Status is ReservationStatusEnum.Cancelled or ReservationStatusEnum.Ordered)
+        if (args.Patient == null)
         {
-            return Result.Fail($"A reservation that is {Status} cannot be changed.");
+            Comment = args.Comment;
+            AddLocalEvent(new ReservationUpdatedLocalEto { ReservationId = Id, TenantId = TenantId ?? Guid.Empty });
+            return Result.Ok();
+        }
+        if (Status is ReservationStatusEnum.Cancelled or ReservationStatusEnum.ServiceCancelled || IsHeldByOrder)
+        {
+            return Result.Fail($"Reservation {Code} is {Status} and cannot be changed.");
+        }
+        if (args.Branch == null || args.Services == null || args.Services.Count == 0)
+        {
+            return Result.Fail("A reservation needs a branch and at least one service.");
         }
         Apply(args.Patient, args.VipPatient, args.Branch, args.Services, args.Comment, args.ProviderDocuments, args.ReferringPhysician, args.DoctorComments);
         AddLocalEvent(new ReservationUpdatedLocalEto { ReservationId = Id, TenantId = TenantId ?? Guid.Empty });
         return Result.Ok();
     }
 
-    public void Reschedule(DateTime reservationDate)
+    public Result Reschedule(DateTime reservationDate)
     {
+        if (Status is ReservationStatusEnum.Cancelled or ReservationStatusEnum.ServiceCancelled || IsHeldByOrder)
+        {
+            return Result.Fail($"Reservation {Code} is {Status} and cannot be rescheduled.");
+        }
         ReservationDate = reservationDate;
         AddLocalEvent(new ReservationUpdatedLocalEto { ReservationId = Id, TenantId = TenantId ?? Guid.Empty });
+        return Result.Ok();
     }
 
     /// <summary>
-    /// Sets the reservation's status and that of the services still open (not cancelled).
+    /// The status a user sets: Pending or Confirmed, on the given services or (none given) on every
+    /// open one. Ordered and EXIST come from orders, cancelling goes through Cancel; a reservation
+    /// that is cancelled or held by an order keeps its status.
     /// </summary>
-    public void ChangeStatus(ReservationStatusEnum status)
+    public Result ChangeStatus(ReservationStatusEnum status, IReadOnlyCollection<Guid> serviceIds = null)
     {
-        Status = status;
-        foreach (var service in ResrvationServices.Where(s => s.Status < ServiceStatusEnum.Cancelled))
+        if (status is not (ReservationStatusEnum.Pending or ReservationStatusEnum.Confirmed))
+        {
+            return Result.Fail($"A reservation cannot be set to {status} directly.");
+        }
+        if (Status is ReservationStatusEnum.Cancelled or ReservationStatusEnum.ServiceCancelled || IsHeldByOrder)
+        {
+            return Result.Fail($"Reservation {Code} is {Status}; its status cannot be changed.");
+        }
+        var services = OpenServices()
+            .Where(s => serviceIds == null || serviceIds.Count == 0 || serviceIds.Contains(s.ServiceId))
+            .ToList();
+        if (services.Count == 0)
+        {
+            return Result.Fail($"Reservation {Code} has none of the given services open.");
+        }
+        foreach (var service in services)
         {
             service.ChangeStatus((ServiceStatusEnum)status);
         }
+        RefreshStatus();
+        return Result.Ok();
     }
 
-    public void ChangeServiceStatus(Guid serviceId, ServiceStatusEnum status)
+    /// <summary>
+    /// The order side's change of the given services (Ordered, EXIST, ServiceCancelled, or Pending
+    /// when the order is gone). A user-cancelled reservation is left as it is; the reservation's
+    /// own status then follows its services.
+    /// </summary>
+    public Result ChangeServicesStatus(IReadOnlyCollection<Guid> serviceIds, ServiceStatusEnum status)
     {
-        ResrvationServices.FirstOrDefault(s => s.ServiceId == serviceId)?.ChangeStatus(status);
+        if (Status == ReservationStatusEnum.Cancelled)
+        {
+            return Result.Fail($"Reservation {Code} is cancelled.");
+        }
+        var services = ResrvationServices.Where(s => serviceIds.Contains(s.ServiceId) && s.Status != ServiceStatusEnum.Cancelled).ToList();
+        if (services.Count == 0)
+        {
+            return Result.Fail($"Reservation {Code} holds none of the given services.");
+        }
+        foreach (var service in services)
+        {
+            service.ChangeStatus(status);
+        }
+        RefreshStatus();
+        return Result.Ok();
     }
 
-    public void Cancel(ReservationCancellationReasonValueObject reason)
+    public Result Cancel(ReservationCancellationReasonValueObject reason)
     {
+        if (Status == ReservationStatusEnum.Cancelled)
+        {
+            return Result.Fail($"Reservation {Code} is already cancelled.");
+        }
+        if (IsHeldByOrder)
+        {
+            return Result.Fail($"Reservation {Code} is {Status}; cancel its order instead.");
+        }
         CancellationReason = reason;
-        ChangeStatus(ReservationStatusEnum.Cancelled);
+        Status = ReservationStatusEnum.Cancelled;
+        foreach (var service in OpenServices())
+        {
+            service.ChangeStatus(ServiceStatusEnum.Cancelled);
+        }
+        return Result.Ok();
     }
 
-    public void UpdateComment(string comment)
+    private IEnumerable<ReservationServiceEntity> OpenServices() =>
+        ResrvationServices.Where(s => s.Status < ServiceStatusEnum.Cancelled);
+
+    /// <summary>
+    /// The reservation stands where its least advanced open service stands
+    /// (Pending &lt; Confirmed &lt; EXIST &lt; Ordered); with no open service left it is ServiceCancelled.
+    /// </summary>
+    private void RefreshStatus()
     {
-        Comment = comment;
+        var open = OpenServices().ToList();
+        Status = open.Count == 0
+            ? ReservationStatusEnum.ServiceCancelled
+            : (ReservationStatusEnum)open.Min(s => s.Status);
     }
 
     private void Apply(ReservationValueObjectWithCodeArgs patient, bool vipPatient, ReservationValueObjectArgs branch,

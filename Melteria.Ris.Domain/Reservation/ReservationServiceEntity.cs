@@ -25,7 +25,7 @@ public class ReservationServiceEntity : Entity<Guid>
     public int TimeConsumed { get; private set; }
     public bool Refundable { get; private set; }
     public decimal RefundablePercentage { get; private set; }
-    public decimal ReferenceServicePrice { get; private set; }
+    public decimal? ReferenceServicePrice { get; private set; }
     public string ProviderInactiveNotice { get; private set; }
     public string CoveragePlanSuspensionNotes { get; private set; }
     public string Preparation { get; private set; }

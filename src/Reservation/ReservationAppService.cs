@@ -12,7 +12,6 @@ using Melteria.Masterdata.Room;
 using Melteria.Masterdata.Service;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Localization;
-using Melteria.Ris.PureDomainObjects.Reservation.Base;
 using Melteria.Ris.Order;
 using Melteria.Ris.Shared;
 using Melteria.Shared.Common;
@@ -90,7 +89,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         users.TryGetValue(entity.CreatorId ?? Guid.Empty, out var creator);
         users.TryGetValue(entity.LastModifierId ?? Guid.Empty, out var modifier);
 
-        return Result.Ok(entity.ToReservationDto(creator: creator != null ? creator?.Name + " " + creator?.Surname : null, modifier: modifier != null ? modifier?.Name + " " + modifier?.Surname : null)).ToResultDto();
+        return Result.Ok(entity.ToReservationDto(creatorName: creator != null ? creator?.Name + " " + creator?.Surname : null, lastModifierName: modifier != null ? modifier?.Name + " " + modifier?.Surname : null)).ToResultDto();
     }
 
     public async Task<ResultDto<PagedResultDto<ReservationDto>>> GetListAsync(ReservationGetListDto input)
@@ -155,7 +154,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
             paymentStatuses.TryGetValue(entity.Id, out var paymentStatus);
 
-            return entity.ToReservationDto(creator: creator != null ? creator?.Name + " " + creator?.Surname : null, modifier: modifier != null ? modifier?.Name + " " + modifier?.Surname : null, paymentStatus: paymentStatus);
+            return entity.ToReservationDto(creatorName: creator != null ? creator?.Name + " " + creator?.Surname : null, lastModifierName: modifier != null ? modifier?.Name + " " + modifier?.Surname : null, paymentStatus: paymentStatus);
         }).ToList();
 
         return Result.Ok(new PagedResultDto<ReservationDto>
@@ -344,7 +343,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
         var reservedRoomId = existingReservation.ResrvationServices.FirstOrDefault()!.RoomId;
         var firstRoom = servicesByRoom.FirstOrDefault(r => r.Key.Item1 == reservedRoomId);
-        var updateArgs = input.ToUpdateReservationArgs(id, input.PatientId, input.PatientName, input.PatientCode, input.VipPatient, input.Comment, existingReservation.Branch.Id, existingReservation.Branch.Name, input.Services.Where(s => firstRoom.Value!=null && firstRoom.Value.Contains(s.ServiceId)).ToList(), input.ReservationProviderDocuments.ToList(), input.ReferringPhysician,input.DoctorComments);
+        var updateArgs = ReservationMapper.ToUpdateReservationArgs(id, input.PatientId, input.PatientName, input.PatientCode, input.VipPatient, input.Comment, existingReservation.Branch.Id, existingReservation.Branch.Name, input.Services.Where(s => firstRoom.Value!=null && firstRoom.Value.Contains(s.ServiceId)).ToList(), input.ReservationProviderDocuments.ToList(), input.ReferringPhysician,input.DoctorComments);
 
         reservations.Add((existingReservation, updateArgs));
 

@@ -1,6 +1,5 @@
 using Melteria.Ris.Args.Reservation;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Ics;
 using Melteria.Ris.Shared;
 using Microsoft.Extensions.Localization;
 using System;
