@@ -30,7 +30,7 @@ public abstract class Discount : ValueObject
 
 public class EmptyDiscount : Discount
 {
-    public static EmptyDiscount Zero => new() { Value = Money.Zero(), DiscountComment = string.Empty };
+    public static Discount Zero => new EmptyDiscount() { Value = Money.Zero(), DiscountComment = string.Empty };
 }
 
 public class ValueDiscount : Discount

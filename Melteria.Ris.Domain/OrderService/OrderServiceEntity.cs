@@ -20,6 +20,8 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public OrderServiceNamedValueObject Branch { get; private set; }
     public OrderServiceNamedValueObject Room { get; private set; }
     public OrderServiceModalityValueObject Modality { get; private set; }
+    /// <summary>The modality's group, read from the modality snapshot.</summary>
+    public OrderServiceNamedValueObject ModalityGroup => OrderServiceNamedValueObject.Create(Modality.GroupId, Modality.GroupName);
     public OrderServicePatientValueObject Patient { get; private set; }
     public Guid ProviderId { get; private set; }
     public string ProviderName { get; private set; }

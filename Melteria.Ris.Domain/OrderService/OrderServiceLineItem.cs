@@ -20,6 +20,9 @@ public class OrderServiceLineItem : Entity<Guid>
     public Discount Discount { get; private set; }
     public Money DiscountedPatientAmount { get; private set; }
 
+    /// <summary>Total sales less the discount: what the line brings in from patient and insurer.</summary>
+    public Money NetTotal => TotalSalesAmount - Discount.Value;
+
     private OrderServiceLineItem()
     {
     }

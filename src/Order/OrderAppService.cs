@@ -238,7 +238,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
         // RequiresScheduleConfirmation = true only for SoftBlocked. That tells the client it may
         // resend with ConfirmScheduleOverride set, while any other non-Allow status cannot be
         // overridden that way.
-        if (orderScheduleGuardResult.Status != Ris.ScheduleEnforcement.ScheduleGuardStatus.Allow)
+        if (orderScheduleGuardResult.Status != Ris.ScheduleEnforcement.ScheduleGuardStatus.Allowed)
         {
             var scheduleError = new Error(orderScheduleGuardResult.Message)
                 .WithMetadata("RequiresScheduleConfirmation", orderScheduleGuardResult.Status == Ris.ScheduleEnforcement.ScheduleGuardStatus.SoftBlocked);
@@ -722,7 +722,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
             UserConfirmedOverride = input.ConfirmScheduleOverride
         });
 
-        if (addOrderScheduleResult.Status != Ris.ScheduleEnforcement.ScheduleGuardStatus.Allow)
+        if (addOrderScheduleResult.Status != Ris.ScheduleEnforcement.ScheduleGuardStatus.Allowed)
         {
             var scheduleError = new Error(addOrderScheduleResult.Message)
                 .WithMetadata("RequiresScheduleConfirmation", addOrderScheduleResult.Status == Ris.ScheduleEnforcement.ScheduleGuardStatus.SoftBlocked);

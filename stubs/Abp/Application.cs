@@ -160,6 +160,22 @@ namespace Volo.Abp.Settings
     {
         public static async Task<bool> IsTrueAsync(this ISettingProvider settingProvider, string name) =>
             string.Equals(await settingProvider.GetOrNullAsync(name), "true", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The setting converted to T; a missing or blank value gives the default.
+        /// </summary>
+        public static async Task<T> GetAsync<T>(this ISettingProvider settingProvider, string name, T defaultValue = default) where T : struct
+        {
+            var value = await settingProvider.GetOrNullAsync(name);
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return defaultValue;
+            }
+            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            return type.IsEnum
+                ? (T)Enum.Parse(type, value, true)
+                : (T)Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }
 

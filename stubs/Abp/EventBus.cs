@@ -13,6 +13,11 @@ using Volo.Abp.Uow;
 
 namespace Volo.Abp.EventBus
 {
+    public interface ILocalEventHandler<in TEvent> : IEventHandler
+    {
+        Task HandleEventAsync(TEvent eventData);
+    }
+
     public interface IEventHandler
     {
     }
@@ -134,10 +139,6 @@ namespace Volo.Abp.EventBus.RabbitMq
 
 namespace Volo.Abp.EventBus.Local
 {
-    public interface ILocalEventHandler<in TEvent> : IEventHandler
-    {
-        Task HandleEventAsync(TEvent eventData);
-    }
 
     public interface ILocalEventBus
     {

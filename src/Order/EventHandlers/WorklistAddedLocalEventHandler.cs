@@ -101,7 +101,7 @@ public class WorklistAddedLocalEventHandler : LocalEventHandlerBase<WorklistAdde
             ClinicalNotes = order.ClinicalNotes,
             Priority = order.Priority,
             MedicalAttachedFiles = order.MedicalAttachedFiles?.Select(x => new MedicalAttachedFileDto { FileId = x.Id, FileName = x.Name }).ToList()
-        }, sendOutbox: true, onUnitOfWorkComplete: true);
+        }, useOutbox: true, onUnitOfWorkComplete: true);
     }
 
     /// <summary>

@@ -29,6 +29,6 @@ public class WorklistCancelledLocalEventHandler : LocalEventHandlerBase<Worklist
             AccessionNumber = eventData.AccessionNumber,
             StudyUid = eventData.StudyUid.Value,
             TenantId = eventData.TenantId
-        }, sendOutbox: true, onUnitOfWorkComplete: true);
+        }, useOutbox: true, onUnitOfWorkComplete: true);
     }
 }
