@@ -92,7 +92,10 @@ public class OrderMoneyEntity : AuditedEntity<Guid>, IMultiTenant
         OrderInsuranceTotalAmount = Sum(l => l.InsuranceAmount);
         OrderPatientTotalAmount = Sum(l => l.PatientAmount);
         OrderTotalSales = Sum(l => l.TotalSalesAmount);
-        TotalDiscount = Sum(l => l.Discount.Value) + ExtraDiscount.Value;
+        // The extra discount never takes the patient total below zero, e.g. once every line is gone.
+        var lineDiscounts = Sum(l => l.Discount.Value);
+        var extraDiscount = Math.Max(0m, Math.Min(ExtraDiscount.Value.Amount, OrderPatientTotalAmount.Amount - lineDiscounts.Amount));
+        TotalDiscount = lineDiscounts + new Money(extraDiscount, currency);
         OrderPatientNetTotalAmount = OrderPatientTotalAmount - TotalDiscount;
         OrderNetTotal = OrderPatientTotalAmount - TotalDiscount;
         RemainingAmount = OrderNetTotal - PaidAmount;

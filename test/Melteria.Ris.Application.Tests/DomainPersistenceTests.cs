@@ -89,9 +89,12 @@ public class DomainPersistenceTests : IClassFixture<RisTestFixture>
             order.AddPayment(Guid.NewGuid(), new Money(100, Currency.Egp), PaymentTypeEnum.Initial, PaymentMethodEnum.Card, null);
             order.Cancel(OrderCancellationReasonValueObject.Create(Guid.NewGuid(), "Patient left", "no show"));
 
+            // This test is about what is stored; the events' handlers are tested through the app services.
+            order.ClearLocalEvents();
             await sp.GetRequiredService<IRepository<OrderEntity, Guid>>().InsertAsync(order);
             foreach (var service in services)
             {
+                service.ClearLocalEvents();
                 await sp.GetRequiredService<IRepository<OrderServiceEntity, Guid>>().InsertAsync(service);
             }
 
@@ -104,6 +107,7 @@ public class DomainPersistenceTests : IClassFixture<RisTestFixture>
                 Services = new() { new CreateReservationServiceArgs { Id = Guid.NewGuid(), ReservationId = reservationId, ServiceId = serviceIds[0], ServiceName = "Service 0", PatientPrice = 100, InsurancePrice = 300, TotalPrice = 400, Preparation = "Fasting", Quantity = 1 } },
                 ProviderDocuments = new() { new ReservationProviderDocumentArgs { ReservationId = reservationId, DocumentId = Guid.NewGuid(), Text = "ID copy" } }
             }).Value;
+            reservation.ClearLocalEvents();
             await sp.GetRequiredService<IRepository<ReservationEntity, Guid>>().InsertAsync(reservation);
             return true;
         });
@@ -121,7 +125,7 @@ public class DomainPersistenceTests : IClassFixture<RisTestFixture>
             return (order, services, reservation);
         });
 
-        Assert.Equal("20260315-" + orderId.ToString("N")[..8].ToUpperInvariant(), order.Code);
+        Assert.Equal("20260315-" + orderId.ToString("N")[^8..].ToUpperInvariant(), order.Code);
         Assert.True(order.Patient.IsVip);
         Assert.Equal("P-100", order.Patient.Code);
         Assert.Equal("Dr. Samir", order.ReferringPhysician.Name);
