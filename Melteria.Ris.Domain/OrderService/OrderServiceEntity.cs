@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Melteria.Ris.Args;
 using Melteria.Ris.Enums;
@@ -20,6 +21,13 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public OrderServiceNamedValueObject Branch { get; private set; }
     public OrderServiceNamedValueObject Room { get; private set; }
     public OrderServiceModalityValueObject Modality { get; private set; }
+
+    /// <summary>
+    /// The modality's group, read from the modality.
+    /// </summary>
+    [NotMapped]
+    public OrderServiceNamedValueObject ModalityGroup => Modality == null ? null : OrderServiceNamedValueObject.Create(Modality.GroupId, Modality.GroupName);
+
     public OrderServicePatientValueObject Patient { get; private set; }
     public Guid ProviderId { get; private set; }
     public string ProviderName { get; private set; }

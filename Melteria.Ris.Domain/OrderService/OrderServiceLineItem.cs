@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities;
 
@@ -19,6 +20,12 @@ public class OrderServiceLineItem : Entity<Guid>
     public Money TotalSalesAmount { get; private set; }
     public Discount Discount { get; private set; }
     public Money DiscountedPatientAmount { get; private set; }
+
+    /// <summary>
+    /// What the line earns after its discount: the total sales less the discount.
+    /// </summary>
+    [NotMapped]
+    public Money NetTotal => Discount == null ? TotalSalesAmount : TotalSalesAmount - Discount.Value;
 
     private OrderServiceLineItem()
     {
