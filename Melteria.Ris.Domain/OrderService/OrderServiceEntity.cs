@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Melteria.Ris.Args;
 using Melteria.Ris.Enums;
@@ -20,6 +21,13 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public OrderServiceNamedValueObject Branch { get; private set; }
     public OrderServiceNamedValueObject Room { get; private set; }
     public OrderServiceModalityValueObject Modality { get; private set; }
+
+    /// <summary>
+    /// The modality's group, read from the modality.
+    /// </summary>
+    [NotMapped]
+    public OrderServiceNamedValueObject ModalityGroup => Modality == null ? null : OrderServiceNamedValueObject.Create(Modality.GroupId, Modality.GroupName);
+
     public OrderServicePatientValueObject Patient { get; private set; }
     public Guid ProviderId { get; private set; }
     public string ProviderName { get; private set; }
@@ -148,6 +156,23 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         CancellationReason = reason;
         OrderServiceStatus = OrderServiceStatusEnum.ServiceCancelled;
         AddLocalEvent(new OrderServiceCancelledLocalEto { TenantId = EventTenantId, OrderId = Order.OrderId, OrderServiceId = Id });
+        RaiseWorklistCancelled();
+    }
+
+    /// <summary>
+    /// Withdraws the worklist entries of a service that is being removed; a cancelled service has
+    /// withdrawn them already.
+    /// </summary>
+    public void WithdrawWorklist()
+    {
+        if (OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled)
+        {
+            RaiseWorklistCancelled();
+        }
+    }
+
+    private void RaiseWorklistCancelled()
+    {
         foreach (var item in WorklistItems)
         {
             AddLocalEvent(new OrderServiceWorklistCancelledLocalEto
@@ -177,9 +202,21 @@ public class OrderServiceEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         IsAuthorized = true;
     }
 
+    public void ChangeServiceComment(string comment)
+    {
+        ServiceComment = comment;
+    }
+
+    /// <summary>
+    /// Applies the editable fields; a changed priority is raised so the order's urgency follows.
+    /// </summary>
     public void Update(UpdateOrderServiceArgs args)
     {
         ServiceComment = args.ServiceComment;
+        if (Stat != args.Stat)
+        {
+            AddLocalEvent(new OrderServiceStatChangedLocalEto { TenantId = EventTenantId, OrderId = Order.OrderId, OrderServiceId = Id });
+        }
         Stat = args.Stat;
         Quantity = args.Quantity;
         PerformingPhysician = args.PerformingPhysicianId.HasValue
