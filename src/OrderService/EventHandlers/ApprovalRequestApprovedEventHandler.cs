@@ -54,7 +54,7 @@ public class ApprovalRequestApprovedEventHandler
                 _logger.LogError(
                     "Failed to authorize order service {OrderServiceId} after approval: {Error}",
                     orderServiceId,
-                    result.Errors.Count > 0 ? result.Errors[0] : "unknown");
+                    result.Errors.Count > 0 ? result.Errors[0].Message : "unknown");
                 return;
             }
             // Notification happens only after a successful authorisation.
