@@ -15,18 +15,18 @@ using Volo.Abp.Application.Services;
 
 namespace Melteria.Ris.UserShift
 {
-    public class UserShiftAppService : ApplicationService, IUserShiftAppService
+    public class UserShiftAppService : RisAppService<UserShiftGetListDto, UserShiftDto>, IUserShiftAppService
     {
         private readonly UserShiftManager _userShiftManager;
         private IStringLocalizer<RisResource> Localizer;
 
-        public UserShiftAppService(UserShiftManager userShiftManager, IStringLocalizer<RisResource> localizer)
+        public UserShiftAppService(UserShiftManager userShiftManager, IStringLocalizer<RisResource> localizer) : base(localizer)
         {
             _userShiftManager = userShiftManager;
             this.Localizer = localizer;
         }
 
-        public async Task<ResultDto<PagedResultDto<UserShiftDto>>> GetListAsync(
+        public override async Task<ResultDto<PagedResultDto<UserShiftDto>>> GetListAsync(
             UserShiftGetListDto input)
         {
             var queryResult = await _userShiftManager.CreateFilteredQuery(input.UserId, input.DateFrom, input.DateTo);
@@ -71,8 +71,8 @@ namespace Melteria.Ris.UserShift
                     userName: name.Value.EnglishName,
                     branchId: _branch.Id.Value,
                     branchName: _branch.Name,
-                    employeeId: userShiftResult.Value.UserId,
-                    balance: name.Value.Balance
+                    userShiftId: userShiftId,
+                    amount: name.Value.Balance
                 );
 
             return Result.Ok(result.Value.ToUserShiftDto()).ToResultDto();
