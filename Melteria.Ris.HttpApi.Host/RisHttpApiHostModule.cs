@@ -14,5 +14,7 @@ public class RisHttpApiHostModule : AbpModule
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         context.Services.AddTransient<IInventoryAlertNotifier, InventoryAlertNotifier>();
+        // The current authority branch is read from the request (X-Branch-Id).
+        context.Services.AddHttpContextAccessor();
     }
 }

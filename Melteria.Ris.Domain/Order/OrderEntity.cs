@@ -42,15 +42,15 @@ public class OrderEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     }
 
     /// <summary>
-    /// A new order is Pending. Its code is the order date and the first eight hex digits of its
-    /// id, e.g. "20260315-1A2B3C4D".
+    /// A new order is Pending. Its code is the order date and the last eight hex digits of its
+    /// id (the random part of a time-ordered id), e.g. "20260315-1A2B3C4D".
     /// </summary>
     public static OrderEntity Create(CreateOrderArgs args)
     {
         var order = new OrderEntity
         {
             Id = args.Id,
-            Code = $"{args.OrderDate:yyyyMMdd}-{args.Id.ToString("N")[..8].ToUpperInvariant()}",
+            Code = $"{args.OrderDate:yyyyMMdd}-{args.Id.ToString("N")[^8..].ToUpperInvariant()}",
             OrderDate = args.OrderDate,
             Patient = OrderPatientValueObject.Create(args.Patient.Id, args.Patient.Name, args.Patient.Code, args.VipPatient),
             ReferringPhysician = OrderReferringPhysicianValueObject.Create(args.ReferringPhysician.Id, args.ReferringPhysician.Name),

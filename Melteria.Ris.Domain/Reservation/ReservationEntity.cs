@@ -47,7 +47,7 @@ public class ReservationEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         var reservation = new ReservationEntity
         {
             Id = args.Id,
-            Code = $"R{args.ReservationDate:yyyyMMdd}-{args.Id.ToString("N")[..8].ToUpperInvariant()}",
+            Code = $"R{args.ReservationDate:yyyyMMdd}-{args.Id.ToString("N")[^8..].ToUpperInvariant()}",
             ReservationDate = args.ReservationDate,
             Status = ReservationStatusEnum.Pending
         };

@@ -1,6 +1,7 @@
 // Stand-in for the accounts of the maker's general ledger module (AbpEx.GeneralLedger.Account):
 // accounts found or created by their identifier under a root account, each carrying the balance
-// (credits minus debits) of its journals that are not voided.
+// (credits minus debits) of its journals that are not voided; cash holders (receptionists, branches,
+// cash and bank) carry the cash they hold (debits minus credits).
 using AbpEx.GeneralLedger.Journal;
 using FluentResults;
 using Microsoft.EntityFrameworkCore;
@@ -25,7 +26,7 @@ namespace AbpEx.GeneralLedger.Account
         /// <summary>The root account this one is grouped under (patients, receptionists, branches...).</summary>
         public Guid? ParentId { get; set; }
 
-        /// <summary>Credits minus debits of the account's journals that are not voided.</summary>
+        /// <summary>Credits minus debits of the account's journals that are not voided (debits minus credits for a cash holder).</summary>
         public decimal Balance { get; set; }
 
         public AccountEntity()
@@ -93,6 +94,9 @@ namespace AbpEx.GeneralLedger.Account
     public class AccountManager : DomainService
     {
         public const string PatientAccountsRoot = "PatientAccount";
+
+        /// <summary>Roots whose accounts hold cash: their balance is the cash held, debits minus credits.</summary>
+        public static readonly string[] CashHolderRoots = { "ReceptionistAccount", "BranchAccount", "CashBankAccount" };
 
         private readonly IRepository<AccountEntity, Guid> _accountRepository;
         private readonly IRepository<JournalEntity, Guid> _journalRepository;
@@ -184,9 +188,14 @@ namespace AbpEx.GeneralLedger.Account
                 .ToDictionaryAsync(x => x.AccountId, x => x.Balance);
 
             var accounts = await _accountRepository.GetListAsync(x => ids.Contains(x.Id));
+            var cashHolderRootIds = (await _accountRepository.GetListAsync(x => CashHolderRoots.Contains(x.Identifier)))
+                .Select(x => x.Id).ToHashSet();
             foreach (var account in accounts)
             {
-                account.Balance = totals.TryGetValue(account.Id, out var balance) ? balance : 0m;
+                var balance = totals.TryGetValue(account.Id, out var total) ? total : 0m;
+                var holdsCash = account.ParentId.HasValue && cashHolderRootIds.Contains(account.ParentId.Value)
+                                || cashHolderRootIds.Contains(account.Id);
+                account.Balance = holdsCash ? -balance : balance;
             }
             await _accountRepository.UpdateManyAsync(accounts, true);
         }
