@@ -4,6 +4,7 @@
 using Melteria.Masterdata.Branch;
 using Melteria.Stubs;
 using Microsoft.AspNetCore.Http;
+using Volo.Abp.Users;
 using Volo.Abp.DependencyInjection;
 
 namespace AbpExt.BranchAuthority.Abstractions
@@ -29,7 +30,8 @@ namespace AbpExt.BranchAuthority.Abstractions
             {
                 var http = ((IHttpContextAccessor)_serviceProvider.GetService(typeof(IHttpContextAccessor)))?.HttpContext;
                 var value = http?.Request.Headers["X-Branch-Id"].FirstOrDefault()
-                            ?? http?.User.FindFirst("branchid")?.Value;
+                            ?? http?.User.FindFirst("branchid")?.Value
+                            ?? ((ICurrentUser)_serviceProvider.GetService(typeof(ICurrentUser)))?.FindClaim("branchid")?.Value;
                 return Guid.TryParse(value, out var id) ? id : null;
             }
         }
