@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Melteria.Shared.Application;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
 using Melteria.Ris.Enums;
