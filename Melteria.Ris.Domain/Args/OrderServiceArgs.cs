@@ -139,4 +139,6 @@ public class WorkListDirArgs
     public Guid? ThirdAssignedUserId { get; set; }
     public bool IsSuspended { get; set; }
     public string PerformingPhysicianName { get; set; }
+    /// <summary>When the order service was created; worklist lists sort on it ("CreationDate desc").</summary>
+    public DateTime CreationDate { get; set; }
 }

@@ -224,7 +224,8 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
                 SecondAssignedUserId = wl.SecondAssignedUserId,
                 ThirdAssignedUserId = wl.ThirdAssignedUserId,
                 IsSuspended = wl.IsSuspended,
-                PerformingPhysicianName = os.PerformingPhysician != null ? os.PerformingPhysician.PerformingPhysicianName : null
+                PerformingPhysicianName = os.PerformingPhysician != null ? os.PerformingPhysician.PerformingPhysicianName : null,
+                CreationDate = os.CreationTime
             };
 
         return Result.Ok(query);
