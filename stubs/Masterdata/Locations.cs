@@ -214,9 +214,11 @@ namespace Melteria.Masterdata.Room
             return Task.FromResult(Result.Ok(Rooms.Where(r => ids.Contains(r.Id)).ToList()).ToResultDto());
         }
 
+        /// <summary>Rooms of the listed branches; a null or empty list means every branch (the dashboards send it so).</summary>
         public Task<ResultDto<List<RoomDto>>> GetBranchesRoomsAsync(List<Guid> branchIds)
         {
-            return Task.FromResult(Result.Ok(Rooms.Where(r => r.Branch != null && branchIds.Contains(r.Branch.Id)).ToList()).ToResultDto());
+            var all = branchIds == null || branchIds.Count == 0;
+            return Task.FromResult(Result.Ok(Rooms.Where(r => r.Branch != null && (all || branchIds.Contains(r.Branch.Id))).ToList()).ToResultDto());
         }
 
         /// <summary>
