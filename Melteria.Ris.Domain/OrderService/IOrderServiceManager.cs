@@ -61,7 +61,8 @@ public interface IOrderServiceManager : IDomainService
     Task<Result> UpdateWorklistSuspensionAsync(string studyUid, string accessionNumber, bool isSuspended);
 
     /// <summary>
-    /// Branch id to the ids of the services ordered there (cancelled ones left out) in the given orders.
+    /// Branch id to the ids of the services ordered there (cancelled ones left out) in the given orders;
+    /// a null or empty branch list means every branch.
     /// </summary>
     Task<Result<Dictionary<Guid, List<Guid>>>> GetBranchOrderedServiceAsync(List<Guid> branchIds, List<Guid> orderIds);
 

@@ -616,14 +616,20 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
         return Result.Ok();
     }
 
+    /// <summary>
+    /// Ordered service ids per branch; a null or empty branch list means every branch (the
+    /// dashboards send it so).
+    /// </summary>
     public async Task<Result<Dictionary<Guid, List<Guid>>>> GetBranchOrderedServiceAsync(List<Guid> branchIds, List<Guid> orderIds)
     {
+        var allBranches = branchIds == null || branchIds.Count == 0;
         branchIds ??= new List<Guid>();
         var rows = await (await OrderedServicesAsync(orderIds))
-            .Where(x => branchIds.Contains(x.Branch.Id))
+            .Where(x => allBranches || branchIds.Contains(x.Branch.Id))
             .Select(x => new { KeyId = x.Branch.Id, x.ServiceId })
             .ToListAsync();
-        return Result.Ok(branchIds.Distinct().ToDictionary(id => id,
+        var keys = allBranches ? rows.Select(r => r.KeyId) : branchIds;
+        return Result.Ok(keys.Distinct().ToDictionary(id => id,
             id => rows.Where(r => r.KeyId == id).Select(r => r.ServiceId).Distinct().ToList()));
     }
 
