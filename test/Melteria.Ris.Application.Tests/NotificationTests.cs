@@ -1,0 +1,57 @@
+using Dignite.Abp.Notifications;
+using Melteria.RequestsPortal.ApprovalRequests.Etos;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.EventBus.Distributed;
+using Xunit;
+
+namespace Melteria.Ris;
+
+public class NotificationTests : IClassFixture<RisTestFixture>
+{
+    private readonly RisTestFixture _fixture;
+
+    public NotificationTests(RisTestFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    [Fact]
+    public async Task Reservation_payment_and_approval_notices_reach_the_patient()
+    {
+        // P-0002 is ordered only here, so the other test classes' notices don't mix in.
+        var order = await TestOrders.CreateAsync(_fixture, "P-0002", paid: 500);
+        var orderServiceId = order.Services.Single().OrderServiceId;
+        await _fixture.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(
+            new ApprovalRequestApprovedEto { ApprovalRequestId = Guid.NewGuid(), SourceModule = "RIS", SourceReferenceId = orderServiceId },
+            onUnitOfWorkComplete: false);
+
+        List<(string Name, NotificationData Data)> sent;
+        lock (NotificationRecorder.Sent)
+        {
+            sent = NotificationRecorder.Sent.Where(n => n.Data.Placeholders.GetValueOrDefault("PatientCode") == "P-0002").ToList();
+        }
+        Assert.Contains(sent, n => n.Name == "Ris.Reservation.Info" && n.Data.Placeholders["ServiceNames"] == "CT Abdomen with contrast");
+        Assert.Contains(sent, n => n.Name == "Ris.Reservation.ServicePreparation" && n.Data.Placeholders["ServicePreparation"] == "Fast 6 hours");
+        var payment = Assert.Single(sent, n => n.Name == "Ris.Order.PaymentInfo");
+        Assert.Equal("500.00", payment.Data.Placeholders["AmountPaid"]);
+        Assert.Equal("1300.00", payment.Data.Placeholders["Balance"]);
+        Assert.Contains(sent, n => n.Name == "Ris.OrderService.ApprovalApproved" && n.Data.Placeholders["OrderCode"] == order.Code);
+    }
+}
+
+[Dependency(ReplaceServices = true)]
+[ExposeServices(typeof(INotificationDispatchService))]
+public class NotificationRecorder : INotificationDispatchService, ITransientDependency
+{
+    public static readonly List<(string Name, NotificationData Data)> Sent = new();
+
+    public Task DispatchAsync(string notificationName, NotificationData data)
+    {
+        lock (Sent)
+        {
+            Sent.Add((notificationName, data));
+        }
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,50 @@
+using Melteria.DistributedEventArgs;
+using Melteria.Ris.OrderService;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.EventBus.Distributed;
+using Xunit;
+
+namespace Melteria.Ris;
+
+public class StudyEventsTests : IClassFixture<RisTestFixture>
+{
+    private readonly RisTestFixture _fixture;
+
+    public StudyEventsTests(RisTestFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    private Task<WorkListDirDto> WorklistItemAsync() =>
+        _fixture.WithUnitOfWorkAsync(async sp =>
+            (await sp.GetRequiredService<IOrderServiceAppService>().GetWorkListListAsync(new WorkListGetListDto { MaxResultCount = 10 })).Value.Items.Single());
+
+    [Fact]
+    public async Task Status_assignment_and_suspension_from_the_imaging_side_change_the_worklist_item()
+    {
+        await TestOrders.CreateAsync(_fixture);
+        var item = await WorklistItemAsync();
+        var radiologist = Guid.NewGuid();
+        var bus = _fixture.Services.GetRequiredService<IDistributedEventBus>();
+
+        await bus.PublishAsync(new StudyStatusUpdatedDistributedEventEto
+        {
+            StudyUid = item.StudyUid, AccessionNumber = item.AccessionNumber, StudyStatus = StudyStatus.Reported, ReportFilePath = "reports/r1.pdf"
+        }, onUnitOfWorkComplete: false);
+        await bus.PublishAsync(new StudyAssignmentChangedDistributedEventEto
+        {
+            StudyUid = item.StudyUid, AccessionNumber = item.AccessionNumber, IsAssigned = true, FirstAssignedUserId = radiologist
+        }, onUnitOfWorkComplete: false);
+        await bus.PublishAsync(new StudySuspensionChangedDistributedEventEto
+        {
+            StudyUid = item.StudyUid, AccessionNumber = item.AccessionNumber, IsSuspended = true
+        }, onUnitOfWorkComplete: false);
+
+        var changed = await WorklistItemAsync();
+        Assert.Equal(StudyStatus.Reported, changed.StudyStatus);
+        Assert.Equal("reports/r1.pdf", changed.ReportFilePath);
+        Assert.True(changed.IsAssigned);
+        Assert.Equal(radiologist, changed.AssignedUserId);
+        Assert.True(changed.IsSuspended);
+    }
+}
