@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities;
 
@@ -20,8 +21,11 @@ public class OrderServiceLineItem : Entity<Guid>
     public Discount Discount { get; private set; }
     public Money DiscountedPatientAmount { get; private set; }
 
-    /// <summary>Total sales less the discount: what the line brings in from patient and insurer.</summary>
-    public Money NetTotal => TotalSalesAmount - Discount.Value;
+    /// <summary>
+    /// What the line earns after its discount: the total sales less the discount.
+    /// </summary>
+    [NotMapped]
+    public Money NetTotal => Discount == null ? TotalSalesAmount : TotalSalesAmount - Discount.Value;
 
     private OrderServiceLineItem()
     {
