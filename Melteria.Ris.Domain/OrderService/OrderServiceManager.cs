@@ -10,6 +10,7 @@ using Melteria.Ris.Enums;
 using Melteria.Ris.LocalEventArgs;
 using Melteria.Ris.Order;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using Volo.Abp;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Domain.Services;
@@ -441,7 +442,7 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
         var serviceResult = await GetAsync(id);
         if (serviceResult.IsFailed)
         {
-            return Result.Fail<bool>(serviceResult.Errors);
+            return Refused(serviceResult.Errors[0].Message);
         }
 
         serviceResult.Value.ChangeServiceComment(newComment);
@@ -457,21 +458,21 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
         var serviceResult = await GetAsync(id);
         if (serviceResult.IsFailed)
         {
-            return Result.Fail<bool>(serviceResult.Errors);
+            return Refused(serviceResult.Errors[0].Message);
         }
 
         var orderService = serviceResult.Value;
         if (IsCancelled(orderService))
         {
-            return Result.Fail<bool>(Cancelled(id));
+            return Refused(Cancelled(id));
         }
         if (orderService.OrderServiceStatus == OrderServiceStatusEnum.PendingApproval)
         {
-            return Result.Fail<bool>($"Order service {id} still waits for approval.");
+            return Refused($"Order service {id} still waits for approval.");
         }
         if (orderService.StartProcedureDate.HasValue)
         {
-            return Result.Fail<bool>($"The procedure of order service {id} was started before.");
+            return Refused($"The procedure of order service {id} was started before.");
         }
 
         orderService.ChangeProcedureDates(Clock.Now, null);
@@ -488,21 +489,21 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
         var serviceResult = await GetAsync(id);
         if (serviceResult.IsFailed)
         {
-            return Result.Fail<bool>(serviceResult.Errors);
+            return Refused(serviceResult.Errors[0].Message);
         }
 
         var orderService = serviceResult.Value;
         if (IsCancelled(orderService))
         {
-            return Result.Fail<bool>(Cancelled(id));
+            return Refused(Cancelled(id));
         }
         if (!orderService.StartProcedureDate.HasValue)
         {
-            return Result.Fail<bool>($"The procedure of order service {id} has not started.");
+            return Refused($"The procedure of order service {id} has not started.");
         }
         if (orderService.EndProcedureDate.HasValue)
         {
-            return Result.Fail<bool>($"The procedure of order service {id} was ended before.");
+            return Refused($"The procedure of order service {id} was ended before.");
         }
 
         var end = Clock.Now;
@@ -525,21 +526,21 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
         var serviceResult = await GetAsync(id);
         if (serviceResult.IsFailed)
         {
-            return Result.Fail<bool>(serviceResult.Errors);
+            return Refused(serviceResult.Errors[0].Message);
         }
 
         var orderService = serviceResult.Value;
         if (IsCancelled(orderService))
         {
-            return Result.Fail<bool>(Cancelled(id));
+            return Refused(Cancelled(id));
         }
         if (!orderService.StartProcedureDate.HasValue && !orderService.EndProcedureDate.HasValue)
         {
-            return Result.Fail<bool>($"The procedure of order service {id} was reset before.");
+            return Refused($"The procedure of order service {id} was reset before.");
         }
         if (orderService.OrderServiceStatus == OrderServiceStatusEnum.Reported)
         {
-            return Result.Fail<bool>($"Order service {id} is reported; its procedure cannot be reset.");
+            return Refused($"Order service {id} is reported; its procedure cannot be reset.");
         }
 
         orderService.ChangeProcedureDates(null, null);
@@ -826,6 +827,16 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
     private static string NotFound(Guid id) => $"Order service {id} was not found.";
 
     private static string Cancelled(Guid id) => $"Order service {id} is cancelled.";
+
+    /// <summary>
+    /// The comment and procedure steps answer false when they cannot be taken (their callers show
+    /// one message for that); the reason goes to the log.
+    /// </summary>
+    private Result<bool> Refused(string reason)
+    {
+        Logger.LogInformation("Order service step refused: {Reason}", reason);
+        return Result.Ok(false);
+    }
 
     private static string WorklistItemNotFound(string studyUid, string accessionNumber) =>
         $"No worklist item with study uid '{studyUid}' and accession number '{accessionNumber}' was found.";

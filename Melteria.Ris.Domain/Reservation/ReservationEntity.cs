@@ -131,7 +131,8 @@ public class ReservationEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// <summary>
     /// The order side's change of the given services (Ordered, EXIST, ServiceCancelled, or Pending
     /// when the order is gone). A user-cancelled reservation is left as it is; the reservation's
-    /// own status then follows its services.
+    /// own status then follows its services. Only a service an order still holds (Ordered or EXIST)
+    /// can be cancelled from the order side: one the order already gave back stays open for booking.
     /// </summary>
     public Result ChangeServicesStatus(IReadOnlyCollection<Guid> serviceIds, ServiceStatusEnum status)
     {
@@ -143,6 +144,14 @@ public class ReservationEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         if (services.Count == 0)
         {
             return Result.Fail($"Reservation {Code} holds none of the given services.");
+        }
+        if (status == ServiceStatusEnum.ServiceCancelled)
+        {
+            services = services.Where(s => s.Status is ServiceStatusEnum.Ordered or ServiceStatusEnum.EXIST).ToList();
+            if (services.Count == 0)
+            {
+                return Result.Ok();
+            }
         }
         foreach (var service in services)
         {
