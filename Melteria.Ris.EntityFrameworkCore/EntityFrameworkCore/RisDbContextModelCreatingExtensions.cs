@@ -82,6 +82,8 @@ public static class RisDbContextModelCreatingExtensions
             b.HasKey(x => x.Id);
             b.Property(x => x.Id).ValueGeneratedNever();
             b.HasMany(x => x.OrderServiceLineItems).WithOne().HasForeignKey("OrderMoneyId");
+            // The money record's totals and discounts are read from its lines wherever it is loaded.
+            b.Navigation(x => x.OrderServiceLineItems).AutoInclude();
             b.Property(x => x.ExtraDiscount).HasConversion(d => DiscountToJson(d), s => DiscountFromJson(s));
             b.OwnsMoney(x => x.OrderTotalSales);
             b.OwnsMoney(x => x.OrderInsuranceTotalAmount);

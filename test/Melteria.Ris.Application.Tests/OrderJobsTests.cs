@@ -79,6 +79,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
 
             var money = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOrderAppService>().GetOrderMoneyAsync(created.Value.Id));
             Assert.Equal(500m, money.Value.PaidAmount);
+            Assert.Equal(120m, money.Value.ServicesDiscount);
             Assert.Equal(money.Value.OrderNetTotal - 500m, money.Value.RemainingAmount);
 
             var log = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOrderAppService>().GetOrderLogListAsync(new GetOrderLogListDto { OrderId = created.Value.Id, MaxResultCount = 10 }));
