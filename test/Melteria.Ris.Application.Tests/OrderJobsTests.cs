@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using Melteria.Masterdata.Enums;
+using Melteria.Ris.Args.Order;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Order;
 using Melteria.Ris.OrderService;
@@ -279,11 +280,10 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task A_line_item_is_priced_from_the_plan_price()
     {
-        var price = (await _fixture.CallAsync<IOrderCalculationsAppService, FluentResults.Result<(decimal patientPrice, decimal inicompcanyPrice, decimal servicePrice, bool discountable)>>(
-            s => s.GetServicePrice(CtChest, GoldPlan))).Value;
+        var price = (await _fixture.CalculationsAsync(s => s.GetServicePrice(CtChest, GoldPlan))).Value;
         Assert.Equal((240m, 960m, 1200m, false), price);
 
-        var line = await _fixture.CallAsync<IOrderCalculationsAppService, Melteria.Ris.Args.Order.LineItemCalculationResult>(s => s.CalculateLineItem(new()
+        var line = await _fixture.CalculationsAsync(s => s.CalculateLineItem(new()
         {
             ServiceId = CtChest, Quantity = 2, PatientPrice = price.patientPrice, InsurancePrice = price.inicompcanyPrice
         }));
@@ -294,15 +294,15 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task Discounts_apply_as_amounts_or_percentages_to_lines_and_to_the_order()
     {
-        Melteria.Ris.Args.Order.LineItemCalculationRequest[] Lines() => new Melteria.Ris.Args.Order.LineItemCalculationRequest[]
+        LineItemCalculationRequest[] Lines() => new LineItemCalculationRequest[]
         {
             new() { ServiceId = CtChest, PatientPrice = 1000, InsurancePrice = 500, DiscountValue = 10, IsPercentageDiscount = true },
             new() { ServiceId = CtAbdomen, PatientPrice = 400, DiscountValue = 150 },
             new() { ServiceId = Guid.NewGuid(), PatientPrice = 100, DiscountValue = 500 }
         };
 
-        var byAmount = await _fixture.CallAsync<IOrderCalculationsAppService, Melteria.Ris.Args.Order.OrderCalculationResult>(s => s.CalculateOrder(Lines(), 50, false));
-        var byPercentage = await _fixture.CallAsync<IOrderCalculationsAppService, Melteria.Ris.Args.Order.OrderCalculationResult>(s => s.CalculateOrder(Lines(), 50, true));
+        var byAmount = await _fixture.CalculationsAsync(s => s.CalculateOrder(Lines(), 50, false));
+        var byPercentage = await _fixture.CalculationsAsync(s => s.CalculateOrder(Lines(), 50, true));
 
         // 10% of 1000, 150 off 400, and a discount larger than its line stops at the line's 100.
         Assert.Equal(new[] { 100m, 150m, 100m }, byAmount.LineItems.Select(l => l.DiscountAmount));

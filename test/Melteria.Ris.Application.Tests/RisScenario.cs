@@ -76,6 +76,8 @@ public static class RisScenario
 
     public static Task<T> OrderServiceAsync<T>(this RisTestFixture fixture, Func<IOrderServiceAppService, Task<T>> call) => fixture.CallAsync(call);
 
+    public static Task<T> CalculationsAsync<T>(this RisTestFixture fixture, Func<IOrderCalculationsAppService, Task<T>> call) => fixture.CallAsync(call);
+
     public static Task<T> ReservationAsync<T>(this RisTestFixture fixture, Func<IReservationAppService, Task<T>> call) => fixture.CallAsync(call);
 
     public static T Ok<T>(this ResultDto<T> result)
