@@ -10,6 +10,7 @@ using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.MultiTenancy;
+using Volo.Abp.Uow;
 
 namespace AbpEx.GeneralLedger.FixedAssets
 {
@@ -105,6 +106,19 @@ namespace AbpEx.GeneralLedger.FixedAssets
         /// journals the run stops with its errors, leaving that asset unposted.
         /// </summary>
         public virtual async Task<ResultDto<DepreciationRunResultDto>> RunDueDepreciationAsync(DateTime? asOf)
+        {
+            // Runs in a unit of work of its own when the caller has none, as ABP runs every
+            // application service call.
+            using var uow = UnitOfWorkManager.Begin(new AbpUnitOfWorkOptions(true));
+            var result = await PostDueDepreciationAsync(asOf);
+            if (result.IsSuccess)
+            {
+                await uow.CompleteAsync();
+            }
+            return result;
+        }
+
+        private async Task<ResultDto<DepreciationRunResultDto>> PostDueDepreciationAsync(DateTime? asOf)
         {
             var currentMonth = FirstOfMonth(asOf ?? Clock.Now);
             var result = new DepreciationRunResultDto();
