@@ -1,6 +1,7 @@
 using Melteria.Ris.Dashboard;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static Melteria.Ris.RisScenario;
 
 namespace Melteria.Ris;
 
@@ -16,15 +17,15 @@ public class DashboardTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task Targets_utilization_and_the_weekly_aggregate_count_the_order()
     {
-        await TestOrders.CreateAsync(_fixture);
-        var date = TestOrders.Date;
+        var date = new DateTime(2026, 12, 14);
+        await _fixture.CreateOrderAsync(date.AddHours(10).AddMinutes(15), Omar, [CtLine(CtAbdomen)]);
 
         var (targets, utilization, rooms, data) = await _fixture.WithUnitOfWorkAsync(async sp =>
         {
             var dashboard = sp.GetRequiredService<IDashboardAppService>();
-            return ((await dashboard.GetTargetsListAsync(date, [TestOrders.BranchId])).Value,
-                (await dashboard.GetUtilizationListAsync(date, TestOrders.CtGroupId)).Value,
-                (await dashboard.GetRoomTargetsListAsync(date, [TestOrders.CtRoomId])).Value,
+            return ((await dashboard.GetTargetsListAsync(date, [Branch])).Value,
+                (await dashboard.GetUtilizationListAsync(date, CtGroup)).Value,
+                (await dashboard.GetRoomTargetsListAsync(date, [CtRoom])).Value,
                 (await sp.GetRequiredService<IDashboardAggregateAppService>().GetDashboardDataAsync(date, [])).Value);
         });
 

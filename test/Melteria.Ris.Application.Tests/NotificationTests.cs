@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
 using Xunit;
+using static Melteria.Ris.RisScenario;
 
 namespace Melteria.Ris;
 
@@ -19,7 +20,7 @@ public class NotificationTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task Reservation_payment_and_approval_notices_reach_the_patient()
     {
-        var order = await TestOrders.CreateAsync(_fixture, "P-0002", paid: 500);
+        var order = await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Mona, [CtLine(CtAbdomen)], paid: 500);
         var orderServiceId = order.Services.Single().OrderServiceId;
         await _fixture.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(
             new ApprovalRequestApprovedEto { ApprovalRequestId = Guid.NewGuid(), SourceModule = "RIS", SourceReferenceId = orderServiceId },

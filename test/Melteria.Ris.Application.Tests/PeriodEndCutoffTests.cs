@@ -1,6 +1,6 @@
 using Melteria.Ris.Finance;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static Melteria.Ris.RisScenario;
 
 namespace Melteria.Ris;
 
@@ -16,26 +16,22 @@ public class PeriodEndCutoffTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task The_cutoff_defers_the_posted_revenue_once_per_date()
     {
-        using (PaidOrders.As(PaidOrders.Receptionist))
-        {
-            await PaidOrders.CreateAsync(_fixture, paid: 500);
-            var input = new RevenueCutoffInput { CutoffDate = new DateTime(2026, 12, 16) };
-            Task<T> CallAsync<T>(Func<IPeriodEndCutoffAppService, Task<T>> call) =>
-                _fixture.WithUnitOfWorkAsync(sp => call(sp.GetRequiredService<IPeriodEndCutoffAppService>()));
+        await _fixture.CreateOrderAsync(new DateTime(2026, 12, 15, 10, 0, 0), Omar, [CtLine(CtChest, 10, true)], paid: 500);
+        var input = new RevenueCutoffInput { CutoffDate = new DateTime(2026, 12, 16) };
+        Task<T> CallAsync<T>(Func<IPeriodEndCutoffAppService, Task<T>> call) => _fixture.CallAsync(call);
 
-            var preview = await CallAsync(s => s.PreviewAsync(input));
-            Assert.True(preview.Value.Applicable);
-            Assert.Equal((1, 1200m), (preview.Value.LineCount, preview.Value.TotalToDefer));
+        var preview = await CallAsync(s => s.PreviewAsync(input));
+        Assert.True(preview.Value.Applicable);
+        Assert.Equal((1, 1200m), (preview.Value.LineCount, preview.Value.TotalToDefer));
 
-            var run = await CallAsync(s => s.RunAsync(input));
-            Assert.True(run.IsSuccess, string.Join("; ", run.Errors));
-            Assert.Equal(1200m, run.Value.TotalDeferred);
-            var cutoff = (await PaidOrders.JournalsAsync(_fixture)).Where(j => j.ReferenceId == "revenue_cutoff_20261216").ToList();
-            Assert.Equal(4, cutoff.Count);
-            Assert.Equal(2400m, cutoff.Sum(j => j.Debit));
-            Assert.Equal(2400m, cutoff.Sum(j => j.Credit));
+        var run = await CallAsync(s => s.RunAsync(input));
+        Assert.True(run.IsSuccess, string.Join("; ", run.Errors));
+        Assert.Equal(1200m, run.Value.TotalDeferred);
+        var cutoff = (await _fixture.JournalsAsync()).Where(j => j.ReferenceId == "revenue_cutoff_20261216").ToList();
+        Assert.Equal(4, cutoff.Count);
+        Assert.Equal(2400m, cutoff.Sum(j => j.Debit));
+        Assert.Equal(2400m, cutoff.Sum(j => j.Credit));
 
-            Assert.True((await CallAsync(s => s.RunAsync(input))).IsFailed);
-        }
+        Assert.True((await CallAsync(s => s.RunAsync(input))).IsFailed);
     }
 }

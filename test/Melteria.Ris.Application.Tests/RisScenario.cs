@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Claims;
+using AbpEx.GeneralLedger.Journal;
 using Melteria.Masterdata.Enums;
 using Melteria.Ris.Enums;
 using Melteria.Ris.Order;
@@ -8,6 +9,7 @@ using Melteria.Ris.Reservation;
 using Melteria.Shared.Common;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Users;
 
@@ -15,12 +17,13 @@ namespace Melteria.Ris;
 
 /// <summary>
 /// Seed ids (Melteria.Ris.HttpApi.Host/seed.json) and the calls the job tests share: an app service
-/// call made by the receptionist in its own unit of work, and the orders and reservations they start from.
+/// call made by the receptionist (or another user) in its own unit of work, and the orders and reservations they start from.
 /// </summary>
 public static class RisScenario
 {
     public static readonly Guid Branch = Guid.Parse("1b000000-0000-4000-8000-000000000001");
     public static readonly Guid CtRoom = Guid.Parse("2b000000-0000-4000-8000-000000000001");
+    public static readonly Guid CtGroup = Guid.Parse("3a000000-0000-4000-8000-000000000001");
     public static readonly Guid CtScanner = Guid.Parse("3b000000-0000-4000-8000-000000000001");
     public static readonly Guid CtChest = Guid.Parse("4b000000-0000-4000-8000-000000000001");
     public static readonly Guid CtAbdomen = Guid.Parse("4b000000-0000-4000-8000-000000000002");
@@ -33,12 +36,16 @@ public static class RisScenario
     public static readonly Guid DrKarim = Guid.Parse("5b000000-0000-4000-8000-000000000001");
     public static readonly Guid DrLaila = Guid.Parse("5b000000-0000-4000-8000-000000000002");
 
-    private static readonly ClaimsPrincipal Receptionist = new(new ClaimsIdentity(new[]
+    public static readonly Guid Receptionist = Guid.Parse("9b000000-0000-4000-8000-000000000010");
+
+    /// <summary>The seed's receptionist, or another user at the seed branch, as the current user.</summary>
+    private static ClaimsPrincipal User(Guid userId) => new(new ClaimsIdentity(new[]
     {
-        new Claim(ClaimTypes.NameIdentifier, "9b000000-0000-4000-8000-000000000010"),
+        new Claim(ClaimTypes.NameIdentifier, userId.ToString()),
         new Claim(ClaimTypes.Name, "reception"),
         new Claim(ClaimTypes.GivenName, "Sara"),
-        new Claim(ClaimTypes.Surname, "Fathy")
+        new Claim(ClaimTypes.Surname, "Fathy"),
+        new Claim("branchid", Branch.ToString())
     }, "Test"));
 
     /// <summary>A weekday the CT schedules cover (Sunday to Thursday), <paramref name="weeks"/> weeks from now, at the hour given.</summary>
@@ -63,10 +70,10 @@ public static class RisScenario
         return date.AddHours(hour);
     }
 
-    public static async Task<T> CallAsync<TService, T>(this RisTestFixture fixture, Func<TService, Task<T>> call)
+    public static async Task<T> CallAsync<TService, T>(this RisTestFixture fixture, Func<TService, Task<T>> call, Guid? userId = null)
         where TService : notnull
     {
-        using (CurrentUser.Change(Receptionist))
+        using (CurrentUser.Change(User(userId ?? Receptionist)))
         {
             return await fixture.WithUnitOfWorkAsync(sp => call(sp.GetRequiredService<TService>()));
         }
@@ -120,6 +127,9 @@ public static class RisScenario
         configure?.Invoke(input);
         return (await fixture.OrderAsync(s => s.CreateAsync(input))).Ok();
     }
+
+    public static Task<List<JournalEntity>> JournalsAsync(this RisTestFixture fixture) =>
+        fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<JournalEntity, Guid>>().GetListAsync());
 
     public static ReservationServiceCreateUpdateDto ReservedCt(Guid serviceId, Guid? performerId = null) => new(
         CtRoom, "CT Room 1", CashProvider, "Cash", CashPlan, "Cash", Guid.NewGuid(), serviceId,

@@ -3,6 +3,7 @@ using Melteria.Ris.OrderService;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
 using Xunit;
+using static Melteria.Ris.RisScenario;
 
 namespace Melteria.Ris;
 
@@ -22,7 +23,7 @@ public class StudyEventsTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task Status_assignment_and_suspension_from_the_imaging_side_change_the_worklist_item()
     {
-        await TestOrders.CreateAsync(_fixture);
+        await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Omar, [CtLine(CtAbdomen)]);
         var item = await WorklistItemAsync();
         var radiologist = Guid.NewGuid();
         var bus = _fixture.Services.GetRequiredService<IDistributedEventBus>();
