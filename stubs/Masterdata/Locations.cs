@@ -111,10 +111,7 @@ namespace Melteria.Masterdata.Branch
 
         public Task<ResultDto<BranchDto>> GetAsync(Guid id)
         {
-            var branch = Branches.FirstOrDefault(b => b.Id == id);
-            return Task.FromResult(branch == null
-                ? Result.Fail<BranchDto>($"Branch {id} not found").ToResultDto()
-                : Result.Ok(branch).ToResultDto());
+            return SeedStore.Found(Branches.FirstOrDefault(b => b.Id == id), $"Branch {id} not found");
         }
 
         public Task<ResultDto<List<BranchDto>>> GetListByIdsAsync(List<Guid> ids)
@@ -203,10 +200,7 @@ namespace Melteria.Masterdata.Room
 
         public Task<ResultDto<RoomDto>> GetAsync(Guid id)
         {
-            var room = Rooms.FirstOrDefault(r => r.Id == id);
-            return Task.FromResult(room == null
-                ? Result.Fail<RoomDto>($"Room {id} not found").ToResultDto()
-                : Result.Ok(room).ToResultDto());
+            return SeedStore.Found(Rooms.FirstOrDefault(r => r.Id == id), $"Room {id} not found");
         }
 
         public Task<ResultDto<List<RoomDto>>> GetByIdsAsync(List<Guid> ids)

@@ -53,10 +53,7 @@ namespace Melteria.Masterdata.Modality
 
         public Task<ResultDto<ModalityDto>> GetAsync(Guid id)
         {
-            var modality = Modalities.FirstOrDefault(m => m.Id == id);
-            return Task.FromResult(modality == null
-                ? Result.Fail<ModalityDto>($"Modality {id} not found").ToResultDto()
-                : Result.Ok(modality).ToResultDto());
+            return SeedStore.Found(Modalities.FirstOrDefault(m => m.Id == id), $"Modality {id} not found");
         }
 
         public Task<ResultDto<PagedResultDto<ModalityDto>>> GetListAsync(ModalityGetListDto input)

@@ -58,10 +58,7 @@ namespace Melteria.Masterdata.Service
 
         public Task<ResultDto<ServiceDto>> GetAsync(Guid id)
         {
-            var service = Services.FirstOrDefault(s => s.Id == id);
-            return Task.FromResult(service == null
-                ? Result.Fail<ServiceDto>($"Service {id} not found").ToResultDto()
-                : Result.Ok(service).ToResultDto());
+            return SeedStore.Found(Services.FirstOrDefault(s => s.Id == id), $"Service {id} not found");
         }
 
         /// <summary>
@@ -112,10 +109,7 @@ namespace Melteria.Masterdata.Provider
 
         public Task<ResultDto<ProviderDto>> GetAsync(Guid id)
         {
-            var provider = _store.List<ProviderDto>("providers").FirstOrDefault(p => p.Id == id);
-            return Task.FromResult(provider == null
-                ? Result.Fail<ProviderDto>($"Provider {id} not found").ToResultDto()
-                : Result.Ok(provider).ToResultDto());
+            return SeedStore.Found(_store.List<ProviderDto>("providers").FirstOrDefault(p => p.Id == id), $"Provider {id} not found");
         }
     }
 
@@ -159,10 +153,7 @@ namespace Melteria.Masterdata.CoveragePlan
 
         public Task<ResultDto<CoveragePlanDto>> GetAsync(Guid id)
         {
-            var plan = _store.List<CoveragePlanDto>("coveragePlans").FirstOrDefault(p => p.Id == id);
-            return Task.FromResult(plan == null
-                ? Result.Fail<CoveragePlanDto>($"Coverage plan {id} not found").ToResultDto()
-                : Result.Ok(plan).ToResultDto());
+            return SeedStore.Found(_store.List<CoveragePlanDto>("coveragePlans").FirstOrDefault(p => p.Id == id), $"Coverage plan {id} not found");
         }
     }
 

@@ -2,6 +2,8 @@
 // loaded once from the JSON seed file that configuration names (Stubs:SeedFile). What a stand-in
 // writes changes the store for the rest of the process.
 using System.Text.Json;
+using FluentResults;
+using Melteria.Shared.Common;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Configuration;
 using Volo.Abp.DependencyInjection;
@@ -26,6 +28,12 @@ namespace Melteria.Stubs
                 ? JsonNode.Parse(File.ReadAllText(path))!.AsObject()
                 : new JsonObject();
         }
+
+        /// <summary>
+        /// The item found as a service answers it: failed with the given message when missing.
+        /// </summary>
+        public static Task<ResultDto<T>> Found<T>(T item, string notFoundMessage) where T : class =>
+            Task.FromResult(item == null ? Result.Fail<T>(notFoundMessage).ToResultDto() : Result.Ok(item).ToResultDto());
 
         /// <summary>
         /// The list stored under the given top-level key, read from the seed on first use and kept
