@@ -2,10 +2,16 @@ using System.Reflection;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using FluentResults;
+using Melteria.Shared.Common;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
+using Volo.Abp;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Content;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.EventBus.Distributed;
+using Volo.Abp.ExceptionHandling;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
 using Volo.Abp.Users;
@@ -22,6 +28,7 @@ public static class RemoteServiceEndpoints
     {
         Converters = { new JsonStringEnumConverter() },
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        IncludeFields = true,
         ReferenceHandler = ReferenceHandler.IgnoreCycles
     };
 
@@ -64,7 +71,12 @@ public static class RemoteServiceEndpoints
         app.MapPost("/api/events/{eto}", PublishEventAsync).DisableAntiforgery();
     }
 
-    private static async Task<IResult> CallAppServiceAsync(string service, string method, HttpContext http)
+    /// <summary>
+    /// Calls the method as the framework's auto API controller would: its [Authorize] attributes
+    /// first, then the call in a unit of work; an exception is answered as the framework's
+    /// {"error": {...}} body with the status code it maps to.
+    /// </summary>
+    public static async Task<IResult> CallAppServiceAsync(string service, string method, HttpContext http)
     {
         var serviceType = AllTypes.Value.FirstOrDefault(t => t.Name == service && typeof(IApplicationService).IsAssignableFrom(t));
         if (serviceType == null)
@@ -103,28 +115,81 @@ public static class RemoteServiceEndpoints
             return Results.BadRequest(new { error = ex.Message });
         }
 
-        var unitOfWorkManager = http.RequestServices.GetRequiredService<IUnitOfWorkManager>();
-        using var uow = unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(true), requiresNew: true);
-        var instance = uow.ServiceProvider.GetRequiredService(serviceType);
-        var returned = methodInfo.Invoke(instance, arguments);
-        object result = null;
-        if (returned is Task task)
+        var refusal = await AuthorizeAsync(serviceType, methodInfo, http.RequestServices);
+        if (refusal != null)
         {
-            await task;
-            result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
+            return refusal;
         }
-        else
+
+        object result;
+        try
         {
+            var unitOfWorkManager = http.RequestServices.GetRequiredService<IUnitOfWorkManager>();
+            using var uow = unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(true), requiresNew: true);
+            var instance = uow.ServiceProvider.GetRequiredService(serviceType);
+            var returned = methodInfo.Invoke(instance, arguments);
             result = returned;
+            if (returned is Task task)
+            {
+                await task;
+                result = task.GetType().IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
+            }
+            await uow.CompleteAsync();
         }
-        await uow.CompleteAsync();
+        catch (Exception ex)
+        {
+            var error = ex is TargetInvocationException { InnerException: not null } ? ex.InnerException : ex;
+            http.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(RemoteServiceEndpoints)).LogError(error, "{Service}.{Method} failed", service, method);
+            var statusCode = error switch
+            {
+                EntityNotFoundException => StatusCodes.Status404NotFound,
+                IBusinessException => StatusCodes.Status403Forbidden,
+                _ => StatusCodes.Status500InternalServerError
+            };
+            return ErrorAnswer(statusCode, error.Message, (error as IHasErrorDetails)?.Details);
+        }
 
         if (result is IRemoteStreamContent content)
         {
             return Results.File(content.GetStream(), content.ContentType ?? "application/octet-stream", content.FileName);
         }
+        // A FluentResults result is answered as the ResultDto it stands for: a failed one has no value to read.
+        if (result is IResultBase fluentResult)
+        {
+            var value = fluentResult.IsSuccess ? result.GetType().GetProperty(nameof(Result<object>.Value))?.GetValue(result) : null;
+            result = new ResultDto<object> { IsSuccess = fluentResult.IsSuccess, Errors = fluentResult.Errors.ToList(), Value = value };
+        }
         return Results.Json(result, JsonOptions);
     }
+
+    /// <summary>
+    /// The [Authorize] attributes of the class and the method: each needs a current user (else 401),
+    /// and a named policy must be granted (else 403).
+    /// </summary>
+    private static async Task<IResult> AuthorizeAsync(Type serviceType, MethodInfo methodInfo, IServiceProvider services)
+    {
+        var attributes = serviceType.GetCustomAttributes<AuthorizeAttribute>(true).Concat(methodInfo.GetCustomAttributes<AuthorizeAttribute>(true)).ToList();
+        if (attributes.Count == 0)
+        {
+            return null;
+        }
+        if (services.GetRequiredService<ICurrentUser>().Id == null)
+        {
+            return ErrorAnswer(StatusCodes.Status401Unauthorized, "The current user is not signed in.");
+        }
+        var authorizationService = services.GetRequiredService<IAuthorizationService>();
+        foreach (var policy in attributes.Where(a => a.Policy != null).Select(a => a.Policy))
+        {
+            if (!await authorizationService.IsGrantedAsync(policy))
+            {
+                return ErrorAnswer(StatusCodes.Status403Forbidden, $"The current user is not granted {policy}.");
+            }
+        }
+        return null;
+    }
+
+    private static IResult ErrorAnswer(int statusCode, string message, string details = null) =>
+        Results.Json(new { error = new { message, details } }, JsonOptions, statusCode: statusCode);
 
     private static bool HasArgument(ParameterInfo parameter, JsonElement body, IFormCollection form) =>
         form != null

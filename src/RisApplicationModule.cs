@@ -219,7 +219,8 @@ public abstract class RisAppService<T, TDto> : ApplicationService
         // Raises the global page cap so the whole list comes back; it is a static shared by every
         // request while it is raised.
         LimitedResultRequestDto.MaxMaxResultCount = int.MaxValue;
-        input.MaxResultCount = input.MaxResultCount = int.MaxValue;
+        input.MaxResultCount = int.MaxValue;
+        input.SkipCount = 0;
         var results = await GetListAsync(input);
 
         var data = results.Value;

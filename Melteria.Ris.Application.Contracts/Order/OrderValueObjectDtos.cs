@@ -33,7 +33,7 @@ public record OrderProviderDocumentDto(
 
 public class OrderProviderExtraInputDto
 {
-    public Guid Id { get; set; }
+    public Guid? Id { get; set; }
 
     public int ExtraInputId { get; set; }
 

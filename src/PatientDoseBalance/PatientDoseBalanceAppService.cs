@@ -115,7 +115,7 @@ public class PatientDoseBalanceAppService : ApplicationService, IPatientDoseBala
             }
 
             var entity = PatientDoseBalanceMapper.ToEntity(input, GuidGenerator.Create());
-            var insertedEntity = await _repository.InsertAsync(entity);
+            var insertedEntity = await _repository.InsertAsync(entity, autoSave: true);
 
             var result = await GetAsync(insertedEntity.Id);
             return result;
@@ -133,7 +133,7 @@ public class PatientDoseBalanceAppService : ApplicationService, IPatientDoseBala
             var entity = await _repository.GetAsync(id);
             PatientDoseBalanceMapper.UpdateEntity(input, entity);
 
-            await _repository.UpdateAsync(entity);
+            await _repository.UpdateAsync(entity, autoSave: true);
 
             var result = await GetAsync(id);
             return result;

@@ -217,7 +217,7 @@ namespace Melteria.Masterdata.Room
 
         /// <summary>
         /// True when one of the listed rooms of a branch is open at the date and time: by its own
-        /// working times, or by its branch's when the room has none.
+        /// working times, or by its branch's when the room has none; else a failure naming the branches.
         /// </summary>
         public Task<ResultDto<bool>> HasAnyOpenRoomsInBranchesAsync(Dictionary<Guid, List<Guid>> branchRooms, DateTime date)
         {
@@ -236,7 +236,8 @@ namespace Melteria.Masterdata.Room
                     }
                 }
             }
-            return Task.FromResult(Result.Ok(false).ToResultDto());
+            var closed = string.Join(", ", branchRooms.Keys.Select(id => branches.FirstOrDefault(b => b.Id == id)?.Name ?? id.ToString()));
+            return Task.FromResult(Result.Fail<bool>($"No listed room of {closed} is open at {date:yyyy-MM-dd HH:mm}.").ToResultDto());
         }
     }
 }

@@ -174,14 +174,15 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
         (await _fixture.OrderAsync(s => s.UpdateOrderMedicalAttachmentsAsync(order.Id, new List<OrderValueObjectDto> { new(Guid.NewGuid(), "prior.dcm") }))).Ok();
         var updated = (await _fixture.OrderAsync(s => s.UpdateOrderExtraInputsAsync(order.Id, new List<OrderProviderExtraInputDto>
         {
-            new() { ExtraInputId = 3, ProviderId = CashProvider, ProviderName = "Cash", FieldName = "Card number", FieldType = "Text", SelectedOptionValue = "C-12" }
+            new() { ExtraInputId = 3, ProviderId = CashProvider, ProviderName = "Cash", FieldName = "Card number", FieldType = "Text", SelectedOptionValue = "C-12" },
+            new() { ExtraInputId = 4, ProviderId = CashProvider, ProviderName = "Cash", FieldName = "Card holder", FieldType = "Text", SelectedOptionValue = "Omar" }
         }))).Ok();
 
         Assert.Equal("Chronic cough", updated.Diagnosis);
         Assert.Equal("Dr. Hany Said", updated.ReferringPhysician.Name);
         Assert.Equal("id-card.png", Assert.Single(updated.AttachedFiles).Name);
         Assert.Equal("prior.dcm", Assert.Single(updated.MedicalAttachedFiles).Name);
-        Assert.Equal("C-12", Assert.Single(updated.ProviderExtraInputs).SelectedOptionValue);
+        Assert.Equal(new[] { "C-12", "Omar" }, updated.ProviderExtraInputs.Select(e => e.SelectedOptionValue).OrderBy(v => v));
         Assert.Contains(events.Of<Melteria.Ris.DistributedEventArgs.OrderVisitInfoUpdatedDistributedEventEto>(), e => e.OrderId == order.Id && e.Diagnosis.Single() == "Chronic cough");
         var log = (await _fixture.OrderAsync(s => s.GetOrderLogListAsync(new GetOrderLogListDto { OrderId = order.Id, MaxResultCount = 10 }))).Ok();
         Assert.Equal(

@@ -37,7 +37,8 @@ public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
         await CallAsync(s => s.CreateAsync(Dose(2.5m, msv, 2025)));
         await CallAsync(s => s.CreateAsync(Dose(1.5m, msv, 2025)));
         await CallAsync(s => s.CreateAsync(Dose(10m, mgy, 2025)));
-        await CallAsync(s => s.CreateAsync(Dose(7m, msv, 2024)));
+        var created = await CallAsync(s => s.CreateAsync(Dose(7m, msv, 2024)));
+        Assert.Equal(7m, created.Value.DoseValue);
 
         Assert.Equal(14m, (await CallAsync(s => s.GetTotalDoseForPatientInYearAsync(PatientId, 2025))).Value);
         var byUnit = (await CallAsync(s => s.GetDoseTotalsByUnitForPatientInYearAsync(PatientId, 2025))).Value;
@@ -45,6 +46,7 @@ public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
         Assert.Equal(10m, byUnit["mGy"]);
         Assert.Equal(3, (await CallAsync(s => s.GetPatientDoseBalancesByPatientIdAsync(PatientId, 2025))).Value.TotalCount);
         Assert.Equal(4, (await CallAsync(s => s.GetPatientDoseBalancesByOrderIdAsync(orderId))).Value.Count);
+        Assert.Equal("mGy", (await CallAsync(s => s.UpdateAsync(created.Value.Id, Dose(7m, mgy, 2024)))).Value.DoseUnit.Symbol);
     }
 
     [Fact]

@@ -145,6 +145,7 @@ public class ReservationJobsTests : IClassFixture<RisTestFixture>
         Assert.Equal(1, sheet.LastRowNum);
         Assert.Contains(sheet.GetRow(1).Cells, c => c.ToString() == reservation.Code);
         Assert.Contains(sheet.GetRow(1).Cells, c => c.ToString() == "CT Abdomen with contrast");
+        Assert.Contains(sheet.GetRow(1).Cells, c => c.ToString() == "Pending");
     }
 
     [Fact]
@@ -177,7 +178,7 @@ public class ReservationJobsTests : IClassFixture<RisTestFixture>
     }
 
     [Fact]
-    public async Task The_schedule_guard_blocks_a_physician_outside_his_procedures_and_a_full_hour()
+    public async Task The_schedule_guard_blocks_a_physician_outside_his_procedures_and_a_full_hour_and_a_closed_branch_refuses()
     {
         var hour = ClinicDay(7, 10, DayOfWeek.Thursday);
         var knee = new ReservationServiceCreateUpdateDto(Guid.Parse("2b000000-0000-4000-8000-000000000002"), "MRI Room 1", CashProvider, "Cash", CashPlan, "Cash",
@@ -188,10 +189,12 @@ public class ReservationJobsTests : IClassFixture<RisTestFixture>
         await ReserveAsync(hour.AddMinutes(20), CtAbdomen, Mona);
         var full = await _fixture.ReservationAsync(s => s.CreateAsync(ReservationInput(hour.AddMinutes(40), Omar, ReservedCt(CtAbdomen))));
         var nextHour = await _fixture.ReservationAsync(s => s.CreateAsync(ReservationInput(hour.AddHours(1), Omar, ReservedCt(CtAbdomen))));
+        var closed = await _fixture.ReservationAsync(s => s.CreateAsync(ReservationInput(hour.Date.AddHours(23), Omar, ReservedCt(CtChest))));
 
         Assert.Equal(("Dr. Karim Adel does not perform this procedure.", false), Blocked(notHis.Errors.Single()));
         Assert.Equal(("This procedure's hourly capacity at this modality is reached.", true), Blocked(full.Errors.Single()));
         Assert.True(nextHour.IsSuccess);
+        Assert.StartsWith("No listed room of Downtown Imaging Centre is open", closed.Errors.Single().Message);
     }
 
     [Fact]

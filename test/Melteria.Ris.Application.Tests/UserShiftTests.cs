@@ -36,7 +36,7 @@ public class UserShiftTests : IClassFixture<RisTestFixture>
         var variance = (await _fixture.JournalsAsync()).Where(j => j.EntryType == EntryTypeEnum.IntercompanyTransfer).ToList();
         Assert.Equal((50m, 50m), (variance.Sum(j => j.Debit), variance.Sum(j => j.Credit)));
 
-        var export = await CallAsync(s => s.ExportAsync(new UserShiftGetListDto()), supervisor);
+        var export = await CallAsync(s => s.ExportAsync(new UserShiftGetListDto { SkipCount = 2 }), supervisor);
         using var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(export.GetStream());
         Assert.Equal("Closed", workbook.GetSheetAt(0).GetRow(1).GetCell(2).StringCellValue);
     }
