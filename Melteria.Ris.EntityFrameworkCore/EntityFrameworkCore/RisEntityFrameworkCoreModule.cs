@@ -16,7 +16,7 @@ public class RisEntityFrameworkCoreModule : AbpModule
 
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
-        context.Services.AddAbpDbContext<RisDbContext>(options => options.AddDefaultRepositories(includeAllEntities: true));
+        context.Services.AddAbpDbContext<RisDbContext>();
         Configure<AbpDbContextOptions>(options => options.UseNpgsql());
     }
 

@@ -10,8 +10,6 @@ namespace Volo.Abp.Data
 {
     public interface IDataFilter
     {
-        IDisposable Enable<TFilter>() where TFilter : class;
-
         IDisposable Disable<TFilter>() where TFilter : class;
 
         bool IsEnabled<TFilter>() where TFilter : class;
@@ -20,8 +18,6 @@ namespace Volo.Abp.Data
     public class DataFilter : IDataFilter, ISingletonDependency
     {
         private readonly ConcurrentDictionary<Type, AsyncLocal<bool?>> _states = new();
-
-        public IDisposable Enable<TFilter>() where TFilter : class => Set(typeof(TFilter), true);
 
         public IDisposable Disable<TFilter>() where TFilter : class => Set(typeof(TFilter), false);
 
@@ -44,8 +40,6 @@ namespace Volo.Abp.MultiTenancy
 {
     public interface ICurrentTenant
     {
-        bool IsAvailable { get; }
-
         Guid? Id { get; }
 
         string Name { get; }
@@ -56,8 +50,6 @@ namespace Volo.Abp.MultiTenancy
     public class CurrentTenant : ICurrentTenant, ISingletonDependency
     {
         private static readonly AsyncLocal<(Guid? Id, string Name)?> Current = new();
-
-        public bool IsAvailable => Id.HasValue;
 
         public Guid? Id => Current.Value?.Id;
 
@@ -76,8 +68,6 @@ namespace Volo.Abp.Users
 {
     public interface ICurrentUser
     {
-        bool IsAuthenticated { get; }
-
         Guid? Id { get; }
 
         string UserName { get; }
@@ -86,11 +76,7 @@ namespace Volo.Abp.Users
 
         string SurName { get; }
 
-        string Email { get; }
-
         Guid? TenantId { get; }
-
-        string[] Roles { get; }
 
         Claim FindClaim(string claimType);
     }
@@ -102,8 +88,6 @@ namespace Volo.Abp.Users
     {
         private static readonly AsyncLocal<ClaimsPrincipal> Principal = new();
 
-        public bool IsAuthenticated => Id.HasValue;
-
         public Guid? Id => Guid.TryParse(FindClaim(ClaimTypes.NameIdentifier)?.Value, out var id) ? id : null;
 
         public string UserName => FindClaim(ClaimTypes.Name)?.Value;
@@ -112,11 +96,7 @@ namespace Volo.Abp.Users
 
         public string SurName => FindClaim(ClaimTypes.Surname)?.Value;
 
-        public string Email => FindClaim(ClaimTypes.Email)?.Value;
-
         public Guid? TenantId => Guid.TryParse(FindClaim("tenantid")?.Value, out var id) ? id : null;
-
-        public string[] Roles => Principal.Value?.FindAll(ClaimTypes.Role).Select(c => c.Value).ToArray() ?? Array.Empty<string>();
 
         public Claim FindClaim(string claimType) => Principal.Value?.FindFirst(claimType);
 

@@ -2,7 +2,6 @@
 // .Application.Contracts): the ApplicationService and DomainService bases, the list DTOs, the
 // queryable executer, settings read from configuration, features, and permission checks that
 // grant the permissions configuration lists.
-using System.Linq.Expressions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -103,11 +102,7 @@ namespace Volo.Abp.Linq
 
         Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
 
-        Task<int> CountAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default);
-
         Task<T> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-
-        Task<bool> AnyAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
     }
 
     /// <summary>
@@ -123,14 +118,8 @@ namespace Volo.Abp.Linq
         public Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
             IsAsync(queryable) ? EntityFrameworkQueryableExtensions.CountAsync(queryable, cancellationToken) : Task.FromResult(queryable.Count());
 
-        public Task<int> CountAsync<T>(IQueryable<T> queryable, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken = default) =>
-            CountAsync(queryable.Where(predicate), cancellationToken);
-
         public Task<T> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
             IsAsync(queryable) ? EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(queryable, cancellationToken) : Task.FromResult(queryable.FirstOrDefault());
-
-        public Task<bool> AnyAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) =>
-            IsAsync(queryable) ? EntityFrameworkQueryableExtensions.AnyAsync(queryable, cancellationToken) : Task.FromResult(queryable.Any());
     }
 }
 
@@ -241,10 +230,7 @@ namespace Volo.Abp.ObjectMapping
 {
     public interface IObjectMapper
     {
-        TDestination Map<TSource, TDestination>(TSource source);
-
-        TDestination Map<TSource, TDestination>(TSource source, TDestination destination);
-    }
+        TDestination Map<TSource, TDestination>(TSource source);    }
 }
 
 namespace Volo.Abp.Application.Services

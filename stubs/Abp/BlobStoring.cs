@@ -3,7 +3,6 @@
 // provider keeps blobs as files under BasePath, the AWS provider talks S3 through the client that
 // IAmazonS3ClientFactory builds.
 using Amazon.S3;
-using Amazon.S3.Model;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Volo.Abp.BlobStoring.Aws;
@@ -16,8 +15,6 @@ namespace Volo.Abp.BlobStoring
 {
     public interface IBlobProvider
     {
-        Task SaveAsync(BlobContainerConfiguration configuration, string blobName, Stream stream, bool overrideExisting, CancellationToken cancellationToken);
-
         Task<Stream> GetOrNullAsync(BlobContainerConfiguration configuration, string blobName, CancellationToken cancellationToken);
     }
 
@@ -57,8 +54,6 @@ namespace Volo.Abp.BlobStoring
 
     public interface IBlobContainer
     {
-        Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default);
-
         Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default);
 
         Task<Stream> GetOrNullAsync(string name, CancellationToken cancellationToken = default);
@@ -100,9 +95,6 @@ namespace Volo.Abp.BlobStoring
             _provider = provider;
         }
 
-        public Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default) =>
-            _provider.SaveAsync(_configuration, name, stream, overrideExisting, cancellationToken);
-
         public async Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default) =>
             await GetOrNullAsync(name, cancellationToken) ?? throw new AbpException($"Could not find the requested BLOB '{name}'!");
 
@@ -137,18 +129,6 @@ namespace Volo.Abp.BlobStoring.FileSystem
     {
         private static string PathOf(BlobContainerConfiguration configuration, string blobName) =>
             Path.Combine(new FileSystemBlobProviderConfiguration(configuration).BasePath, blobName);
-
-        public async Task SaveAsync(BlobContainerConfiguration configuration, string blobName, Stream stream, bool overrideExisting, CancellationToken cancellationToken)
-        {
-            var path = PathOf(configuration, blobName);
-            if (!overrideExisting && File.Exists(path))
-            {
-                throw new AbpException($"Saving BLOB '{blobName}' does already exists!");
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await using var file = File.Create(path);
-            await stream.CopyToAsync(file, cancellationToken);
-        }
 
         public Task<Stream> GetOrNullAsync(BlobContainerConfiguration configuration, string blobName, CancellationToken cancellationToken)
         {
@@ -205,9 +185,6 @@ namespace Volo.Abp.BlobStoring.Aws
     [CacheName("AwsTemporaryCredentials")]
     public class AwsTemporaryCredentialsCacheItem
     {
-        public string AccessKeyId { get; set; }
-        public string SecretAccessKey { get; set; }
-        public string SessionToken { get; set; }
     }
 
     public interface IAmazonS3ClientFactory
@@ -220,13 +197,8 @@ namespace Volo.Abp.BlobStoring.Aws
     /// </summary>
     public class DefaultAmazonS3ClientFactory : IAmazonS3ClientFactory, ITransientDependency
     {
-        protected IDistributedCache<AwsTemporaryCredentialsCacheItem> Cache { get; }
-        protected IStringEncryptionService StringEncryptionService { get; }
-
         public DefaultAmazonS3ClientFactory(IDistributedCache<AwsTemporaryCredentialsCacheItem> cache, IStringEncryptionService stringEncryptionService)
         {
-            Cache = cache;
-            StringEncryptionService = stringEncryptionService;
         }
 
         public virtual Task<AmazonS3Client> GetAmazonS3Client(AwsBlobProviderConfiguration configuration) =>
@@ -241,13 +213,6 @@ namespace Volo.Abp.BlobStoring.Aws
         public AwsBlobProvider(IAmazonS3ClientFactory clientFactory)
         {
             _clientFactory = clientFactory;
-        }
-
-        public async Task SaveAsync(BlobContainerConfiguration configuration, string blobName, Stream stream, bool overrideExisting, CancellationToken cancellationToken)
-        {
-            var aws = new AwsBlobProviderConfiguration(configuration);
-            using var client = await _clientFactory.GetAmazonS3Client(aws);
-            await client.PutObjectAsync(new PutObjectRequest { BucketName = aws.ContainerName, Key = blobName, InputStream = stream }, cancellationToken);
         }
 
         public async Task<Stream> GetOrNullAsync(BlobContainerConfiguration configuration, string blobName, CancellationToken cancellationToken)
@@ -307,9 +272,6 @@ namespace Volo.Abp.BlobStoring.Azure
     /// </summary>
     public class AzureBlobProvider : IBlobProvider, ITransientDependency
     {
-        public Task SaveAsync(BlobContainerConfiguration configuration, string blobName, Stream stream, bool overrideExisting, CancellationToken cancellationToken) =>
-            throw new AbpException("Azure blob storage is not reachable from this installation.");
-
         public Task<Stream> GetOrNullAsync(BlobContainerConfiguration configuration, string blobName, CancellationToken cancellationToken) =>
             throw new AbpException("Azure blob storage is not reachable from this installation.");
     }

@@ -183,15 +183,6 @@ namespace Volo.Abp.Domain.Entities.Auditing
         public virtual Guid? LastModifierId { get; set; }
     }
 
-    public abstract class FullAuditedEntity<TKey> : AuditedEntity<TKey>, IDeletionAuditedObject
-    {
-        protected FullAuditedEntity() { }
-        protected FullAuditedEntity(TKey id) : base(id) { }
-        public virtual bool IsDeleted { get; set; }
-        public virtual DateTime? DeletionTime { get; set; }
-        public virtual Guid? DeleterId { get; set; }
-    }
-
     public abstract class CreationAuditedAggregateRoot<TKey> : AggregateRoot<TKey>, IHasCreationTime, IMayHaveCreator
     {
         protected CreationAuditedAggregateRoot() { }
@@ -223,16 +214,6 @@ namespace Volo.Abp.Domain.Values
     public abstract class ValueObject
     {
         protected abstract IEnumerable<object> GetAtomicValues();
-
-        public bool ValueEquals(object obj)
-        {
-            if (obj == null || obj.GetType() != GetType())
-            {
-                return false;
-            }
-
-            return GetAtomicValues().SequenceEqual(((ValueObject)obj).GetAtomicValues());
-        }
     }
 }
 

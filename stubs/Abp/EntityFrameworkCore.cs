@@ -175,29 +175,15 @@ namespace Volo.Abp.EntityFrameworkCore
         }
     }
 
-    public class AbpDbContextRegistrationOptions
-    {
-        public bool IncludeAllEntities { get; private set; }
-
-        public void AddDefaultRepositories(bool includeAllEntities = false)
-        {
-            IncludeAllEntities = includeAllEntities;
-        }
-    }
-
     public static class AbpEfCoreServiceCollectionExtensions
     {
         /// <summary>
         /// Registers the DbContext for units of work to open, and a default repository for every
-        /// entity set it exposes (or, with includeAllEntities, every entity of its model).
+        /// entity set it exposes.
         /// </summary>
-        public static IServiceCollection AddAbpDbContext<TDbContext>(this IServiceCollection services,
-            Action<AbpDbContextRegistrationOptions> optionsBuilder = null)
+        public static IServiceCollection AddAbpDbContext<TDbContext>(this IServiceCollection services)
             where TDbContext : DbContext
         {
-            var options = new AbpDbContextRegistrationOptions();
-            optionsBuilder?.Invoke(options);
-
             services.AddTransient<IDbContextProvider<TDbContext>, UnitOfWorkDbContextProvider<TDbContext>>();
             services.Configure<AbpDbContextOptions>(o => o.DbContextTypes.Add(typeof(TDbContext)));
             var entityTypes = typeof(TDbContext).GetProperties()

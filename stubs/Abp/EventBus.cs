@@ -36,17 +36,6 @@ namespace Volo.Abp.EventBus
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public class EventNameAttribute : Attribute
-    {
-        public string Name { get; }
-
-        public EventNameAttribute(string name)
-        {
-            Name = name;
-        }
-    }
-
     public class AbpEventBusOptions
     {
         public List<Type> Handlers { get; } = new();

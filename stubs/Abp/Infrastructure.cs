@@ -1,11 +1,10 @@
 // Stand-in for ABP framework infrastructure modules: background workers (Volo.Abp.BackgroundWorkers,
 // Volo.Abp.Threading timers), the AutoMapper object mapper (Volo.Abp.AutoMapper), the distributed
-// cache over Microsoft.Extensions.Caching (Volo.Abp.Caching), string encryption
-// (Volo.Abp.Security) and the property injection that ABP gets from its Autofac integration.
+// cache over Microsoft.Extensions.Caching (Volo.Abp.Caching), the string encryption service the S3
+// client factory takes (Volo.Abp.Security) and the property injection that ABP gets from its
+// Autofac integration.
 using System.Collections.Concurrent;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using AutoMapper;
 using Microsoft.Extensions.Caching.Distributed;
@@ -246,10 +245,7 @@ namespace Volo.Abp.AutoMapper
             _mapper = mapper;
         }
 
-        public TDestination Map<TSource, TDestination>(TSource source) => _mapper.Map<TSource, TDestination>(source);
-
-        public TDestination Map<TSource, TDestination>(TSource source, TDestination destination) => _mapper.Map(source, destination);
-    }
+        public TDestination Map<TSource, TDestination>(TSource source) => _mapper.Map<TSource, TDestination>(source);    }
 
     public class AbpAutoMapperModule : AbpModule
     {
@@ -302,13 +298,8 @@ namespace Volo.Abp.Caching
 
     public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
     {
-        Task<TCacheItem> GetAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default);
-
         Task<TCacheItem> GetOrAddAsync(TCacheKey key, Func<Task<TCacheItem>> factory, Func<DistributedCacheEntryOptions> optionsFactory = null,
             bool? hideErrors = null, bool considerUow = false, CancellationToken token = default);
-
-        Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions options = null, bool? hideErrors = null,
-            bool considerUow = false, CancellationToken token = default);
 
         Task RemoveAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default);
     }
@@ -332,32 +323,22 @@ namespace Volo.Abp.Caching
 
         private string NormalizeKey(TCacheKey key) => $"c:{_cacheName},k:{key}";
 
-        public async Task<TCacheItem> GetAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default)
-        {
-            var bytes = await _cache.GetAsync(NormalizeKey(key), token);
-            return bytes == null ? null : JsonSerializer.Deserialize<TCacheItem>(bytes);
-        }
-
         public async Task<TCacheItem> GetOrAddAsync(TCacheKey key, Func<Task<TCacheItem>> factory, Func<DistributedCacheEntryOptions> optionsFactory = null,
             bool? hideErrors = null, bool considerUow = false, CancellationToken token = default)
         {
-            var value = await GetAsync(key, hideErrors, considerUow, token);
-            if (value != null)
+            var bytes = await _cache.GetAsync(NormalizeKey(key), token);
+            if (bytes != null)
             {
-                return value;
+                return JsonSerializer.Deserialize<TCacheItem>(bytes);
             }
 
-            value = await factory();
+            var value = await factory();
             if (value != null)
             {
-                await SetAsync(key, value, optionsFactory?.Invoke(), hideErrors, considerUow, token);
+                await _cache.SetAsync(NormalizeKey(key), JsonSerializer.SerializeToUtf8Bytes(value), optionsFactory?.Invoke() ?? new DistributedCacheEntryOptions(), token);
             }
             return value;
         }
-
-        public Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions options = null, bool? hideErrors = null,
-            bool considerUow = false, CancellationToken token = default) =>
-            _cache.SetAsync(NormalizeKey(key), JsonSerializer.SerializeToUtf8Bytes(value), options ?? new DistributedCacheEntryOptions(), token);
 
         public Task RemoveAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default) =>
             _cache.RemoveAsync(NormalizeKey(key), token);
@@ -385,50 +366,9 @@ namespace Volo.Abp.Security.Encryption
 {
     public interface IStringEncryptionService
     {
-        string Encrypt(string plainText, string passPhrase = null, byte[] salt = null);
-
-        string Decrypt(string cipherText, string passPhrase = null, byte[] salt = null);
     }
 
-    /// <summary>
-    /// AES with a key derived from the pass phrase (configuration: StringEncryption:DefaultPassPhrase).
-    /// </summary>
     public class StringEncryptionService : IStringEncryptionService, ITransientDependency
     {
-        private readonly string _defaultPassPhrase;
-
-        public StringEncryptionService(IConfiguration configuration)
-        {
-            _defaultPassPhrase = configuration["StringEncryption:DefaultPassPhrase"] ?? "Melteria";
-        }
-
-        private Aes Create(string passPhrase, byte[] salt)
-        {
-            var aes = Aes.Create();
-            var key = Rfc2898DeriveBytes.Pbkdf2(passPhrase ?? _defaultPassPhrase, salt ?? Encoding.UTF8.GetBytes("RisSalt!"), 10000, HashAlgorithmName.SHA256, 48);
-            aes.Key = key[..32];
-            aes.IV = key[32..];
-            return aes;
-        }
-
-        public string Encrypt(string plainText, string passPhrase = null, byte[] salt = null)
-        {
-            if (plainText == null)
-            {
-                return null;
-            }
-            using var aes = Create(passPhrase, salt);
-            return Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(plainText), aes.IV));
-        }
-
-        public string Decrypt(string cipherText, string passPhrase = null, byte[] salt = null)
-        {
-            if (string.IsNullOrEmpty(cipherText))
-            {
-                return null;
-            }
-            using var aes = Create(passPhrase, salt);
-            return Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(cipherText), aes.IV));
-        }
     }
 }

@@ -21,8 +21,6 @@ namespace Volo.Abp.Domain.Repositories
 
         Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default);
 
-        Task<long> GetCountAsync(CancellationToken cancellationToken = default);
-
         Task<TEntity> FindAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default);
 
         Task<TEntity> GetAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default);
@@ -41,8 +39,6 @@ namespace Volo.Abp.Domain.Repositories
         Task UpdateManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
 
         Task DeleteAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
-
-        Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default);
 
         Task DeleteManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
 
@@ -128,9 +124,6 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
         public virtual async Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default) =>
             await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).ToListAsync(cancellationToken);
 
-        public virtual async Task<long> GetCountAsync(CancellationToken cancellationToken = default) =>
-            await (await GetQueryableAsync()).LongCountAsync(cancellationToken);
-
         public virtual async Task<TEntity> FindAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = true, CancellationToken cancellationToken = default) =>
             await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).FirstOrDefaultAsync(cancellationToken);
 
@@ -181,12 +174,6 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
             var dbContext = await GetDbContextAsync();
             dbContext.Set<TEntity>().Remove(entity);
             await SaveIfAsync(dbContext, autoSave, cancellationToken);
-        }
-
-        public virtual async Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default)
-        {
-            var entities = await (await GetQueryableAsync()).Where(predicate).ToListAsync(cancellationToken);
-            await DeleteManyAsync(entities, autoSave, cancellationToken);
         }
 
         public virtual async Task DeleteManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default)

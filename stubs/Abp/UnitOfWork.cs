@@ -28,7 +28,6 @@ namespace Volo.Abp.Uow
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Class | AttributeTargets.Interface)]
     public class UnitOfWorkAttribute : Attribute
     {
-        public bool IsDisabled { get; set; }
     }
 
     public interface IUnitOfWork : IDisposable

@@ -58,7 +58,7 @@ namespace AbpEx.GeneralLedger
     {
         public override void ConfigureServices(ServiceConfigurationContext context)
         {
-            context.Services.AddAbpDbContext<GeneralLedgerDbContext>(options => options.AddDefaultRepositories(true));
+            context.Services.AddAbpDbContext<GeneralLedgerDbContext>();
         }
     }
 }

@@ -10,12 +10,7 @@ namespace Volo.Abp.Users
     public class UserData
     {
         public Guid Id { get; set; }
-        public Guid? TenantId { get; set; }
         public string UserName { get; set; }
-        public string Name { get; set; }
-        public string Surname { get; set; }
-        public string Email { get; set; }
-        public string PhoneNumber { get; set; }
         public bool IsActive { get; set; } = true;
     }
 }

@@ -184,7 +184,6 @@ namespace Melteria.Masterdata.CoveragePlanService
         public Guid CoveragePlanId { get; set; }
         public Guid ServiceId { get; set; }
         public decimal ServicePrice { get; set; }
-        public decimal PatientPercentage { get; set; }
         public decimal PatientPrice { get; set; }
         public decimal InsuranceCoveragePrice { get; set; }
         public bool Discountable { get; set; }
@@ -223,7 +222,6 @@ namespace Melteria.Masterdata.CoveragePlanService
                 CoveragePlanId = row.CoveragePlanId,
                 ServiceId = row.ServiceId,
                 ServicePrice = row.ServicePrice,
-                PatientPercentage = row.PatientPercentage,
                 PatientPrice = patientPrice,
                 InsuranceCoveragePrice = row.ServicePrice - patientPrice,
                 Discountable = row.Discountable

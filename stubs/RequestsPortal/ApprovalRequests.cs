@@ -13,14 +13,6 @@ namespace Melteria.RequestsPortal.Enums
         Visit = 0,
         Admission = 1
     }
-
-    public enum ApprovalRequestStatusEnum
-    {
-        Pending = 0,
-        Approved = 1,
-        Rejected = 2,
-        Suspended = 3
-    }
 }
 
 namespace Melteria.RequestsPortal.ApprovalRequests
@@ -49,7 +41,6 @@ namespace Melteria.RequestsPortal.ApprovalRequests
     {
         public Guid Id { get; set; }
         public Guid? TenantId { get; set; }
-        public ApprovalRequestStatusEnum Status { get; set; }
     }
 
     public interface IApprovalRequestAppService : IApplicationService
@@ -79,21 +70,12 @@ namespace Melteria.RequestsPortal.ApprovalRequests
             }
         }
 
-        /// <summary>
-        /// Opens a pending request; it needs a source, a patient and at least one service.
-        /// </summary>
         public Task<Result<ApprovalRequestDto>> CreateAsync(CreateApprovalRequestDto input)
         {
-            if (string.IsNullOrWhiteSpace(input.SourceModule) || string.IsNullOrWhiteSpace(input.PatientId) || input.Services.Count == 0)
-            {
-                return Task.FromResult(Result.Fail<ApprovalRequestDto>("An approval request needs a source module, a patient and at least one service."));
-            }
-
             var request = new ApprovalRequestDto
             {
                 Id = GuidGenerator.Create(),
                 TenantId = CurrentTenant.Id,
-                Status = ApprovalRequestStatusEnum.Pending,
                 SourceModule = input.SourceModule,
                 SourceReferenceId = input.SourceReferenceId,
                 PatientName = input.PatientName,
@@ -119,7 +101,6 @@ namespace Melteria.RequestsPortal.ApprovalRequests.Etos
     public abstract class ApprovalRequestOutcomeEto
     {
         public Guid? TenantId { get; set; }
-        public Guid ApprovalRequestId { get; set; }
         public string SourceModule { get; set; }
         public Guid? SourceReferenceId { get; set; }
         public string Comment { get; set; }

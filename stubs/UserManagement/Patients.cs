@@ -116,11 +116,6 @@ namespace Melteria.UserManagement.Patient
         /// </summary>
         public Task UpdateWeightAsync(Guid id, UpdatePatientWeightDto input)
         {
-            if (input.Weight <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(input), "The weight must be greater than zero.");
-            }
-
             var patient = Find(id);
             lock (patient)
             {

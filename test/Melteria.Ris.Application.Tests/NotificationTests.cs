@@ -23,7 +23,7 @@ public class NotificationTests : IClassFixture<RisTestFixture>
         var order = await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Mona, [CtLine(CtAbdomen)], paid: 500);
         var orderServiceId = order.Services.Single().OrderServiceId;
         await _fixture.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(
-            new ApprovalRequestApprovedEto { ApprovalRequestId = Guid.NewGuid(), SourceModule = "RIS", SourceReferenceId = orderServiceId },
+            new ApprovalRequestApprovedEto { SourceModule = "RIS", SourceReferenceId = orderServiceId },
             onUnitOfWorkComplete: false);
 
         List<(string Name, NotificationData Data)> sent;
