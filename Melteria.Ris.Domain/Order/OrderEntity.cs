@@ -104,15 +104,6 @@ public class OrderEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         AddLocalEvent(new OrderUpdatedLocalEto { OrderId = Id, TenantId = TenantId ?? Guid.Empty });
     }
 
-    /// <summary>
-    /// Replaces the line of one service, e.g. after its status or procedure dates changed.
-    /// </summary>
-    public void ReplaceService(OrderServiceValueObject service)
-    {
-        Services.RemoveAll(s => s.OrderServiceId == service.OrderServiceId);
-        Services.Add(service);
-    }
-
     public void UpdateVisitInfo(UpdateOrderVisitInfoArgs args)
     {
         Priority = args.Priority;

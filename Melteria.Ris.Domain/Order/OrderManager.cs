@@ -343,10 +343,6 @@ public class OrderManager : DomainService, IOrderManager
         {
             return Result.Ok();
         }
-        if (deactivatedIds.Contains(activatedId))
-        {
-            return Result.Fail("The surviving physician cannot also be one of the merged ones");
-        }
         var orders = await _orderRepository.GetListAsync(o => deactivatedIds.Contains(o.ReferringPhysician.Id));
         foreach (var order in orders)
         {
@@ -357,7 +353,7 @@ public class OrderManager : DomainService, IOrderManager
     }
 
     /// <summary>
-    /// Records a payment (zero or more) and adds it to the order's paid amount.
+    /// Records a payment and adds it to the order's paid amount.
     /// </summary>
     public async Task<Result<(OrderEntity Order, OrderPaymentEntity Payment)>> AddOrderPayment(Money amount, OrderEntity order, Guid? userShiftId,
         PaymentMethodEnum paymentMethod, PaymentTypeEnum paymentType = PaymentTypeEnum.Payment)
@@ -365,10 +361,6 @@ public class OrderManager : DomainService, IOrderManager
         if (order.Status == OrderStatusEnum.Cancelled)
         {
             return Result.Fail<(OrderEntity, OrderPaymentEntity)>($"Order {order.Code} is cancelled and takes no payments");
-        }
-        if (amount.Amount < 0 || paymentType == PaymentTypeEnum.Refund)
-        {
-            return Result.Fail<(OrderEntity, OrderPaymentEntity)>("A refund is not a payment");
         }
         var payment = order.AddPayment(GuidGenerator.Create(), amount, paymentType, paymentMethod, userShiftId);
         await _orderRepository.UpdateAsync(order, autoSave: true);

@@ -111,8 +111,8 @@ public class OrderMoneyManager : DomainService
     }
 
     /// <summary>
-    /// Checks a collection of the given total against what the order still owes and stamps the
-    /// collecting shift; the paid amount itself grows with each payment row the order records.
+    /// Stamps the collecting shift; the paid amount itself grows with each payment row the order
+    /// records.
     /// </summary>
     public async Task<Result<OrderMoneyEntity>> UpdateAsync(Guid orderId, decimal collectedAmount, Guid? userShiftId)
     {
@@ -120,14 +120,6 @@ public class OrderMoneyManager : DomainService
         if (money == null)
         {
             return Result.Fail<OrderMoneyEntity>($"Order {orderId} has no money record");
-        }
-        if (collectedAmount < 0)
-        {
-            return Result.Fail<OrderMoneyEntity>("A collection cannot be negative");
-        }
-        if (collectedAmount > money.RemainingAmount.Amount)
-        {
-            return Result.Fail<OrderMoneyEntity>($"The collected {collectedAmount} exceeds the remaining {money.RemainingAmount.Amount}");
         }
         money.ChangeUserShift(userShiftId);
         await _orderMoneyRepository.UpdateAsync(money, autoSave: true);

@@ -456,16 +456,10 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
     /// </summary>
     public async Task<Result<bool>> UpdateOrderServiceStartProcedureAsync(Guid id)
     {
-        var serviceResult = await GetAsync(id);
-        if (serviceResult.IsFailed)
+        var (orderService, refusal) = await GetForProcedureAsync(id);
+        if (refusal != null)
         {
-            return Refused(serviceResult.Errors[0].Message);
-        }
-
-        var orderService = serviceResult.Value;
-        if (IsCancelled(orderService))
-        {
-            return Refused(Cancelled(id));
+            return refusal;
         }
         if (orderService.OrderServiceStatus == OrderServiceStatusEnum.PendingApproval)
         {
@@ -487,16 +481,10 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
     /// </summary>
     public async Task<Result<bool>> UpdateOrderServiceEndProcedureAsync(Guid id)
     {
-        var serviceResult = await GetAsync(id);
-        if (serviceResult.IsFailed)
+        var (orderService, refusal) = await GetForProcedureAsync(id);
+        if (refusal != null)
         {
-            return Refused(serviceResult.Errors[0].Message);
-        }
-
-        var orderService = serviceResult.Value;
-        if (IsCancelled(orderService))
-        {
-            return Refused(Cancelled(id));
+            return refusal;
         }
         if (!orderService.StartProcedureDate.HasValue)
         {
@@ -524,16 +512,10 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
     /// </summary>
     public async Task<Result<bool>> UpdateOrderServiceResetProcedureAsync(Guid id)
     {
-        var serviceResult = await GetAsync(id);
-        if (serviceResult.IsFailed)
+        var (orderService, refusal) = await GetForProcedureAsync(id);
+        if (refusal != null)
         {
-            return Refused(serviceResult.Errors[0].Message);
-        }
-
-        var orderService = serviceResult.Value;
-        if (IsCancelled(orderService))
-        {
-            return Refused(Cancelled(id));
+            return refusal;
         }
         if (!orderService.StartProcedureDate.HasValue && !orderService.EndProcedureDate.HasValue)
         {
@@ -785,16 +767,8 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
             && (string.IsNullOrWhiteSpace(studyUid) || SameStudyUid(w.StudyUid?.ToString(), studyUid)));
     }
 
-    private static bool SameStudyUid(string stored, string given)
-    {
-        if (stored == null)
-        {
-            return false;
-        }
-        return Guid.TryParse(stored, out var storedUid) && Guid.TryParse(given, out var givenUid)
-            ? storedUid == givenUid
-            : string.Equals(stored, given.Trim(), StringComparison.OrdinalIgnoreCase);
-    }
+    private static bool SameStudyUid(string stored, string given) =>
+        Guid.TryParse(stored, out var storedUid) && Guid.TryParse(given, out var givenUid) && storedUid == givenUid;
 
     private static OrderServiceStatusEnum? ToOrderServiceStatus(StudyStatus studyStatus)
     {
@@ -806,6 +780,19 @@ public class OrderServiceManager : DomainService, IOrderServiceManager
             StudyStatus.Reported or StudyStatus.Validated or StudyStatus.MRValidated or StudyStatus.Delivered => OrderServiceStatusEnum.Reported,
             _ => null
         };
+    }
+
+    /// <summary>
+    /// Loads the service a procedure step acts on, or the refusal when it is missing or cancelled.
+    /// </summary>
+    private async Task<(OrderServiceEntity OrderService, Result<bool> Refusal)> GetForProcedureAsync(Guid id)
+    {
+        var serviceResult = await GetAsync(id);
+        if (serviceResult.IsFailed)
+        {
+            return (null, Refused(serviceResult.Errors[0].Message));
+        }
+        return IsCancelled(serviceResult.Value) ? (null, Refused(Cancelled(id))) : (serviceResult.Value, null);
     }
 
     private static bool IsCancelled(OrderServiceEntity orderService) =>

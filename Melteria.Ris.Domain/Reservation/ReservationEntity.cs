@@ -30,18 +30,14 @@ public class ReservationEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     }
 
     /// <summary>
-    /// A new reservation is Pending. It needs a patient and at least one service. Its code is the
-    /// reservation date and the first eight hex digits of its id, e.g. "R20260315-1A2B3C4D".
+    /// A new reservation is Pending. It needs a patient. Its code is the reservation date and the
+    /// first eight hex digits of its id, e.g. "R20260315-1A2B3C4D".
     /// </summary>
     public static Result<ReservationEntity> Create(CreateReservationArgs args)
     {
         if (args.Patient == null || args.Patient.Id == Guid.Empty)
         {
             return Result.Fail<ReservationEntity>("A reservation needs a patient.");
-        }
-        if (args.Services == null || args.Services.Count == 0)
-        {
-            return Result.Fail<ReservationEntity>("A reservation needs at least one service.");
         }
 
         var reservation = new ReservationEntity
@@ -77,10 +73,6 @@ public class ReservationEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
         if (Status is ReservationStatusEnum.Cancelled or ReservationStatusEnum.ServiceCancelled || IsHeldByOrder)
         {
             return Result.Fail($"Reservation {Code} is {Status} and cannot be changed.");
-        }
-        if (args.Branch == null || args.Services == null || args.Services.Count == 0)
-        {
-            return Result.Fail("A reservation needs a branch and at least one service.");
         }
         Apply(args.Patient, args.VipPatient, args.Branch, args.Services, args.Comment, args.ProviderDocuments, args.ReferringPhysician, args.DoctorComments);
         AddLocalEvent(new ReservationUpdatedLocalEto { ReservationId = Id, TenantId = TenantId ?? Guid.Empty });

@@ -60,9 +60,4 @@ public class ReservationPaymentEntity : CreationAuditedAggregateRoot<Guid>, IMul
     {
         TransferredToOrderPaymentId = orderPaymentId;
     }
-
-    public void UpdateComment(string comment)
-    {
-        Comment = comment;
-    }
 }
