@@ -2,15 +2,13 @@ using Melteria.Masterdata.Modality;
 using Melteria.Ris.Caching;
 using Melteria.Stubs;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.EventBus.Distributed;
 using Xunit;
+using static Melteria.Ris.RisScenario;
 
 namespace Melteria.Ris;
 
 public class CachedMasterdataServiceTests : IClassFixture<RisTestFixture>
 {
-    private static readonly Guid CtScannerId = Guid.Parse("3b000000-0000-4000-8000-000000000001");
-
     private readonly RisTestFixture _fixture;
 
     public CachedMasterdataServiceTests(RisTestFixture fixture)
@@ -22,16 +20,15 @@ public class CachedMasterdataServiceTests : IClassFixture<RisTestFixture>
     public async Task Modality_is_served_from_the_cache_until_a_change_event_drops_it()
     {
         var cached = _fixture.Services.GetRequiredService<ICachedMasterdataService>();
-        var stored = _fixture.Services.GetRequiredService<SeedStore>().List<ModalityDto>("modalities").Single(m => m.Id == CtScannerId);
+        var stored = _fixture.Services.GetRequiredService<SeedStore>().List<ModalityDto>("modalities").Single(m => m.Id == CtScanner);
 
-        var first = await cached.GetModalityAsync(CtScannerId);
+        var first = await cached.GetModalityAsync(CtScanner);
         // Masterdata renames the AE title; the cached entry keeps the old one.
         stored.AEtitle = "CT128-B";
-        var second = await cached.GetModalityAsync(CtScannerId);
+        var second = await cached.GetModalityAsync(CtScanner);
 
-        await _fixture.Services.GetRequiredService<IDistributedEventBus>()
-            .PublishAsync(new ModalityChangedDistributedEto { ModalityId = CtScannerId }, onUnitOfWorkComplete: false);
-        var third = await cached.GetModalityAsync(CtScannerId);
+        await _fixture.PublishAsync(new ModalityChangedDistributedEto { ModalityId = CtScanner });
+        var third = await cached.GetModalityAsync(CtScanner);
 
         Assert.Equal("CT128", first.AEtitle);
         Assert.Equal("CT", first.GroupName);

@@ -1,8 +1,6 @@
 using Dignite.Abp.Notifications;
 using Melteria.RequestsPortal.ApprovalRequests.Etos;
-using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.EventBus.Distributed;
 using Xunit;
 using static Melteria.Ris.RisScenario;
 
@@ -22,9 +20,7 @@ public class NotificationTests : IClassFixture<RisTestFixture>
     {
         var order = await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Mona, [CtLine(CtAbdomen)], paid: 500);
         var orderServiceId = order.Services.Single().OrderServiceId;
-        await _fixture.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(
-            new ApprovalRequestApprovedEto { ApprovalRequestId = Guid.NewGuid(), SourceModule = "RIS", SourceReferenceId = orderServiceId },
-            onUnitOfWorkComplete: false);
+        await _fixture.PublishAsync(new ApprovalRequestApprovedEto { ApprovalRequestId = Guid.NewGuid(), SourceModule = "RIS", SourceReferenceId = orderServiceId });
 
         List<(string Name, NotificationData Data)> sent;
         lock (NotificationRecorder.Sent)

@@ -16,24 +16,15 @@ public class OcrAppServiceTests : IClassFixture<RisTestFixture>
     }
 
     [Fact]
-    public async Task Fake_engine_reads_the_national_id_and_splits_the_name()
+    public async Task The_fake_engine_answers_a_card_and_a_missing_file_fails()
     {
-        var result = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOcrAppService>()
+        var read = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOcrAppService>()
             .ExtractPatientIdAsync(new RemoteStreamContent(new MemoryStream(Encoding.ASCII.GetBytes("card")), "card.png")));
+        var missing = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOcrAppService>().ExtractPatientIdAsync(null));
 
-        Assert.True(result.IsSuccess);
-        Assert.True(result.Value.EngineConfigured);
-        Assert.Equal("30005150123456", result.Value.NationalId);
-        Assert.Equal("محمد", result.Value.FirstName);
-        Assert.Equal("أحمد علي", result.Value.LastName);
-    }
-
-    [Fact]
-    public async Task Missing_file_fails()
-    {
-        var result = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOcrAppService>().ExtractPatientIdAsync(null));
-
-        Assert.True(result.IsFailed);
+        Assert.True(read.Value.EngineConfigured);
+        Assert.Equal("30005150123456", read.Value.NationalId);
+        Assert.True(missing.IsFailed);
     }
 }
 

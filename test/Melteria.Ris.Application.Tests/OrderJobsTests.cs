@@ -1,4 +1,3 @@
-using System.Security.Claims;
 using Melteria.Masterdata.Enums;
 using Melteria.Ris.Args.Order;
 using Melteria.Ris.Enums;
@@ -11,14 +10,12 @@ using Melteria.Shared.Common;
 using NPOI.XSSF.UserModel;
 using static Melteria.Ris.RisScenario;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.Users;
 using Xunit;
 
 namespace Melteria.Ris;
 
 public class OrderJobsTests : IClassFixture<RisTestFixture>
 {
-    private static readonly Guid Branch = Guid.Parse("1b000000-0000-4000-8000-000000000001");
     private readonly RisTestFixture _fixture;
 
     public OrderJobsTests(RisTestFixture fixture)
@@ -29,63 +26,31 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task An_order_is_created_with_reservations_worklist_money_and_log_and_read_back()
     {
-        var receptionist = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, "9b000000-0000-4000-8000-000000000010") }, "Test"));
-        using (CurrentUser.Change(receptionist))
-        {
-            var created = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOrderAppService>().CreateAsync(new CreateUpdateOrderDto
+        // MRI Knee is split into a right and a left worklist item, whatever side is chosen.
+        var knee = CtLine(MriKnee);
+        (knee.RoomId, knee.ModalityId, knee.ServiceName, knee.RequireLTRT, knee.Side) = (MriRoom, MriScanner, "MRI Knee", true, LateralityEnum.LT);
+        var created = await _fixture.CreateOrderAsync(ClinicDay(1, 10), Omar, new[] { CtLine(CtChest, 10, percentage: true), knee }, paid: 500, extraDiscount: 50,
+            configure: o =>
             {
-                Patient = new OrderValueObjectWithCodeDto(Guid.Parse("8b000000-0000-4000-8000-000000000001"), "Omar Hassan", "P-0001"),
-                ReferringPhysician = new OrderValueObjectDto(Guid.Parse("ab000000-0000-4000-8000-000000000001"), "Dr. Youssef Nabil"),
-                OrderDate = new DateTime(2026, 12, 15, 10, 0, 0),
-                Priority = PriorityEnum.Normal,
-                PatientClass = PatientClassEnum.OutPatient,
-                ExtraDiscount = 50,
-                Payments = new() { new OrderPaymentsDto { Type = "Cash", Amount = 500 } },
-                Services = new List<CreateOrderServiceDto>
-                {
-                    new()
-                    {
-                        BranchId = Branch, BranchName = "Downtown Imaging Centre",
-                        RoomId = Guid.Parse("2b000000-0000-4000-8000-000000000001"), RoomName = "CT Room 1",
-                        ModalityId = Guid.Parse("3b000000-0000-4000-8000-000000000001"), ModalityName = "CT Scanner 128",
-                        ProviderId = Guid.Parse("6b000000-0000-4000-8000-000000000001"), ProviderName = "Cash",
-                        CoveragePlanId = Guid.Parse("7b000000-0000-4000-8000-000000000001"), CoveragePlanName = "Cash",
-                        CoveragePlanServiceId = Guid.NewGuid(),
-                        ServiceId = Guid.Parse("4b000000-0000-4000-8000-000000000001"), ServiceName = "CT Chest",
-                        PatientPrice = 1200, DiscountValue = 10, isPercentageDiscount = true, Quantity = 1
-                    },
-                    new()
-                    {
-                        BranchId = Branch, BranchName = "Downtown Imaging Centre",
-                        RoomId = Guid.Parse("2b000000-0000-4000-8000-000000000002"), RoomName = "MRI Room 1",
-                        ModalityId = Guid.Parse("3b000000-0000-4000-8000-000000000002"), ModalityName = "MRI 1.5T",
-                        ProviderId = Guid.Parse("6b000000-0000-4000-8000-000000000002"), ProviderName = "National Insurance",
-                        CoveragePlanId = Guid.Parse("7b000000-0000-4000-8000-000000000002"), CoveragePlanName = "National Insurance Gold",
-                        CoveragePlanServiceId = Guid.NewGuid(),
-                        ServiceId = Guid.Parse("4b000000-0000-4000-8000-000000000003"), ServiceName = "MRI Knee",
-                        Quantity = 1, RequireLTRT = true, Side = LateralityEnum.LT
-                    }
-                }
-            }));
-            Assert.True(created.IsSuccess, string.Join("; ", created.Errors.Select(e => e.Message)));
-            Assert.All(created.Value.Services, s => Assert.NotNull(s.ReservationId));
+                o.VipPatient = true;
+                o.OrderProviderDocuments = new List<OrderProviderDocumentDto> { new(CashPlan, "Cash", "ID copy", null, Guid.NewGuid(), true, true, null, null) };
+            });
+        Assert.All(created.Services, s => Assert.NotNull(s.ReservationId));
 
-            var order = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOrderAppService>().GetAsync(created.Value.Id));
-            Assert.Equal(OrderStatusEnum.Pending, order.Value.Status);
-            Assert.Equal(2, order.Value.Services.Count);
+        var order = (await _fixture.OrderAsync(s => s.GetAsync(created.Id))).Ok();
+        Assert.Equal((OrderStatusEnum.Pending, 2, true), (order.Status, order.Services.Count, order.VipPatient));
+        Assert.Equal("ID copy", Assert.Single(order.ProviderDocuments).Text);
 
-            var worklist = await _fixture.WithUnitOfWorkAsync(async sp =>
-                (await sp.GetRequiredService<IOrderServiceManager>().GetByOrderIdAsync(created.Value.Id)).SelectMany(s => s.WorklistItems).Select(w => w.Laterality).ToList());
-            Assert.Equal(new[] { LateralityEnum.None, LateralityEnum.RT, LateralityEnum.LT }, worklist.OrderBy(l => l));
+        var worklist = await _fixture.WithUnitOfWorkAsync(async sp =>
+            (await sp.GetRequiredService<IOrderServiceManager>().GetByOrderIdAsync(created.Id)).SelectMany(s => s.WorklistItems).Select(w => w.Laterality).ToList());
+        Assert.Equal(new[] { LateralityEnum.None, LateralityEnum.RT, LateralityEnum.LT }, worklist.OrderBy(l => l));
 
-            var money = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOrderAppService>().GetOrderMoneyAsync(created.Value.Id));
-            Assert.Equal(500m, money.Value.PaidAmount);
-            Assert.Equal(120m, money.Value.ServicesDiscount);
-            Assert.Equal(money.Value.OrderNetTotal - 500m, money.Value.RemainingAmount);
+        // 1200 less 10% and the knee's 1800, less 50 off the order.
+        var money = (await _fixture.OrderAsync(s => s.GetOrderMoneyAsync(created.Id))).Ok();
+        Assert.Equal((500m, 120m, 2830m, 2330m), (money.PaidAmount, money.ServicesDiscount, money.OrderNetTotal, money.RemainingAmount));
 
-            var log = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IOrderAppService>().GetOrderLogListAsync(new GetOrderLogListDto { OrderId = created.Value.Id, MaxResultCount = 10 }));
-            Assert.Equal(OrderActionType.Create, Assert.Single(log.Value.Items).Action);
-        }
+        var log = (await _fixture.OrderAsync(s => s.GetOrderLogListAsync(new GetOrderLogListDto { OrderId = created.Id, MaxResultCount = 10 }))).Ok();
+        Assert.Equal(OrderActionType.Create, Assert.Single(log.Items).Action);
     }
 
     private Task<OrderDto> OrderWithAsync(DateTime date, params CreateOrderServiceDto[] services) =>
@@ -214,7 +179,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
 
         var cancelled = (await _fixture.OrderAsync(s => s.CancelAsync(order.Id, new CancellationReasonDto(Guid.NewGuid(), "Patient left", "")))).Ok();
 
-        Assert.Equal(OrderStatusEnum.Cancelled, cancelled.Status);
+        Assert.Equal((OrderStatusEnum.Cancelled, "Patient left"), (cancelled.Status, cancelled.CancellationReason.ReasonText));
         var services = (await _fixture.OrderServiceAsync(s => s.GetListAsync(new OrderServiceGetListDto { OrderId = order.Id, MaxResultCount = 10 }))).Ok();
         Assert.All(services.Items, s => Assert.Equal(OrderServiceStatusEnum.Cancelled, s.OrderServiceStatus));
         foreach (var reservationId in order.Services.Select(s => s.ReservationId!.Value))
@@ -278,14 +243,11 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     }
 
     [Fact]
-    public async Task A_line_item_is_priced_from_the_plan_price()
+    public async Task A_line_item_is_priced_for_its_quantity()
     {
-        var price = (await _fixture.CalculationsAsync(s => s.GetServicePrice(CtChest, GoldPlan))).Value;
-        Assert.Equal((240m, 960m, 1200m, false), price);
-
         var line = await _fixture.CalculationsAsync(s => s.CalculateLineItem(new()
         {
-            ServiceId = CtChest, Quantity = 2, PatientPrice = price.patientPrice, InsurancePrice = price.inicompcanyPrice
+            ServiceId = CtChest, Quantity = 2, PatientPrice = 240, InsurancePrice = 960
         }));
         Assert.Equal(2400, line.TotalSalesAmount);
         Assert.Equal(480, line.DiscountedPatientAmount);

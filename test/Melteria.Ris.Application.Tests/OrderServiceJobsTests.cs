@@ -183,7 +183,7 @@ public class OrderServiceJobsTests : IClassFixture<RisTestFixture>
 
         var sent = Assert.Single(_fixture.Services.GetRequiredService<PublishedEvents>().Of<SendWorklistToPatientPortalDistributedEventEto>(), e => e.OrderServiceId == chest);
         Assert.Equal(item.AccessionNumber, sent.AccessionNumber);
-        Assert.Equal(Guid.Parse("9b000000-0000-4000-8000-000000000010"), sent.CurrentUser.Id);
+        Assert.Equal(Receptionist, sent.CurrentUser.Id);
     }
 
     [Fact]

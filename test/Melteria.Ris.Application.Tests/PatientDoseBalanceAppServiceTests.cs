@@ -3,12 +3,12 @@ using Melteria.Ris.PatientDoseBalance;
 using Melteria.UserManagement.Patient;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static Melteria.Ris.RisScenario;
 
 namespace Melteria.Ris;
 
 public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
 {
-    private static readonly Guid PatientId = Guid.Parse("8b000000-0000-4000-8000-000000000001");
     private readonly RisTestFixture _fixture;
 
     public PatientDoseBalanceAppServiceTests(RisTestFixture fixture)
@@ -16,8 +16,7 @@ public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
         _fixture = fixture;
     }
 
-    private Task<T> CallAsync<T>(Func<IPatientDoseBalanceAppService, Task<T>> call) =>
-        _fixture.WithUnitOfWorkAsync(sp => call(sp.GetRequiredService<IPatientDoseBalanceAppService>()));
+    private Task<T> CallAsync<T>(Func<IPatientDoseBalanceAppService, Task<T>> call) => _fixture.CallAsync(call);
 
     [Fact]
     public async Task Doses_total_by_year_and_by_unit()
@@ -31,7 +30,7 @@ public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
         var orderId = Guid.NewGuid();
         CreateUpdatePatientDoseBalanceDto Dose(decimal value, int unit, int year) => new()
         {
-            PatientId = PatientId, PatientCode = "P-0001", DoseValue = value, DoseUnitId = unit,
+            PatientId = Omar, PatientCode = "P-0001", DoseValue = value, DoseUnitId = unit,
             DoseDate = new DateTime(year, 3, 1), OrderId = orderId
         };
         await CallAsync(s => s.CreateAsync(Dose(2.5m, msv, 2025)));
@@ -39,18 +38,18 @@ public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
         await CallAsync(s => s.CreateAsync(Dose(10m, mgy, 2025)));
         await CallAsync(s => s.CreateAsync(Dose(7m, msv, 2024)));
 
-        Assert.Equal(14m, (await CallAsync(s => s.GetTotalDoseForPatientInYearAsync(PatientId, 2025))).Value);
-        var byUnit = (await CallAsync(s => s.GetDoseTotalsByUnitForPatientInYearAsync(PatientId, 2025))).Value;
+        Assert.Equal(14m, (await CallAsync(s => s.GetTotalDoseForPatientInYearAsync(Omar, 2025))).Value);
+        var byUnit = (await CallAsync(s => s.GetDoseTotalsByUnitForPatientInYearAsync(Omar, 2025))).Value;
         Assert.Equal(4m, byUnit["mSv"]);
         Assert.Equal(10m, byUnit["mGy"]);
-        Assert.Equal(3, (await CallAsync(s => s.GetPatientDoseBalancesByPatientIdAsync(PatientId, 2025))).Value.TotalCount);
+        Assert.Equal(3, (await CallAsync(s => s.GetPatientDoseBalancesByPatientIdAsync(Omar, 2025))).Value.TotalCount);
         Assert.Equal(4, (await CallAsync(s => s.GetPatientDoseBalancesByOrderIdAsync(orderId))).Value.Count);
     }
 
     [Fact]
     public async Task A_dose_with_an_unknown_unit_is_refused()
     {
-        var result = await CallAsync(s => s.CreateAsync(new CreateUpdatePatientDoseBalanceDto { PatientId = PatientId, DoseUnitId = 999, DoseDate = DateTime.Today }));
+        var result = await CallAsync(s => s.CreateAsync(new CreateUpdatePatientDoseBalanceDto { PatientId = Omar, DoseUnitId = 999, DoseDate = DateTime.Today }));
 
         Assert.True(result.IsFailed);
     }
@@ -58,9 +57,9 @@ public class PatientDoseBalanceAppServiceTests : IClassFixture<RisTestFixture>
     [Fact]
     public async Task Updating_the_weight_changes_the_patient()
     {
-        await CallAsync(s => s.UpdateWeightAsync(PatientId, new UpdatePatientWeightDto { Weight = 91m }));
+        await CallAsync(s => s.UpdateWeightAsync(Omar, new UpdatePatientWeightDto { Weight = 91m }));
 
-        var patient = await _fixture.Services.GetRequiredService<IPatientAppService>().GetAsync(PatientId);
+        var patient = await _fixture.Services.GetRequiredService<IPatientAppService>().GetAsync(Omar);
         Assert.Equal("91", patient.Weight);
     }
 }

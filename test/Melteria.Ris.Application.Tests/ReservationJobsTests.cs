@@ -180,8 +180,8 @@ public class ReservationJobsTests : IClassFixture<RisTestFixture>
     public async Task The_schedule_guard_blocks_a_physician_outside_his_procedures_and_a_full_hour()
     {
         var hour = ClinicDay(7, 10, DayOfWeek.Thursday);
-        var knee = new ReservationServiceCreateUpdateDto(Guid.Parse("2b000000-0000-4000-8000-000000000002"), "MRI Room 1", CashProvider, "Cash", CashPlan, "Cash",
-            Guid.NewGuid(), Guid.Parse("4b000000-0000-4000-8000-000000000003"), "MRI Knee", 0, 3000, 3000, true, 30, true, 100, null, null, null, null, 0, DrKarim, "Dr. Karim Adel");
+        var knee = new ReservationServiceCreateUpdateDto(MriRoom, "MRI Room 1", CashProvider, "Cash", CashPlan, "Cash",
+            Guid.NewGuid(), MriKnee, "MRI Knee", 0, 3000, 3000, true, 30, true, 100, null, null, null, null, 0, DrKarim, "Dr. Karim Adel");
         var notHis = await _fixture.ReservationAsync(s => s.CreateAsync(ReservationInput(hour, Omar, knee)));
         // CT Abdomen takes two patients an hour.
         await ReserveAsync(hour, CtAbdomen);

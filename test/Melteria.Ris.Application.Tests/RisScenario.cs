@@ -27,6 +27,9 @@ public static class RisScenario
     public static readonly Guid CtScanner = Guid.Parse("3b000000-0000-4000-8000-000000000001");
     public static readonly Guid CtChest = Guid.Parse("4b000000-0000-4000-8000-000000000001");
     public static readonly Guid CtAbdomen = Guid.Parse("4b000000-0000-4000-8000-000000000002");
+    public static readonly Guid MriRoom = Guid.Parse("2b000000-0000-4000-8000-000000000002");
+    public static readonly Guid MriScanner = Guid.Parse("3b000000-0000-4000-8000-000000000002");
+    public static readonly Guid MriKnee = Guid.Parse("4b000000-0000-4000-8000-000000000003");
     public static readonly Guid CashProvider = Guid.Parse("6b000000-0000-4000-8000-000000000001");
     public static readonly Guid CashPlan = Guid.Parse("7b000000-0000-4000-8000-000000000001");
     public static readonly Guid InsuranceProvider = Guid.Parse("6b000000-0000-4000-8000-000000000002");
@@ -86,6 +89,10 @@ public static class RisScenario
     public static Task<T> CalculationsAsync<T>(this RisTestFixture fixture, Func<IOrderCalculationsAppService, Task<T>> call) => fixture.CallAsync(call);
 
     public static Task<T> ReservationAsync<T>(this RisTestFixture fixture, Func<IReservationAppService, Task<T>> call) => fixture.CallAsync(call);
+
+    /// <summary>Publishes an ETO on the distributed event bus, as a message from another service arrives.</summary>
+    public static Task PublishAsync(this RisTestFixture fixture, object eto) =>
+        fixture.Services.GetRequiredService<IDistributedEventBus>().PublishAsync(eto.GetType(), eto, onUnitOfWorkComplete: false);
 
     public static T Ok<T>(this ResultDto<T> result)
     {

@@ -1,7 +1,6 @@
 using Melteria.DistributedEventArgs;
 using Melteria.Ris.OrderService;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.EventBus.Distributed;
 using Xunit;
 using static Melteria.Ris.RisScenario;
 
@@ -26,20 +25,19 @@ public class StudyEventsTests : IClassFixture<RisTestFixture>
         await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Omar, [CtLine(CtAbdomen)]);
         var item = await WorklistItemAsync();
         var radiologist = Guid.NewGuid();
-        var bus = _fixture.Services.GetRequiredService<IDistributedEventBus>();
 
-        await bus.PublishAsync(new StudyStatusUpdatedDistributedEventEto
+        await _fixture.PublishAsync(new StudyStatusUpdatedDistributedEventEto
         {
             StudyUid = item.StudyUid, AccessionNumber = item.AccessionNumber, StudyStatus = StudyStatus.Reported, ReportFilePath = "reports/r1.pdf"
-        }, onUnitOfWorkComplete: false);
-        await bus.PublishAsync(new StudyAssignmentChangedDistributedEventEto
+        });
+        await _fixture.PublishAsync(new StudyAssignmentChangedDistributedEventEto
         {
             StudyUid = item.StudyUid, AccessionNumber = item.AccessionNumber, IsAssigned = true, FirstAssignedUserId = radiologist
-        }, onUnitOfWorkComplete: false);
-        await bus.PublishAsync(new StudySuspensionChangedDistributedEventEto
+        });
+        await _fixture.PublishAsync(new StudySuspensionChangedDistributedEventEto
         {
             StudyUid = item.StudyUid, AccessionNumber = item.AccessionNumber, IsSuspended = true
-        }, onUnitOfWorkComplete: false);
+        });
 
         var changed = await WorklistItemAsync();
         Assert.Equal(StudyStatus.Reported, changed.StudyStatus);
