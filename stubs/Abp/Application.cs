@@ -230,7 +230,8 @@ namespace Volo.Abp.ObjectMapping
 {
     public interface IObjectMapper
     {
-        TDestination Map<TSource, TDestination>(TSource source);    }
+        TDestination Map<TSource, TDestination>(TSource source);
+    }
 }
 
 namespace Volo.Abp.Application.Services

@@ -245,7 +245,8 @@ namespace Volo.Abp.AutoMapper
             _mapper = mapper;
         }
 
-        public TDestination Map<TSource, TDestination>(TSource source) => _mapper.Map<TSource, TDestination>(source);    }
+        public TDestination Map<TSource, TDestination>(TSource source) => _mapper.Map<TSource, TDestination>(source);
+    }
 
     public class AbpAutoMapperModule : AbpModule
     {
