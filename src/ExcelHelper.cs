@@ -1,4 +1,5 @@
 using Melteria.Masterdata;
+using Melteria.Shared.Common;
 using Microsoft.Extensions.Localization;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
@@ -8,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Volo.Abp.Application.Dtos;
 
 /// <summary>
 /// Extension helpers that write lists to .xlsx with NPOI and read the first sheet of an uploaded
@@ -158,6 +161,32 @@ public static class ExcelHelper
             CreateDataCells(data, properties, i, row);
         }
     }
+
+    /// <summary>
+    /// Reads every row of a list for an export, one page of the largest allowed size at a time, so
+    /// the shared page cap stays as it is.
+    /// </summary>
+    public static async Task<List<T>> GetAllPagesAsync<T>(this PagedResultRequestDto input, Func<Task<ResultDto<PagedResultDto<T>>>> getPage)
+    {
+        input.MaxResultCount = LimitedResultRequestDto.MaxMaxResultCount;
+        input.SkipCount = 0;
+        var items = new List<T>();
+        PagedResultDto<T> page;
+        do
+        {
+            page = (await getPage()).Value;
+            items.AddRange(page.Items);
+            input.SkipCount += input.MaxResultCount;
+        } while (input.SkipCount < page.TotalCount);
+        return items;
+    }
+
+    /// <summary>
+    /// Opens an export's temporary file for the caller to stream; the file is deleted when the
+    /// stream is closed.
+    /// </summary>
+    public static FileStream OpenTemporaryFile(string filePath) =>
+        new(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
     private static string GetCellReference(int rowIndex, int colIndex)
     {

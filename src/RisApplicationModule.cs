@@ -211,26 +211,19 @@ public abstract class RisAppService<T, TDto> : ApplicationService
     }
 
     /// <summary>
-    /// Runs the normal list query without a page limit and writes the rows to a temporary xlsx
-    /// file.
+    /// Runs the normal list query page by page over the whole list and writes the rows to a
+    /// temporary xlsx file.
     /// </summary>
     public virtual async Task<IRemoteStreamContent> ExportAsync(T input)
     {
-        // Raises the global page cap so the whole list comes back; it is a static shared by every
-        // request while it is raised.
-        LimitedResultRequestDto.MaxMaxResultCount = int.MaxValue;
-        input.MaxResultCount = int.MaxValue;
-        input.SkipCount = 0;
-        var results = await GetListAsync(input);
-
-        var data = results.Value;
-        // Puts the cap back to 1000 after the query.
-        LimitedResultRequestDto.MaxMaxResultCount = 1000;
+        // Reads every page at the shared page cap, which stays as it is for other requests.
+        var items = await input.GetAllPagesAsync(() => GetListAsync(input));
         // A new GUID file name keeps concurrent exports from overwriting each other.
         string filePath = Path.GetTempPath() + Guid.NewGuid() + ".xlsx";
 
-        ExcelHelper.ExportListToExcel(data.Items, Localizer, filePath, ExcludedColumns);
-        // The file is opened for the caller to stream; the client receives it as "data.xlsx".
-        return new RemoteStreamContent(new FileStream(filePath, FileMode.Open), "data.xlsx");
+        ExcelHelper.ExportListToExcel(items, Localizer, filePath, ExcludedColumns);
+        // The file is opened for the caller to stream and deleted when the stream is closed; the
+        // client receives it as "data.xlsx".
+        return new RemoteStreamContent(ExcelHelper.OpenTemporaryFile(filePath), "data.xlsx");
     }
 }

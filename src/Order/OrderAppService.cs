@@ -578,16 +578,9 @@ public class OrderAppService : ApplicationService, IOrderAppService
 
     public async Task<IRemoteStreamContent> ExportServiceDirAsync(OrderGetListDto input)
     {
-        // MaxMaxResultCount is a static limit shared across the process. It is raised so the paged
-        // query returns every row, then set to 1000 again after the query.
-        LimitedResultRequestDto.MaxMaxResultCount = int.MaxValue;
-        input.MaxResultCount = int.MaxValue;
-        // SkipCount is reset so the export always starts at the first row, whatever page the
-        // screen was on.
-        input.SkipCount = 0;
-        var getListResult = await GetListWithDetailsAsync(input);
-        var data = getListResult.Value;
-        LimitedResultRequestDto.MaxMaxResultCount = 1000;
+        // Every page is read at the shared page cap (MaxMaxResultCount), which stays as it is for
+        // other requests. The export always starts at the first row, whatever page the screen was on.
+        var items = await input.GetAllPagesAsync(() => GetListWithDetailsAsync(input));
 
         var tempPath = Path.GetTempPath();
         var guid = Guid.NewGuid();
@@ -596,7 +589,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
         var fileName = tempPath + guid + ".xlsx";
 
         ExcelHelper.ExportListToExcel(
-            data.Items,
+            items,
             Localizer,
             fileName, [
                 "Id", "OrderId", "StartDate", "EndDate"
@@ -604,33 +597,28 @@ public class OrderAppService : ApplicationService, IOrderAppService
         );
 
         // The stream is handed to RemoteStreamContent and not disposed here. The caller that
-        // writes the response owns it.
-        Stream dataStream = new FileStream(fileName, FileMode.Open);
+        // writes the response owns it; closing it deletes the file.
+        Stream dataStream = ExcelHelper.OpenTemporaryFile(fileName);
         var remoteStreamContent = new RemoteStreamContent(dataStream, "data.xlsx");
         return remoteStreamContent;
     }
     public async Task<IRemoteStreamContent> ExportTechnicianScreenAsync(OrderGetListDto input)
     {
-        LimitedResultRequestDto.MaxMaxResultCount = int.MaxValue;
-        input.MaxResultCount = int.MaxValue;
-        input.SkipCount = 0;
-        var getListResult = await TechnicianOrdersFilteredDetailsQuery(input);
-        var data = getListResult.Value;
-        LimitedResultRequestDto.MaxMaxResultCount = 1000;
+        var items = await input.GetAllPagesAsync(() => TechnicianOrdersFilteredDetailsQuery(input));
 
         var tempPath = Path.GetTempPath();
         var guid = Guid.NewGuid();
         var fileName = tempPath + guid + ".xlsx";
 
         ExcelHelper.ExportListToExcel(
-            data.Items,
+            items,
             Localizer,
             fileName, [
                 "Id", "OrderId"
             ]
         );
 
-        Stream dataStream = new FileStream(fileName, FileMode.Open);
+        Stream dataStream = ExcelHelper.OpenTemporaryFile(fileName);
         // The download name carries the UTC time of the export, for example
         // TechnicianScreen_20240101_093000.xlsx.
         var remoteStreamContent = new RemoteStreamContent(dataStream, $"TechnicianScreen_{DateTime.UtcNow:yyyyMMdd_HHmmss}.xlsx");

@@ -184,17 +184,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<IRemoteStreamContent> ExportWorkListDirAsync(WorkListGetListDto input)
     {
-        // MaxMaxResultCount is static, so raising it changes the paging cap for every request in
-        // the process until it is set back. If GetWorkListListAsync throws, the reset to 1000
-        // never runs.
-        PagedResultRequestDto.MaxMaxResultCount = int.MaxValue;
-        input.MaxResultCount = int.MaxValue;
-        input.SkipCount = 0;
-        var data = (await GetWorkListListAsync(input)).Value;
+        // MaxMaxResultCount is static and shared by every request, so the whole list is read page
+        // by page at that cap instead of raising it.
+        var items = await input.GetAllPagesAsync(() => GetWorkListListAsync(input));
 
-        // The cap goes back to 1000 only after the query finishes, which keeps the full-range
-        // export within the raised limit while it runs.
-        PagedResultRequestDto.MaxMaxResultCount = 1000;
         // The temporary file name is a fresh Guid, so concurrent exports don't overwrite each
         // other's files.
         var fileName = Path.GetTempPath() + Guid.NewGuid() + ".xlsx";
@@ -204,11 +197,11 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
             nameof(WorkListDirDto.StudyUid),
             nameof(WorkListDirDto.AccessionNumber)
         };
-        ExcelHelper.ExportListToExcel(data.Items, Localizer, fileName, exportFields);
+        ExcelHelper.ExportListToExcel(items, Localizer, fileName, exportFields);
 
         // The stream is opened on the temp file and handed to the caller, and the caller's
-        // disposal closes it. Nothing here deletes the file afterwards.
-        Stream dataStream = new FileStream(fileName, FileMode.Open);
+        // disposal closes it, which deletes the file.
+        Stream dataStream = ExcelHelper.OpenTemporaryFile(fileName);
         return new RemoteStreamContent(dataStream, "data.xlsx");
 
     }

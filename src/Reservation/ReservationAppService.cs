@@ -641,17 +641,13 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
     public async Task<IRemoteStreamContent> ExportReservationsAsync(ReservationGetListDto input)
     {
 
-        LimitedResultRequestDto.MaxMaxResultCount = int.MaxValue;
-        input.MaxResultCount = int.MaxValue;
-        input.SkipCount = 0;
-
-        var data = (await GetListAsync(input)).Value;
+        var items = await input.GetAllPagesAsync(() => GetListAsync(input));
 
         string fileName = Path.GetTempPath() + Guid.NewGuid().ToString() + ".xlsx";
 
-        data.Items.SelectMany(r => r.ToReservationExportDto(Localizer)).ToList().ExportListToExcel(Localizer, fileName);
+        items.SelectMany(r => r.ToReservationExportDto(Localizer)).ToList().ExportListToExcel(Localizer, fileName);
 
-        var dataStream = new FileStream(fileName, FileMode.Open);
+        var dataStream = ExcelHelper.OpenTemporaryFile(fileName);
 
         return new RemoteStreamContent(dataStream, "Reservations.xlsx");
     }

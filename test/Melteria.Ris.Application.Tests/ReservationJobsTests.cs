@@ -139,13 +139,18 @@ public class ReservationJobsTests : IClassFixture<RisTestFixture>
 
         var file = await _fixture.ReservationAsync(s => s.ExportReservationsAsync(new ReservationGetListDto { Ids = new() { reservation.Id } }));
 
-        using var stream = file.GetStream();
+        var stream = (FileStream)file.GetStream();
         var sheet = new XSSFWorkbook(stream).GetSheetAt(0);
         Assert.Equal("Reservations.xlsx", file.FileName);
         Assert.Equal(1, sheet.LastRowNum);
         Assert.Contains(sheet.GetRow(1).Cells, c => c.ToString() == reservation.Code);
         Assert.Contains(sheet.GetRow(1).Cells, c => c.ToString() == "CT Abdomen with contrast");
         Assert.Contains(sheet.GetRow(1).Cells, c => c.ToString() == "Pending");
+
+        // The shared page cap is left as it was, and the temporary file goes with its stream.
+        Assert.Equal(1000, Volo.Abp.Application.Dtos.LimitedResultRequestDto.MaxMaxResultCount);
+        stream.Dispose();
+        Assert.False(File.Exists(stream.Name));
     }
 
     [Fact]

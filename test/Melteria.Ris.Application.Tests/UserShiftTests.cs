@@ -1,6 +1,8 @@
 using AbpEx.GeneralLedger;
 using Melteria.Ris.Enums;
 using Melteria.Ris.UserShift;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Domain.Repositories;
 using Xunit;
 using static Melteria.Ris.RisScenario;
 
@@ -39,5 +41,18 @@ public class UserShiftTests : IClassFixture<RisTestFixture>
         var export = await CallAsync(s => s.ExportAsync(new UserShiftGetListDto { SkipCount = 2 }), supervisor);
         using var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(export.GetStream());
         Assert.Equal("Closed", workbook.GetSheetAt(0).GetRow(1).GetCell(2).StringCellValue);
+
+        // A list longer than one page exports every row.
+        var userId = Guid.NewGuid();
+        await _fixture.WithUnitOfWorkAsync(async services =>
+        {
+            await services.GetRequiredService<IRepository<UserShiftEntity, Guid>>()
+                .InsertManyAsync(Enumerable.Range(0, 1001).Select(i => new UserShiftEntity(Guid.NewGuid(), userId, new DateTime(2026, 1, 1).AddHours(i))));
+            return userId;
+        });
+
+        var longExport = await CallAsync(s => s.ExportAsync(new UserShiftGetListDto { UserId = userId }));
+        using var longWorkbook = new NPOI.XSSF.UserModel.XSSFWorkbook(longExport.GetStream());
+        Assert.Equal(1001, longWorkbook.GetSheetAt(0).LastRowNum);
     }
 }
