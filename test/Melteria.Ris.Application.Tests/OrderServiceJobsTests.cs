@@ -1,12 +1,15 @@
 using Melteria.DistributedEventArgs;
 using Melteria.Ris.DistributedEventArgs;
 using Melteria.Ris.Enums;
+using Melteria.Ris.LocalEventArgs;
 using Melteria.Ris.Order;
+using Melteria.Ris.Order.Etos;
 using Melteria.Ris.OrderService;
 using Melteria.Ris.Shared;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NPOI.XSSF.UserModel;
+using Volo.Abp.EventBus.Local;
 using Xunit;
 using static Melteria.Ris.RisScenario;
 
@@ -128,6 +131,11 @@ public class OrderServiceJobsTests : IClassFixture<RisTestFixture>
         Assert.Equal((DrKarim, true, true), (service.PerformingPhysicianId, service.Stat, service.IsAuthorized));
         var reread = (await _fixture.OrderAsync(s => s.GetAsync(order.Id))).Ok();
         Assert.Equal((true, false), (reread.UrgentRequest, reread.PendingApproval));
+
+        // For an order that is gone the handlers log and stop.
+        var bus = _fixture.Services.GetRequiredService<ILocalEventBus>();
+        await bus.PublishAsync(new OrderServiceStatChangedLocalEto { OrderId = Guid.NewGuid(), OrderServiceId = chest }, onUnitOfWorkComplete: false);
+        await bus.PublishAsync(new OrderServiceAuthorizedLocalEto { OrderId = Guid.NewGuid(), OrderServiceId = chest }, onUnitOfWorkComplete: false);
     }
 
     [Fact]
@@ -138,9 +146,12 @@ public class OrderServiceJobsTests : IClassFixture<RisTestFixture>
         Task<OrderServiceDirDto> DirectoryLineAsync() => _fixture.OrderAsync(async s =>
             (await s.GetListWithDetailsAsync(new OrderGetListDto { OrderCode = order.Code, MaxResultCount = 10 })).Ok().Items.Single());
 
+        var performed = _fixture.Services.GetRequiredService<PublishedEvents>();
         Assert.True((await _fixture.OrderServiceAsync(s => s.UpdateOrderServiceStartProcedureAsync(chest))).Ok());
         Assert.NotNull((await WorklistItemAsync(chest)).StartDateTime);
+        Assert.DoesNotContain(performed.Of<OrderServicePerformedEto>(), e => e.OrderServiceId == chest);
         Assert.True((await _fixture.OrderServiceAsync(s => s.UpdateOrderServiceEndProcedureAsync(chest))).Ok());
+        Assert.Single(performed.Of<OrderServicePerformedEto>(), e => e.OrderServiceId == chest);
         var ended = await DirectoryLineAsync();
         Assert.True(ended.StartDate <= ended.EndDate);
 

@@ -37,7 +37,10 @@ public class OrderServiceAuthorizedLocalEventHandler :
         Result<IQueryable<OrderServiceEntity>> orderServicesQuerable = await OrderServiceManager.GetQueryableAsync();
 
         if (orderServicesQuerable.IsFailed)
+        {
             Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderServiceAuthorizedLocalEventHandler));
+            return;
+        }
 
         //for each service in order, check if service not preauthorized or preauthorized and authorized by user 
         // if all service are ok then change pendingApproval status
@@ -54,7 +57,10 @@ public class OrderServiceAuthorizedLocalEventHandler :
         Result<OrderEntity> orderEntityResult = await OrderManager.GetAsync(eventData.OrderId);
 
         if (orderEntityResult.IsFailed)
+        {
             Logger.LogCritical("Faild to get order entity {order}", nameof(OrderServiceAuthorizedLocalEventHandler));
+            return;
+        }
 
         OrderEntity orderEntity = orderEntityResult.Value;
 

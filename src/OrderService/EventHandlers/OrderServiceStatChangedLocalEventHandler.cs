@@ -37,7 +37,10 @@ public class OrderServiceStatChangedLocalEventHandler :
         Result<IQueryable<OrderServiceEntity>> orderServicesQuerable = await OrderServiceManager.GetQueryableAsync();
 
         if (orderServicesQuerable.IsFailed)
+        {
             Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderServiceStatChangedLocalEventHandler));
+            return;
+        }
 
         // if any service in order is stat then the order is an urgent request
         var anyServiceStat = orderServicesQuerable.Value.Where(x => x.Order.OrderId == eventData.OrderId)
@@ -46,7 +49,10 @@ public class OrderServiceStatChangedLocalEventHandler :
         Result<OrderEntity> orderEntityResult = await OrderManager.GetAsync(eventData.OrderId);
 
         if (orderEntityResult.IsFailed)
+        {
             Logger.LogCritical("Faild to get order entity {order}", nameof(OrderServiceStatChangedLocalEventHandler));
+            return;
+        }
 
         OrderEntity orderEntity = orderEntityResult.Value;
 

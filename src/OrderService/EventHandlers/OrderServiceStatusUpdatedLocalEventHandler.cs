@@ -95,9 +95,9 @@ public class OrderServiceStatusUpdatedLocalEventHandler :
         // Step 6: Publish OrderServicePerformedEto only when the service moves from a status
         // below the threshold (or from cancelled) into a non-cancelled status at or above it.
         bool crossedIntoPerformed =
-            eventData.NewStatus >= OrderServiceStatusEnum.AvailableForSchedule
+            eventData.NewStatus >= OrderServiceStatusEnum.Performed
             && eventData.NewStatus != OrderServiceStatusEnum.ServiceCancelled
-            && (eventData.PreviousStatus < OrderServiceStatusEnum.AvailableForSchedule
+            && (eventData.PreviousStatus < OrderServiceStatusEnum.Performed
                 || eventData.PreviousStatus == OrderServiceStatusEnum.ServiceCancelled);
 
         if (crossedIntoPerformed)
