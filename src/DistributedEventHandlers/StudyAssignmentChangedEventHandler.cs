@@ -2,6 +2,7 @@ using Melteria.DistributedEventArgs;
 using Melteria.Ris.OrderService;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
+using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Uow;
 
@@ -36,8 +37,10 @@ namespace Melteria.Ris.DistributedEventHandlers
             var result = await orderServiceManager.UpdateWorklistAssignmentAsync(eventData.StudyUid, eventData.AccessionNumber, eventData.IsAssigned, eventData.FirstAssignedUserId,
                 eventData.SecondAssignedUserId, eventData.ThirdAssignedUserId);
 
-            // Only success is logged; a failed result is neither logged nor thrown here, so the
-            // event is treated as handled.
+            // A failure is thrown, so the unit of work rolls back and the bus sees it.
+            if (result.IsFailed)
+                throw new UserFriendlyException(string.Join(", ", result.Errors));
+
             if (result.IsSuccess)
                 Logger.LogInformation("Worklist Study Assignment updated Successfully, Service: {service}, Method: {method}", nameof(StudyAssignmentChangedEventHandler), nameof(HandleEventAsync));
 

@@ -3,6 +3,7 @@ using Melteria.Ris.OrderService;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Uow;
 
@@ -36,8 +37,10 @@ namespace Melteria.Ris.DistributedEventHandlers
             //Update Workorder Status
             var result = await orderServiceManager.UpdateWorklistStudyStatusAsync(eventData.StudyUid, eventData.AccessionNumber, eventData.StudyStatus, eventData.ReportFilePath);
 
-            // Only success is logged; a failed result is neither logged nor thrown, so the event
-            // still completes.
+            // A failure is thrown, so the unit of work rolls back and the bus sees it.
+            if (result.IsFailed)
+                throw new UserFriendlyException(string.Join(", ", result.Errors));
+
             if (result.IsSuccess)
                 Logger.LogInformation("Worklist Study Status updated Successfully, Service: {service}, Method: {method}", nameof(StudyStatusUpdatedEventHandler), nameof(HandleEventAsync));
 

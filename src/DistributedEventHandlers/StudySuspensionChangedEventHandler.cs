@@ -2,6 +2,7 @@ using Melteria.DistributedEventArgs;
 using Melteria.Ris.OrderService;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
+using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Uow;
 
@@ -33,8 +34,10 @@ namespace Melteria.Ris.DistributedEventHandlers
 
             //Update Workorder Suspension
             var result = await orderServiceManager.UpdateWorklistSuspensionAsync(eventData.StudyUid, eventData.AccessionNumber, eventData.IsSuspended);
-            // Only success is logged; a failed result is dropped silently and the event counts as
-            // processed.
+            // A failure is thrown, so the unit of work rolls back and the bus sees it.
+            if (result.IsFailed)
+                throw new UserFriendlyException(string.Join(", ", result.Errors));
+
             if (result.IsSuccess)
                 Logger.LogInformation("Worklist Study Suspension updated Successfully, Service: {service}, Method: {method}", nameof(StudySuspensionChangedEventHandler), nameof(HandleEventAsync));
 

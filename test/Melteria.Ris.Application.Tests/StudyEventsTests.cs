@@ -1,6 +1,9 @@
 using Melteria.DistributedEventArgs;
+using Melteria.Ris.DistributedEventHandlers;
 using Melteria.Ris.OrderService;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp;
+using Volo.Abp.EventBus.Distributed;
 using Xunit;
 using static Melteria.Ris.RisScenario;
 
@@ -45,5 +48,19 @@ public class StudyEventsTests : IClassFixture<RisTestFixture>
         Assert.True(changed.IsAssigned);
         Assert.Equal(radiologist, changed.AssignedUserId);
         Assert.True(changed.IsSuspended);
+    }
+
+    [Fact]
+    public async Task Study_events_for_a_study_the_worklist_does_not_hold_fail_so_the_bus_can_retry()
+    {
+        Task HandleAsync<T>(Type handler, T eto) => _fixture.WithUnitOfWorkAsync(async sp =>
+        {
+            await ((IDistributedEventHandler<T>)sp.GetRequiredService(handler)).HandleEventAsync(eto);
+            return true;
+        });
+
+        await Assert.ThrowsAsync<UserFriendlyException>(() => HandleAsync(typeof(StudyStatusUpdatedEventHandler), new StudyStatusUpdatedDistributedEventEto { StudyUid = "9.9", AccessionNumber = "NONE", StudyStatus = StudyStatus.Reported }));
+        await Assert.ThrowsAsync<UserFriendlyException>(() => HandleAsync(typeof(StudyAssignmentChangedEventHandler), new StudyAssignmentChangedDistributedEventEto { StudyUid = "9.9", AccessionNumber = "NONE", IsAssigned = true }));
+        await Assert.ThrowsAsync<UserFriendlyException>(() => HandleAsync(typeof(StudySuspensionChangedEventHandler), new StudySuspensionChangedDistributedEventEto { StudyUid = "9.9", AccessionNumber = "NONE", IsSuspended = true }));
     }
 }
