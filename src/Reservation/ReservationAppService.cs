@@ -67,7 +67,10 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
     public async Task<ResultDto<ReservationDto>> GetAsync(Guid id)
     {
-        var entity = (await ReservationManager.GetAsync(id)).Value;
+        var entityResult = await ReservationManager.GetAsync(id);
+        if (entityResult.IsFailed)
+            return Result.Fail<ReservationDto>(entityResult.Errors).ToResultDto();
+        var entity = entityResult.Value;
 
         if (entity.CreatorId == null && entity.LastModifierId == null)
             return Result.Ok(entity.ToReservationDto()).ToResultDto();
@@ -190,7 +193,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
             var updatedService = service with
             {
-                ProviderInactiveNotice = provider.InactiveNotice,
+                ProviderInactiveNotice = !provider.IsActive ? provider.InactiveNotice : null,
                 CoveragePlanSuspensionNotes = !string.IsNullOrEmpty(coveragePlan.SuspensionReason) ? coveragePlan.SuspensionReason : null,
                 Preparation = preparation
             };
@@ -209,8 +212,10 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
 
         var workingHoursResult = await RoomAppService.HasAnyOpenRoomsInBranchesAsync(BranchRoomsDictionary, input.ReservationDate).ConfigureAwait(false);
-        if (workingHoursResult.IsFailed || !workingHoursResult.Value)
+        if (workingHoursResult.IsFailed)
             return Result.Fail<List<ReservationDto>>(workingHoursResult.Errors).ToResultDto();
+        if (!workingHoursResult.Value)
+            return Result.Fail<List<ReservationDto>>("No listed room is open at the reservation date").ToResultDto();
 
         // Scheduling guard
         var scheduleGuardResult = await ScheduleGuard.EvaluateAsync(new ScheduleGuardInput
@@ -540,7 +545,10 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         var result = await ReservationManager.CancelAsync(reservation, cancellationReason);
 
         if (result.IsFailed)
+        {
+            await UnitOfWorkManager.Current.RollbackAsync();
             return Result.Fail<ReservationDto>(result.Errors).ToResultDto();
+        }
 
         return Result.Ok(result.Value.ToReservationDto()).ToResultDto();
     }
@@ -567,6 +575,8 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
     public async Task<ResultDto<Dictionary<Guid, List<Guid>>>> GetPatientReservedServicesInSameBranchIdsAsync(Guid patientId, Guid reservationId)
     {
         var reservation = await ReservationManager.GetAsync(reservationId);
+        if (reservation.IsFailed)
+            return Result.Fail<Dictionary<Guid, List<Guid>>>(reservation.Errors).ToResultDto();
         var queryable = await ReservationManager.GetQueryableWithDetailsAsync();
         var result = queryable.Value
             .Where(r => r.Status != ReservationStatusEnum.Cancelled &&
@@ -588,6 +598,8 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
     public async Task<ResultDto<Dictionary<Guid, List<Guid>>>> GetPatientReservedServicesInSameBranchIdsForConfirmationAsync(Guid patientId, Guid reservationId)
     {
         var reservation = await ReservationManager.GetAsync(reservationId);
+        if (reservation.IsFailed)
+            return Result.Fail<Dictionary<Guid, List<Guid>>>(reservation.Errors).ToResultDto();
         var queryable = await ReservationManager.GetQueryableWithDetailsAsync();
         var result = queryable.Value
             .Where(r => r.Status != ReservationStatusEnum.Cancelled &&
@@ -612,6 +624,8 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
     List<Guid> serviceIds)
     {
         var reservation = await ReservationManager.GetAsync(reservationId);
+        if (reservation.IsFailed)
+            return Result.Fail<List<DuplicateReservationServiceDto>>(reservation.Errors).ToResultDto();
         var queryable = await ReservationManager.GetQueryableWithDetailsAsync();
 
         var dayStart = reservation.Value.ReservationDate.Date;

@@ -101,12 +101,15 @@ public class ReservationJobsTests : IClassFixture<RisTestFixture>
         (input.DownpaymentAmount, input.DownpaymentPaymentMethod) = (300, PaymentMethodEnum.Cash);
         var reservation = (await _fixture.ReservationAsync(s => s.CreateAsync(input))).Ok().Single();
 
-        var cancelled = (await _fixture.ReservationAsync(s => s.CancelWithRefundAsync(reservation.Id, new CancelWithRefundDto
-        {
-            CancellationReason = PatientCalled, RefundAmount = 200, RefundPaymentMethod = PaymentMethodEnum.Cash
-        }))).Ok();
+        Task<ResultDto<ReservationDto>> CancelWithRefundAsync(decimal amount) => _fixture.ReservationAsync(s => s.CancelWithRefundAsync(reservation.Id,
+            new CancelWithRefundDto { CancellationReason = PatientCalled, RefundAmount = amount, RefundPaymentMethod = PaymentMethodEnum.Cash }));
+        var cancelled = (await CancelWithRefundAsync(200)).Ok();
 
         Assert.Equal(ReservationStatusEnum.Cancelled, cancelled.Status);
+        Assert.Equal(100, Assert.Single((await _fixture.ReservationAsync(s => s.GetDownpaymentsAsync(reservation.Id))).Ok()).Amount);
+
+        // A cancellation that fails refunds nothing.
+        Assert.EndsWith("is already cancelled.", (await CancelWithRefundAsync(50)).Errors.Single().Message);
         Assert.Equal(100, Assert.Single((await _fixture.ReservationAsync(s => s.GetDownpaymentsAsync(reservation.Id))).Ok()).Amount);
     }
 
