@@ -248,7 +248,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         var coveragePlan = await CachedMasterdata.GetCoveragePlanAsync(input.CoveragePlanId);
 
         var provider = await CachedMasterdata.GetProviderAsync(input.ProviderId);
-        input.ProviderInactiveNotice = provider.InactiveNotice;
+        input.ProviderInactiveNotice = !provider.IsActive ? provider.InactiveNotice : null;
         // An empty suspension reason becomes null, so "no suspension" has a single representation.
         input.CoveragePlanSuspensionNotes = !string.IsNullOrEmpty(coveragePlan.SuspensionReason) ? coveragePlan.SuspensionReason : null;
 
@@ -258,7 +258,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         var createScheduledDate = orderEntity.OrderDate;
         if (input.ReservationId is { } reservationId)
         {
-            var linkedReservation = (await ReservationManager.GetAsync(reservationId)).Value;
+            var linkedReservation = (await ReservationManager.GetAsync(reservationId)).ValueOrDefault;
             if (linkedReservation is not null)
                 createScheduledDate = linkedReservation.ReservationDate;
         }
@@ -349,7 +349,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
             var scheduledDate = orderServiceEntity.StartProcedureDate ?? DateTime.Now;
             if (orderServiceEntity.ReservationId is { } reservationId)
             {
-                var linkedReservation = (await ReservationManager.GetAsync(reservationId)).Value;
+                var linkedReservation = (await ReservationManager.GetAsync(reservationId)).ValueOrDefault;
                 if (linkedReservation is not null)
                     scheduledDate = linkedReservation.ReservationDate;
             }
@@ -410,7 +410,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         var scheduledDate = orderServiceEntity.StartProcedureDate ?? DateTime.Now;
         if (orderServiceEntity.ReservationId is { } reservationId)
         {
-            var reservation = (await ReservationManager.GetAsync(reservationId)).Value;
+            var reservation = (await ReservationManager.GetAsync(reservationId)).ValueOrDefault;
             if (reservation is not null)
                 scheduledDate = reservation.ReservationDate;
         }
@@ -509,7 +509,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
     public async Task<ResultDto<bool>> UpdateOrderServiceStartProcedureAsync(Guid id)
     {
         // Any exception from starting the procedure gets the same StartProcedureBefore message as
-        // a false result, and the exception details are not returned or logged.
+        // a false result; the exception is logged, not returned.
         try
         {
             var entity = await OrderServiceManager.UpdateOrderServiceStartProcedureAsync(id);
@@ -523,8 +523,9 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
             var errorMessage = Localizer["StartProcedureBefore"];
             return Result.Fail<bool>(errorMessage).ToResultDto();
         }
-        catch (Exception )
+        catch (Exception ex)
         {
+            Logger.LogError(ex, "Failed to start the procedure of order service {id}", id);
             var errorMessage = Localizer["StartProcedureBefore"];
             return Result.Fail<bool>(errorMessage).ToResultDto();
         }

@@ -52,8 +52,8 @@ namespace Melteria.Ris.ScheduleEnforcement
             // Under clinic time (not the server zone) so a branch configured in a
             // different timezone gates against its own wall-clock Day/Start/End.
             var clinicTime = _clinicClock.ToClinicTime(input.DateTime);
-            // Day, time and hour come from clinic time, but the reservation counts below are
-            // queried with the raw input DateTime.
+            // Day, time and hour come from clinic time; the reservation counts below take the raw
+            // input DateTime, which the reservation manager maps to its clinic day itself.
             var day = (byte)clinicTime.DayOfWeek;
             var time = clinicTime.TimeOfDay;
             var hour = clinicTime.Hour;
