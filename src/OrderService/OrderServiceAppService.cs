@@ -67,9 +67,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto<OrderServiceDto>> GetAsync(Guid id)
     {
-        // Value on a failed FluentResults result throws, so a missing id surfaces as an exception
-        // rather than a failed ResultDto.
+        // A missing id comes back as a failed ResultDto.
         var orderServiceResult = await OrderServiceManager.GetAsync(id);
+        if (orderServiceResult.IsFailed)
+            return Result.Fail<OrderServiceDto>(orderServiceResult.Errors).ToResultDto();
         var orderService = orderServiceResult.Value;
         var result = Result.Ok(OrderServiceMapper.ToOrderServiceDto(orderService));
         return result.ToResultDto();
@@ -208,7 +209,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto<List<CreateOrderServiceDto>>> GetOrderServicesAsync(Guid orderId)
     {
-        var orderItemLines = (await OrderManager.GetOrderOrderServiceLineItemsAsync(orderId)).Value;
+        var orderItemLinesResult = await OrderManager.GetOrderOrderServiceLineItemsAsync(orderId);
+        if (orderItemLinesResult.IsFailed)
+            return Result.Fail<List<CreateOrderServiceDto>>(orderItemLinesResult.Errors).ToResultDto();
+        var orderItemLines = orderItemLinesResult.Value;
         var query = (await OrderServiceManager.GetQueryableAsync()).Value;
         var servicesQuery = query.Where(s => s.Order.OrderId == orderId);
         var services = await servicesQuery.ToListAsync();
@@ -231,7 +235,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         var modality = await CachedMasterdata.GetModalityAsync(input.ModalityId);
         var serviceDetails = await CachedMasterdata.GetServiceAsync(input.ServiceId);
 
-        var orderEntity = (await OrderManager.GetAsync(input.OrderId)).Value;
+        var orderEntityResult = await OrderManager.GetAsync(input.OrderId);
+        if (orderEntityResult.IsFailed)
+            return Result.Fail<OrderServiceDto>(orderEntityResult.Errors).ToResultDto();
+        var orderEntity = orderEntityResult.Value;
         // The patient's id, name and code are always overwritten from the order, so values the
         // client sends for them are ignored.
         input.PatientId = orderEntity.Patient.Id;
@@ -327,7 +334,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto<OrderServiceDto>> UpdateAsync(Guid id, UpdateOrderServiceDto input)
     {
-        var orderServiceEntity = (await OrderServiceManager.GetAsync(id)).Value;
+        var orderServiceResult = await OrderServiceManager.GetAsync(id);
+        if (orderServiceResult.IsFailed)
+            return Result.Fail<OrderServiceDto>(orderServiceResult.Errors).ToResultDto();
+        var orderServiceEntity = orderServiceResult.Value;
 
         // Check if performing physician is being updated
         var currentPerformerId = orderServiceEntity.PerformingPhysician?.PerformingPhysicianId;
@@ -381,7 +391,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto> ChangeStatusAsync(Guid id, OrderServiceStatusEnum status)
     {
-        var entity = (await OrderServiceManager.GetAsync(id)).Value;
+        var entityResult = await OrderServiceManager.GetAsync(id);
+        if (entityResult.IsFailed)
+            return Result.Fail(entityResult.Errors).ToResultDto();
+        var entity = entityResult.Value;
         // The status change is made on the tracked entity and saved when the unit of work
         // completes.
         entity.ChangeOrderServiceStatus(status);
@@ -399,7 +412,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto> AssignPerformingPhysicianAsync(AssignPerformingPhysicianDto assignPerformingPhysicianDto)
     {         
-        var orderServiceEntity = (await OrderServiceManager.GetAsync(assignPerformingPhysicianDto.OrderServiceId)).Value;
+        var orderServiceResult = await OrderServiceManager.GetAsync(assignPerformingPhysicianDto.OrderServiceId);
+        if (orderServiceResult.IsFailed)
+            return Result.Fail(orderServiceResult.Errors).ToResultDto();
+        var orderServiceEntity = orderServiceResult.Value;
         var scheduledDate = orderServiceEntity.StartProcedureDate ?? DateTime.Now;
         if (orderServiceEntity.ReservationId is { } reservationId)
         {
@@ -441,7 +457,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto> ChangePriorityAsync(Guid id, bool stat)
     {
-        var orderServiceEntity = (await OrderServiceManager.GetAsync(id)).Value;
+        var orderServiceResult = await OrderServiceManager.GetAsync(id);
+        if (orderServiceResult.IsFailed)
+            return Result.Fail(orderServiceResult.Errors).ToResultDto();
+        var orderServiceEntity = orderServiceResult.Value;
         orderServiceEntity.ChangePriority(stat);
 
         // With onUnitOfWorkComplete the event is sent only after the unit of work commits, so
@@ -461,7 +480,10 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto> AuthorizeAsync(Guid id)
     {
-        var orderServiceEntity = (await OrderServiceManager.GetAsync(id)).Value;
+        var orderServiceResult = await OrderServiceManager.GetAsync(id);
+        if (orderServiceResult.IsFailed)
+            return Result.Fail(orderServiceResult.Errors).ToResultDto();
+        var orderServiceEntity = orderServiceResult.Value;
         orderServiceEntity.Authorize();
 
         // Published after commit, like the stat event, so listeners only see an authorization that

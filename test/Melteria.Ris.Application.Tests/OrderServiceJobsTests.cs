@@ -226,6 +226,8 @@ public class OrderServiceJobsTests : IClassFixture<RisTestFixture>
 
         Assert.Contains("study uid or an accession number", noStudy.Errors.Single().Message);
         Assert.Equal("The order was not found.", noService.Errors.Single().Message);
+        Assert.True((await _fixture.OrderServiceAsync(s => s.GetAsync(Guid.NewGuid()))).IsFailed);
+        Assert.True((await _fixture.OrderServiceAsync(s => s.ChangePriorityAsync(Guid.NewGuid(), true))).IsFailed);
         await Assert.ThrowsAsync<ArgumentException>(() => _fixture.OrderServiceAsync(s => s.DownloadReportAsync("reports%2F..%2F..%2Fappsettings.json", "x")));
         await Assert.ThrowsAsync<ArgumentException>(() => _fixture.OrderServiceAsync(s => s.DownloadReportAsync(" ", "x")));
     }
