@@ -172,8 +172,8 @@ public class OrderLedgerAppService : ApplicationService
             }
         }
 
-        await _journalAppService.CreateAsync(journals);
-        return Result.Ok();
+        var result = await _journalAppService.CreateAsync(journals);
+        return result.IsSuccess ? Result.Ok() : Result.Fail(result.Errors);
     }
 
     public async Task<Result> CreateReservationDownpaymentJournalEntriesAsync(Guid reservationId,
@@ -207,9 +207,8 @@ public class OrderLedgerAppService : ApplicationService
             UserShiftId = payment.UserShiftId
         });
 
-        await _journalAppService.CreateAsync(journals);
-
-        return Result.Ok();
+        var result = await _journalAppService.CreateAsync(journals);
+        return result.IsSuccess ? Result.Ok() : Result.Fail(result.Errors);
     }
 
     /// <summary>
@@ -249,6 +248,8 @@ public class OrderLedgerAppService : ApplicationService
         {
             var uuids = allJournals.Value.Items.Select(x => x.Id).ToList();
             var res = await _journalAppService.ChangeStatusAsync(uuids, JournalStatusEnum.Voided);
+            if (res.IsFailed)
+                return Result.Fail(res.Errors);
         }
 
         return Result.Ok();
@@ -299,9 +300,8 @@ public class OrderLedgerAppService : ApplicationService
             RequestDate = DateTime.UtcNow,
             UserShiftId = userShiftId
         });
-        await _journalAppService.CreateAsync(journals);
-
-        return Result.Ok();
+        var result = await _journalAppService.CreateAsync(journals);
+        return result.IsSuccess ? Result.Ok() : Result.Fail(result.Errors);
     }
 
     /// <summary>
@@ -354,9 +354,8 @@ public class OrderLedgerAppService : ApplicationService
             }
         };
 
-        await _journalAppService.CreateAsync(journals);
-
-        return Result.Ok();
+        var result = await _journalAppService.CreateAsync(journals);
+        return result.IsSuccess ? Result.Ok() : Result.Fail(result.Errors);
     }
 
     //= NEW CANCELLATION BALANCING ===
@@ -398,11 +397,15 @@ public class OrderLedgerAppService : ApplicationService
             UserShiftId = userShiftId
         });
 
-        // Revenue account entry
+        // Revenue account entry, on the leg the sale credited (unearned revenue under deferral)
+        var deferRevenue = string.Equals(await SettingProvider.GetOrNullAsync("GeneralLedger.RevenueRecognitionMode"),
+            "Deferral", StringComparison.OrdinalIgnoreCase);
         createJournalDtos.Add(new CreateJournalDto
         {
             OrderId = order.Id,
-            AccountId = await GetAccountId("RevenueAccount", "Revenue", "Revenue"),
+            AccountId = deferRevenue
+                ? await GetAccountId("UnearnedRevenue", "UnearnedRevenue", "UnearnedRevenue")
+                : await GetAccountId("RevenueAccount", "Revenue", "Revenue"),
             TransactionType = TransactionTypeEnum.Debit,
             EntryType = EntryTypeEnum.Consultation,
             Credit = refundableAmountRemainig,
@@ -656,6 +659,8 @@ public class OrderLedgerAppService : ApplicationService
         {
             var uuids = allJournals.Value.Items.Select(x => x.Id).ToList();
             var res = await _journalAppService.ChangeStatusAsync(uuids, JournalStatusEnum.Voided);
+            if (res.IsFailed)
+                return Result.Fail(res.Errors);
         }    
         
         return Result.Ok();
