@@ -80,6 +80,8 @@ public class OrderAppService : ApplicationService, IOrderAppService
     public async Task<ResultDto<OrderDto>> GetAsync(Guid id)
     {
         var resultEntity = await OrderManager.GetAsync(id);
+        if (resultEntity.IsFailed)
+            return Result.Fail<OrderDto>(resultEntity.Errors).ToResultDto();
 
         var dto = OrderMapper.ToOrderDto(resultEntity.Value);
 
@@ -371,7 +373,12 @@ public class OrderAppService : ApplicationService, IOrderAppService
 
         // Money data is created before the claim events are published. Those events read
         // OrderMoney line items and call First on them, so they need a line item per service.
-        await CreateMoneyData(result.Value, input, serviceEntities, userShiftId);
+        var moneyResult = await CreateMoneyData(result.Value, input, serviceEntities, userShiftId);
+        if (moneyResult.IsFailed)
+        {
+            await UnitOfWorkManager.Current.RollbackAsync();
+            return Result.Fail<OrderDto>(moneyResult.Errors).ToResultDto();
+        }
 
         AddOrderLog(result.Value, OrderActionType.Create);
 
@@ -661,6 +668,11 @@ public class OrderAppService : ApplicationService, IOrderAppService
             // name throws and ends the request.
             var result = await OrderManager.AddOrderPayment(new Money(payment.Amount, Currency.Egp), orderEntity.Value, userShiftId,
                 (PaymentMethodEnum)Enum.Parse(typeof(PaymentMethodEnum), payment.Type, true), paymentType);
+            if (result.IsFailed)
+            {
+                await UnitOfWorkManager.Current.RollbackAsync();
+                return Result.Fail<OrderDto>(result.Errors).ToResultDto();
+            }
 
             orderPayments.Add(result.Value.Item2);
         }
@@ -668,7 +680,14 @@ public class OrderAppService : ApplicationService, IOrderAppService
         // Ledger entries are written only when the payments add up to more than zero. A zero total
         // still adds payment rows and a log entry but no journal entries.
         if (input.Payments.Sum(x => x.Amount) > 0)
-            await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreatePatientPaymentJournalEntries(orderPayments, true);
+        {
+            var journalResult = await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreatePatientPaymentJournalEntries(orderPayments, true);
+            if (journalResult.IsFailed)
+            {
+                await UnitOfWorkManager.Current.RollbackAsync();
+                return Result.Fail<OrderDto>(journalResult.Errors).ToResultDto();
+            }
+        }
 
         AddOrderLog(orderEntity.Value, OrderActionType.Pay);
 
@@ -1002,7 +1021,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
     /// then moves reservation payments onto the order, records the wizard's payments, and writes
     /// the journal entries.
     /// </summary>
-    private async Task CreateMoneyData(OrderEntity orderEntity, CreateUpdateOrderDto input, List<Ris.OrderService.OrderServiceEntity> services, Guid? userShiftId)
+    private async Task<Result> CreateMoneyData(OrderEntity orderEntity, CreateUpdateOrderDto input, List<Ris.OrderService.OrderServiceEntity> services, Guid? userShiftId)
     {
         var orderMoneyManager = LazyServiceProvider.LazyGetRequiredService<OrderMoneyManager>();
 
@@ -1106,13 +1125,15 @@ public class OrderAppService : ApplicationService, IOrderAppService
                 var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>();
                 foreach (var (transferredOrderPayment, sourceReservationPayment) in transferResult.Value.TransferredPairs)
                 {
-                    await orderLedgerAppService.CreateDownpaymentLinkageJournalEntriesAsync(
+                    var linkageResult = await orderLedgerAppService.CreateDownpaymentLinkageJournalEntriesAsync(
                         orderEntity.Id,
                         transferredOrderPayment,
                         orderEntity.Patient.Name,
                         orderEntity.Patient.Code,
                         orderEntity.Patient.Id,
                         sourceReservationPayment.ReservationId);
+                    if (linkageResult.IsFailed)
+                        return linkageResult;
                 }
             }
         }
@@ -1122,13 +1143,18 @@ public class OrderAppService : ApplicationService, IOrderAppService
         {
             var result = await OrderManager.AddOrderPayment(new Money(payment.Amount, Currency.Egp), orderEntity, userShiftId,
                 (PaymentMethodEnum)Enum.Parse(typeof(PaymentMethodEnum), payment.Type, true));
+            if (result.IsFailed)
+                return Result.Fail(result.Errors);
         }
 
         // Initial entries are written after all payments exist on the order. Patient-payment
         // entries follow only when the wizard payments add up to more than zero.
-        await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreateInitialJournalEntriesAsync(orderEntity.Id, userShiftId);
+        var journalResult = await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreateInitialJournalEntriesAsync(orderEntity.Id, userShiftId);
+        if (journalResult.IsFailed)
+            return journalResult;
         if (input.Payments.Sum(x => x.Amount) > 0)
-            await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreatePatientPaymentJournalEntries(orderEntity.OrderPayments);
+            return await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreatePatientPaymentJournalEntries(orderEntity.OrderPayments);
+        return Result.Ok();
     }
 
     /// <summary>
@@ -1491,7 +1517,12 @@ public class OrderAppService : ApplicationService, IOrderAppService
 
             // Create journal entries for the payment method change (not a refund)
             var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>();
-            await orderLedgerAppService.CreatePaymentMethodChangeJournalEntries(originalPayment, originalPaymentMethod, input.NewPaymentMethod, orderWithPayment, userShiftId);
+            var journalResult = await orderLedgerAppService.CreatePaymentMethodChangeJournalEntries(originalPayment, originalPaymentMethod, input.NewPaymentMethod, orderWithPayment, userShiftId);
+            if (journalResult.IsFailed)
+            {
+                await UnitOfWorkManager.Current.RollbackAsync();
+                return Result.Fail(journalResult.Errors).ToResultDto();
+            }
 
             // Log the action
             AddOrderLog(orderWithPayment, OrderActionType.Other, $"{originalPaymentMethod} -> {input.NewPaymentMethod}");
@@ -1501,7 +1532,8 @@ public class OrderAppService : ApplicationService, IOrderAppService
         catch (Exception ex)
         {
             // Any exception becomes a failed result carrying the exception message, rather than
-            // being thrown to the caller.
+            // being thrown to the caller; the changes made so far are rolled back.
+            await UnitOfWorkManager.Current.RollbackAsync();
             return Result.Fail($"Failed to change payment method: {ex.Message}").ToResultDto();
         }
     }
