@@ -38,17 +38,21 @@ public class OrderCancelledLocalEventHandler
     [UnitOfWork]
     public override async Task ProcessEventAsync(OrderCancelledLocalEto eventData, string tenantName)
     {
-        // A failed lookup is only logged; the method carries on, and orderEntity.Value is read
-        // later when building the cancellation reason.
         var orderEntity = await OrderManager.GetAsync(eventData.OrderId);
         if (orderEntity.IsFailed)
+        {
             Logger.LogCritical("Faild to get order entity {order}", nameof(OrderCancelledLocalEventHandler));
+            return;
+        }
 
         var orderServicesQuerable = await OrderServiceManager.GetQueryableAsync();
 
 
         if (orderServicesQuerable.IsFailed)
+        {
             Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderCancelledLocalEventHandler));
+            return;
+        }
 
         // Services already cancelled are filtered out, so a repeated cancel event passes only the
         // services that are still active.
@@ -60,13 +64,15 @@ public class OrderCancelledLocalEventHandler
             orderServices,
             OrderMapper.ToOrderServiceCancellationReasonValueObject(orderEntity.Value.CancellationReason));
 
-        // A failed cancel is only logged, and the reservations are still reset afterwards.
+        // A failed cancel is logged, and the reservations are then left as they are.
         if (cancelOrderServicesResult.IsFailed)
+        {
             Logger.LogCritical("Faild to cancel order services {service}", nameof(OrderCancelledLocalEventHandler));
+            return;
+        }
 
-        // Every selected service is assumed to have a reservation; a null ReservationId makes the
-        // null-forgiving Value access throw.
-        await ReservationManager.ResetOrderReservationsStatusAsync(orderServices.Select(x =>
+        // Services without a reservation have nothing to reset.
+        await ReservationManager.ResetOrderReservationsStatusAsync(orderServices.Where(x => x.ReservationId != null).Select(x =>
             (x.ReservationId!.Value, x.ServiceId)).ToList());
 
         Logger.LogInformation("Reservation Services Status Updated {service}", nameof(OrderCancelledLocalEventHandler));

@@ -42,7 +42,10 @@ public class OrderDeletedLocalEventHandler
 
 
         if (orderServicesQuerable.IsFailed)
+        {
             Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderDeletedLocalEventHandler));
+            return;
+        }
 
         // Services are projected to plain ids before deletion, so the reservation ids are still
         // available after the entities are removed.
@@ -55,17 +58,19 @@ public class OrderDeletedLocalEventHandler
         var serviceOrderDeleteResult= await OrderServiceManager.DeleteManyAsync(orderServices.Select(s => s.OrederServiceId).ToList());
 
         if (serviceOrderDeleteResult.IsFailed)
+        {
             Logger.LogCritical("Faild to delete order services {service}", nameof(OrderDeletedLocalEventHandler));
+            return;
+        }
 
-        // Reservations are reset even if the delete failed, and a service without a reservation
-        // makes Value throw.
-        await ReservationManager.ResetOrderReservationsStatusAsync(orderServices.Select(x =>
+        // Services without a reservation have nothing to reset.
+        await ReservationManager.ResetOrderReservationsStatusAsync(orderServices.Where(x => x.ReservationId != null).Select(x =>
             (x.ReservationId!.Value, x.ServiceId)).ToList());
 
         Logger.LogInformation("Reservation Services Status Updated {service}", nameof(OrderDeletedLocalEventHandler));
 
         // The stock reversal event is published last, after the services are deleted and
-        // reservations reset, and it is sent even if the earlier steps failed.
+        // reservations reset.
         await _distributedEventBus.PublishAsync(new OrderStockReversalEto
         {
             TenantId = eventData.TenantId,

@@ -30,9 +30,11 @@ namespace Melteria.Ris.Order.EventHandlers
         {
             var orderServicesQuerable = await OrderServiceManager.GetQueryableAsync();
 
-            // A failed result is only logged; the next line still reads Value, so a failure does
-            // not stop the handler here.
-            if (orderServicesQuerable.IsFailed) Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderUpdatedLocalEventHandler));
+            if (orderServicesQuerable.IsFailed)
+            {
+                Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderUpdatedLocalEventHandler));
+                return;
+            }
             // The ToList before Select runs the filter in the database, then unwraps the nullable
             // ReservationId in memory; services with no reservation are left out, and an empty
             // list is still passed on.

@@ -26,9 +26,12 @@ public class OrderCreatedLocalEventHandler : LocalEventHandlerBase<OrderCreatedL
     [UnitOfWork]
     public override async Task ProcessEventAsync(OrderCreatedLocalEto eventData, string tenantName)
     {
-        // If the queryable fails, this only logs, and the next line's access to Value then throws.
         var orderServicesQuerable = await OrderServiceManager.GetQueryableAsync();
-        if (orderServicesQuerable.IsFailed) Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderCreatedLocalEventHandler));
+        if (orderServicesQuerable.IsFailed)
+        {
+            Logger.LogCritical("Faild to get order service querable {service}", nameof(OrderCreatedLocalEventHandler));
+            return;
+        }
         // Only services on this order that are linked to a reservation are used. ToList runs the
         // query first, so the tuple projection with the null-forgiving Value happens in memory.
         var orderServices = orderServicesQuerable.Value.Where(x => x.Order.OrderId == eventData.OrderId && x.ReservationId != null)
