@@ -83,7 +83,7 @@ public class OrderRefundAppService : ApplicationService, IOrderRefundAppService
         var order = await _orderRepository.GetAsync(request.OrderId);
 
         // Convert payment method string to enum
-        if (!Enum.TryParse<PaymentMethodEnum>(request.PaymentMethod, out var paymentMethod))
+        if (!Enum.TryParse<PaymentMethodEnum>(request.PaymentMethod, out var paymentMethod) || !Enum.IsDefined(paymentMethod))
             throw new UserFriendlyException("Invalid payment method");
 
         // Create the refund amount
