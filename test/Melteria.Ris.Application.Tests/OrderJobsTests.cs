@@ -53,8 +53,27 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
         Assert.Equal(OrderActionType.Create, Assert.Single(log.Items).Action);
     }
 
+    [Fact]
+    public async Task The_worklist_item_gives_the_age_the_patient_has_reached()
+    {
+        // Mona turns 30 tomorrow.
+        (await _fixture.Services.GetRequiredService<Melteria.UserManagement.Patient.IPatientAppService>().GetAsync(Mona)).DateOfBirth = DateTime.Today.AddDays(1).AddYears(-30);
+        var order = await _fixture.CreateOrderAsync(ClinicDay(3, 12), Mona, new[] { CtLine(CtChest) });
+
+        var item = Assert.Single(_fixture.Services.GetRequiredService<PublishedEvents>().Of<Melteria.Ris.DistributedEventArgs.WorkListItemAddedDistributedEventEto>(), e => e.OrderId == order.Id);
+        Assert.Equal("29", item.PatientAge);
+    }
+
     private Task<OrderDto> OrderWithAsync(DateTime date, params CreateOrderServiceDto[] services) =>
         _fixture.CreateOrderAsync(date, Omar, services);
+
+    /// <summary>A service added to the order on its own, without a reservation.</summary>
+    private async Task AddUnreservedServiceAsync(OrderDto order)
+    {
+        var line = CtLine(CtAbdomen);
+        (line.OrderId, line.OrderCode) = (order.Id, order.Code);
+        (await _fixture.OrderServiceAsync(s => s.CreateAsync(line))).Ok();
+    }
 
     [Fact]
     public async Task An_order_is_read_attachments_code_by_reservation_service_ids_add_service_screen_and_patient_history()
@@ -177,11 +196,13 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     public async Task Cancelling_an_order_cancels_its_services_and_frees_its_reservations()
     {
         var order = await OrderWithAsync(ClinicDay(2, 15), CtLine(CtChest), CtLine(CtAbdomen));
+        await AddUnreservedServiceAsync(order);
 
         var cancelled = (await _fixture.OrderAsync(s => s.CancelAsync(order.Id, new CancellationReasonDto(Guid.NewGuid(), "Patient left", "")))).Ok();
 
         Assert.Equal((OrderStatusEnum.Cancelled, "Patient left"), (cancelled.Status, cancelled.CancellationReason.ReasonText));
         var services = (await _fixture.OrderServiceAsync(s => s.GetListAsync(new OrderServiceGetListDto { OrderId = order.Id, MaxResultCount = 10 }))).Ok();
+        Assert.Equal(3, services.Items.Count);
         Assert.All(services.Items, s => Assert.Equal(OrderServiceStatusEnum.Cancelled, s.OrderServiceStatus));
         foreach (var reservationId in order.Services.Select(s => s.ReservationId!.Value))
         {
@@ -194,6 +215,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     {
         var order = await OrderWithAsync(ClinicDay(2, 16), CtLine(CtChest));
         var reservationId = order.Services[0].ReservationId!.Value;
+        await AddUnreservedServiceAsync(order);
 
         Assert.True((await _fixture.OrderAsync(s => s.DeleteAsync(order.Id))).IsSuccess);
 
@@ -300,10 +322,12 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
         var delete = await _fixture.OrderAsync(s => s.DeleteAsync(paid.Id));
         var cancelAgain = await _fixture.OrderAsync(s => s.CancelAsync(paid.Id, new CancellationReasonDto(Guid.NewGuid(), "Duplicate", "")));
         var addToCancelled = await _fixture.OrderAsync(s => s.AddOrderServicesAsync(paid.Id, new AddOrderServiceDto { Services = new List<CreateOrderServiceDto> { CtLine(CtAbdomen) } }));
+        var payCancelled = await _fixture.OrderAsync(s => s.CollectMoneyAsync(new CollectOrderMoneyDto { OrderId = paid.Id, Payments = new() { new OrderPaymentsDto { Type = "Cash", Amount = 50 } } }));
 
         Assert.Contains("has payments", delete.Errors.Single().Message);
         Assert.True(cancelAgain.IsFailed);
         Assert.True(addToCancelled.IsFailed);
+        Assert.Equal($"Order {paid.Code} is cancelled and takes no payments", payCancelled.Errors.Single().Message);
     }
 
     [Fact]
@@ -328,6 +352,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
         var missing = Guid.NewGuid();
 
         Assert.Equal("Order Not Found", (await _fixture.OrderAsync(s => s.GetOrderMoneyAsync(missing))).Errors.Single().Message);
+        Assert.Equal($"Order {missing} not found", (await _fixture.OrderAsync(s => s.GetAsync(missing))).Errors.Single().Message);
         Assert.Equal("Failed to get order data", (await _fixture.OrderAsync(s => s.GetAddOrderServiceDtoAsync(missing))).Errors.Single().Message);
         Assert.True((await _fixture.OrderAsync(s => s.GetAttachmentsAsync(missing))).IsFailed);
         Assert.Equal("Order with the specified transaction not found",

@@ -1,5 +1,7 @@
 using AbpEx.GeneralLedger;
 using Melteria.Ris.Order;
+using Melteria.Ris.OrderService;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Melteria.Ris.RisScenario;
 
@@ -35,5 +37,39 @@ public class OrderLedgerTests : IClassFixture<RisTestFixture>
         var refund = (await _fixture.JournalsAsync()).Where(j => j.EntryType == EntryTypeEnum.Refund).ToList();
         Assert.Equal(2, refund.Count);
         Assert.Equal(100m, refund.Sum(j => j.Debit));
+    }
+}
+
+public class DeferralFixture : RisTestFixture
+{
+    protected override Dictionary<string, string> Overrides => new()
+    {
+        ["Settings:GeneralLedger.RevenueRecognitionMode"] = "Deferral"
+    };
+}
+
+public class DeferredRevenueLedgerTests : IClassFixture<DeferralFixture>
+{
+    private readonly DeferralFixture _fixture;
+
+    public DeferredRevenueLedgerTests(DeferralFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    [Fact]
+    public async Task A_refunded_service_posts_to_the_account_its_sale_credited()
+    {
+        var order = await _fixture.CreateOrderAsync(new DateTime(2026, 12, 15, 11, 0, 0), Omar, [CtLine(CtChest)]);
+        var posted = await _fixture.WithUnitOfWorkAsync(async sp =>
+        {
+            var service = (await sp.GetRequiredService<IOrderServiceManager>().GetByOrderIdAsync(order.Id)).Single();
+            return await sp.GetRequiredService<OrderLedgerAppService>().CreateRefundedJournalEntriesAsync(service, null);
+        });
+
+        Assert.True(posted.IsSuccess);
+        var credits = (await _fixture.JournalsAsync()).Where(j => j.OrderId == order.Id && j.Credit > 0).ToList();
+        Assert.Equal(2, credits.Count);
+        Assert.Single(credits.Select(j => j.AccountId).Distinct());
     }
 }
