@@ -275,7 +275,10 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
                 input.DownpaymentPaymentMethod!.Value);
             
             if (downpaymentResult.IsFailed)
+            {
+                await UnitOfWorkManager.Current.RollbackAsync();
                 return Result.Fail<List<ReservationDto>>(downpaymentResult.Errors).ToResultDto();
+            }
         }
 
         var reservationDtos = reservations.Select(s => s.ToReservationDto()).ToList();
@@ -510,7 +513,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
                 if (refundFromThisPayment > 0)
                 {
                     // Create journal entries for this portion of the refund
-                    await orderLedgerAppService.CreateDownpaymentRefundJournalEntriesAsync(
+                    var journalResult = await orderLedgerAppService.CreateDownpaymentRefundJournalEntriesAsync(
                         id,
                         payment,
                         refundFromThisPayment,
@@ -519,6 +522,11 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
                         reservation.Patient.Code,
                         reservation.Patient.Id,
                         userShift.Id);
+                    if (journalResult.IsFailed)
+                    {
+                        await UnitOfWorkManager.Current.RollbackAsync();
+                        return Result.Fail<ReservationDto>(journalResult.Errors).ToResultDto();
+                    }
 
                     // If this payment is being fully refunded, mark it as refunded
                     if (refundFromThisPayment >= availableFromPayment)
@@ -715,12 +723,17 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
         // Create journal entries for the reservation downpayment
         var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.Order.OrderLedgerAppService>();
-        await orderLedgerAppService.CreateReservationDownpaymentJournalEntriesAsync(
+        var journalResult = await orderLedgerAppService.CreateReservationDownpaymentJournalEntriesAsync(
             reservationId,
             savedPayment,
             reservation.Patient.Name,
             reservation.Patient.Code,
             reservation.Patient.Id);
+        if (journalResult.IsFailed)
+        {
+            await UnitOfWorkManager.Current.RollbackAsync();
+            return Result.Fail<ReservationDownpaymentResultDto>(journalResult.Errors).ToResultDto();
+        }
 
         return Result.Ok(new ReservationDownpaymentResultDto(
             savedPayment.Id,
@@ -790,12 +803,14 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
         // Create journal entries for the reservation downpayment
         var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.Order.OrderLedgerAppService>();
-        await orderLedgerAppService.CreateReservationDownpaymentJournalEntriesAsync(
+        var journalResult = await orderLedgerAppService.CreateReservationDownpaymentJournalEntriesAsync(
             reservationId,
             savedPayment,
             patientName,
             patientCode,
             patientId);
+        if (journalResult.IsFailed)
+            return Result.Fail<ReservationDownpaymentResultDto>(journalResult.Errors);
 
         return Result.Ok(new ReservationDownpaymentResultDto(
             savedPayment.Id,
