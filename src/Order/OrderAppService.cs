@@ -304,7 +304,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
             service.PatientName = input.Patient.Name;
 
             // Populate notes from snapshots taken at master data read time
-            service.ProviderInactiveNotice = provider.InactiveNotice;
+            service.ProviderInactiveNotice = !provider.IsActive ? provider.InactiveNotice : null;
 
             // An empty suspension reason is stored as null, so consumers only need to test for
             // null.
