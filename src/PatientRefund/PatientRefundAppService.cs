@@ -11,10 +11,12 @@ using global::Melteria.Shared.Common;
 using Melteria.Ris.Order;
 using Melteria.Ris.RefundReasons;
 using Melteria.Shared.Common;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 
+[Authorize("Ris.PatientRefund")]
 public class PatientRefundAppService : ApplicationService, IPatientRefundAppService
 {
     private readonly AccountManager _accountManager;
@@ -59,6 +61,11 @@ public class PatientRefundAppService : ApplicationService, IPatientRefundAppServ
 
         var result = await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>()
                     .CreateRefundedJournalEntriesAsync(accountId, amount, userShiftId, reasonId, reason, comment);
+        if (result.IsFailed)
+        {
+            await UnitOfWorkManager.Current.RollbackAsync();
+            return Result.Fail(result.Errors).ToResultDto();
+        }
 
         // this method is to impact the account ledger, which will impact the patient balance. 
 
@@ -72,7 +79,12 @@ public class PatientRefundAppService : ApplicationService, IPatientRefundAppServ
         var reasonResult = await CreateRefundAsync(reasons);
 
         // this method is to insert the reasons, with a single entity. 
-        return result.IsSuccess && reasonResult.IsSuccess ? Result.Ok().ToResultDto() : Result.Fail(result.Errors.Union(reasonResult.Errors)).ToResultDto();
+        if (reasonResult.IsFailed)
+        {
+            await UnitOfWorkManager.Current.RollbackAsync();
+            return Result.Fail(reasonResult.Errors).ToResultDto();
+        }
+        return Result.Ok().ToResultDto();
 
 
 

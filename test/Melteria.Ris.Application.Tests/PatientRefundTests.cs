@@ -28,6 +28,8 @@ public class PatientRefundTests : IClassFixture<RisTestFixture>
 
         Assert.True((await CallAsync(s => s.RefundAsync(account.Id, 200m, Guid.NewGuid(), "Overpayment", "cash back"))).IsSuccess);
         Assert.Equal(220m, Assert.Single((await CallAsync(s => s.GetListAsync(new PatientRefundGetListDto { PatientCode = "P-0002" }))).Value.Items).Balance);
+        // A refund to an unknown account fails and stores no reason.
+        Assert.True((await CallAsync(s => s.RefundAsync(Guid.NewGuid(), 50m, Guid.NewGuid(), "Wrong account", "none"))).IsFailed);
 
         Assert.True((await CallAsync(s => s.CreateRefundAsync(new PatientRefundReasonDto(Guid.Empty, Mona, "Mona Hassan", Guid.NewGuid(), "Duplicate payment", "new", 50m)))).IsSuccess);
         var reasons = await _fixture.WithUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<PatientRefundReasonsEntity, Guid>>().GetListAsync());

@@ -78,5 +78,6 @@ public class RemoteServicePermissionTests : IClassFixture<NoPermissionsFixture>
     {
         Assert.Equal(401, (await _fixture.PostAsync("OcrAppService", "ExtractPatientIdAsync", new { })).Status);
         Assert.Equal(403, (await _fixture.PostAsync("OrderAppService", "GetOrderLogListAsync", new { input = new { maxResultCount = 10 } }, Receptionist)).Status);
+        Assert.Equal(403, (await _fixture.PostAsync("PatientRefundAppService", "GetListAsync", new { input = new { maxResultCount = 10 } }, Receptionist)).Status);
     }
 }
