@@ -64,9 +64,9 @@ public class InventoryGlBridgeHandler :
         using (_currentTenant.Change(eto.TenantId))
         {
             // Idempotency rests on the journal ReferenceId, so a redelivered event with the same
-            // reference posts nothing. Zero or negative amounts are dropped rather than posted as
-            // reversed legs.
-            if (!await IsEnabledAsync() || eto.Amount <= 0m || await AlreadyPostedAsync(eto.ReferenceId))
+            // reference posts no journal again. Zero or negative amounts are dropped rather than
+            // posted as reversed legs.
+            if (!await IsEnabledAsync() || eto.Amount <= 0m)
             {
                 return;
             }
@@ -74,9 +74,12 @@ public class InventoryGlBridgeHandler :
             var inventoryId = await ResolveRootAsync("InventoryAsset");
             var payablesId = await ResolveRootAsync("TradePayables");
 
-            await PostPairAsync(inventoryId, payablesId, eto.Amount, eto.ReceiptDate,
-                eto.ReferenceId, "PO receipt — perpetual stock-in",
-                EntryTypeEnum.NinetySeven, TransactionTypeEnum.Wa);
+            if (!await AlreadyPostedAsync(eto.ReferenceId))
+            {
+                await PostPairAsync(inventoryId, payablesId, eto.Amount, eto.ReceiptDate,
+                    eto.ReferenceId, "PO receipt — perpetual stock-in",
+                    EntryTypeEnum.NinetySeven, TransactionTypeEnum.Wa);
+            }
 
             // The payable has its own duplicate check by IncurReferenceId, so a retry after the
             // journal was written but before the payable was saved still creates the payable once.
@@ -184,8 +187,13 @@ public class InventoryGlBridgeHandler :
             NewLeg(debitAccountId, amount, null, date, referenceId, notes, entryType, transactionType),
             NewLeg(creditAccountId, null, amount, date, referenceId, notes, entryType, transactionType)
         };
-        // Both legs go in one call so they are created together under the same reference.
-        await _journalAppService.CreateAsync(legs);
+        // Both legs go in one call so they are created together under the same reference. A
+        // refused entry throws, so the event is not taken as handled.
+        var result = await _journalAppService.CreateAsync(legs);
+        if (result.IsFailed)
+        {
+            throw new global::Volo.Abp.UserFriendlyException(string.Join(", ", result.Errors));
+        }
     }
 
     private static CreateJournalDto NewLeg(
