@@ -74,6 +74,11 @@ namespace Melteria.Ris.UserShift
                     userShiftId: userShiftId,
                     amount: name.Value.Balance
                 );
+            if (journalCreatedResult.IsFailed)
+            {
+                await UnitOfWorkManager.Current.RollbackAsync();
+                return Result.Fail<UserShiftDto>(journalCreatedResult.Errors).ToResultDto();
+            }
 
             return Result.Ok(result.Value.ToUserShiftDto()).ToResultDto();
         }
