@@ -47,8 +47,8 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
     {
         try
         {
-            // Any time of day is dropped. RequestDate values after midnight on the cutoff date
-            // then fall outside the "<= cutoffEnd" filter.
+            // Any time of day is dropped. The candidate query takes RequestDate values up to the
+            // end of the cutoff date.
             var cutoffEnd = input.CutoffDate.Date;
             var preview = new RevenueCutoffPreviewDto
             {
@@ -225,7 +225,7 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
         // it out.
         var netRows = await q0
             .Where(j => j.AccountId == revenueId
-                && j.RequestDate <= cutoffEnd
+                && j.RequestDate < cutoffEnd.AddDays(1)
                 && j.EntryType != EntryTypeEnum.PeriodEndCutoff)
             .Select(j => new { j.ReferenceId, j.OrderId, j.Debit, j.Credit, j.EntryType })
             .ToListAsync();
@@ -245,10 +245,11 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
 
         // Order ids are collected only from rows whose reference survived the net filter.
         // Duplicates are removed so each order is queried once.
-        var orderIds = netRows.Where(x => x.OrderId != null && netByRef.ContainsKey(x.ReferenceId))
+        var orderIds = netRows.Where(x => x.OrderId != null && x.ReferenceId != null && netByRef.ContainsKey(x.ReferenceId))
             .Select(x => x.OrderId!.Value).Distinct().ToList();
 
-        // 3. Join to OrderService for order code, service name, and to exclude terminal states.
+        // 3. Join to OrderService for order code, service name, and to exclude terminal and
+        // performed states (their revenue is earned, not deferred).
         //
         // Batch into chunks of 1000 to stay well under SQL Server's 2100 parameter limit
         // while still using the translatable Contains filter.
@@ -262,7 +263,9 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
             var services = await q1.Where(os => batch.Contains(os.Order.OrderId)
                     && os.OrderServiceStatus != OrderServiceStatus.BUDGET_CANCELLED
                     && os.OrderServiceStatus != OrderServiceStatus.CANCELLED
-                    && os.OrderServiceStatus != OrderServiceStatus.NOT_DONE)
+                    && os.OrderServiceStatus != OrderServiceStatus.NOT_DONE
+                    && os.OrderServiceStatus != OrderServiceStatus.Performed
+                    && os.OrderServiceStatus != OrderServiceStatus.Reported)
                 .Select(os => new
                 {
                     os.Order.OrderId,
