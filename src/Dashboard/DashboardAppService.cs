@@ -239,11 +239,11 @@ namespace Melteria.Ris.Dashboard
 
             var start = TimeSpan.Parse(wt.Start);
             var end = TimeSpan.Parse(wt.End);
-            // When the end is earlier than the start, 12 hours are added to the end. For example,
-            // 08:00 to 04:00 becomes 08:00 to 16:00, which is 8 hours.
+            // When the end is earlier than the start, the time runs past midnight and a day is
+            // added to the end. For example, 20:00 to 04:00 is 8 hours.
             if (end < start)
             {
-                end = end.Add(TimeSpan.FromHours(12));
+                end = end.Add(TimeSpan.FromDays(1));
             }
             decimal hours = (decimal)(end - start).TotalHours;
             return hours;
@@ -333,12 +333,12 @@ namespace Melteria.Ris.Dashboard
                 .AsParallel()
                 .Select(modality =>
                 {  
-                    // Modalities whose branch or room is not among the loaded lists, or whose
-                    // branch has no hours that day, are left out of the result.
+                    // Modalities with no room, whose branch or room is not among the loaded lists,
+                    // or whose branch has no hours that day, are left out of the result.
                     var branch = branches.Find(b => b.Id == modality.Branch.Id);
                     if (branch == null) return null;
 
-                    var room = rooms.Find(b => b.Id == modality.Room.Id);
+                    var room = rooms.Find(b => b.Id == modality.Room?.Id);
                     if (room == null) return null;
 
                     decimal workingHours = GetWorkingHoursForDate(branch.WorkingTimes, date);
@@ -503,11 +503,10 @@ namespace Melteria.Ris.Dashboard
 
             var start = TimeSpan.Parse(wt.Start);
             var end = TimeSpan.Parse(wt.End);
-            // Same 12-hour rule as for branch working times. 09:00 to 03:00 is counted as 09:00 to
-            // 15:00, which is 6 hours.
+            // Same past-midnight rule as for branch working times. 21:00 to 03:00 is 6 hours.
             if (end < start)
             {
-                end = end.Add(TimeSpan.FromHours(12));
+                end = end.Add(TimeSpan.FromDays(1));
             }
             decimal hours = (decimal)(end - start).TotalHours;
             return hours;

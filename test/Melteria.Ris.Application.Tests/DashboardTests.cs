@@ -1,4 +1,10 @@
+using Melteria.Masterdata.Branch;
+using Melteria.Masterdata.Common;
+using Melteria.Masterdata.Modality;
+using Melteria.Masterdata.Room;
 using Melteria.Ris.Dashboard;
+using Melteria.Ris.Reservation;
+using Melteria.Stubs;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Melteria.Ris.RisScenario;
@@ -46,5 +52,39 @@ public class DashboardTests : IClassFixture<RisTestFixture>
         Assert.Equal(7 * 45000m - 1800m, Assert.Single(data.BranchTargets).NonAchievedCash);
         Assert.Equal("CT Abdomen with contrast", Assert.Single(data.WorkList).ServiceName);
         Assert.Equal(1, data.ReservationsVsWalkIns.Reservations);
+    }
+
+    [Fact]
+    public async Task Hours_past_midnight_count_to_the_next_morning_and_a_modality_with_no_room_is_skipped()
+    {
+        // Wednesday: the branch and the MRI room work 20:00 to 04:00; a CT modality has no room.
+        var date = new DateTime(2026, 12, 16);
+        var store = _fixture.Services.GetRequiredService<SeedStore>();
+        var branchDay = store.List<BranchDto>("branches").Single().WorkingTimes.Single(w => w.Day == 3);
+        var roomDay = store.List<RoomDto>("rooms").Single(r => r.Id == MriRoom).WorkingTimes.Single(w => w.Day == 3);
+        var roomless = new ModalityDto { Id = Guid.NewGuid(), Name = "Portable CT", Group = new LookupDto { Id = CtGroup }, Branch = new LookupDto { Id = Branch } };
+        var saved = (branchDay.Start, branchDay.End, roomDay.Start, roomDay.End);
+        (branchDay.Start, branchDay.End, roomDay.Start, roomDay.End) = ("20:00", "04:00", "20:00", "04:00");
+        store.List<ModalityDto>("modalities").Add(roomless);
+        try
+        {
+            await _fixture.CreateReservationAsync(date.AddHours(23), Omar, new ReservationServiceCreateUpdateDto(
+                MriRoom, "MRI Room 1", CashProvider, "Cash", CashPlan, "Cash", Guid.NewGuid(), MriKnee, "MRI Knee", 0, 2500, 2500,
+                false, 30, true, 100, null, null, null, null, 0, null, null));
+            var (utilization, rooms) = await _fixture.WithUnitOfWorkAsync(async sp =>
+            {
+                var dashboard = sp.GetRequiredService<IDashboardAppService>();
+                return (await dashboard.GetUtilizationListAsync(date, CtGroup), (await dashboard.GetRoomTargetsListAsync(date, [MriRoom])).Value);
+            });
+
+            // 8 branch hours x 4 per hour = 32 places; 8 room hours x 2 per hour = 16 places, one taken.
+            Assert.Equal(32m, Assert.Single(utilization.Value).Total);
+            Assert.Equal(6.25m, Assert.Single(rooms).RoomUtilizationPercentage);
+        }
+        finally
+        {
+            (branchDay.Start, branchDay.End, roomDay.Start, roomDay.End) = saved;
+            store.List<ModalityDto>("modalities").Remove(roomless);
+        }
     }
 }
