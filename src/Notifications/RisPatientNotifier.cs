@@ -371,7 +371,7 @@ namespace Melteria.Ris.Notifications
             // A missing or unparseable value becomes 0, and the "> 0" guards below then skip that
             // check entirely.
             var patientWeight = decimal.TryParse(patient.Weight, NumberStyles.Number, CultureInfo.InvariantCulture, out var w) ? w : 0m;
-            var patientWaist = decimal.TryParse(patient.Height, NumberStyles.Number, CultureInfo.InvariantCulture, out var h) ? h : 0m;
+            var patientWaist = decimal.TryParse(patient.WaistSize, NumberStyles.Number, CultureInfo.InvariantCulture, out var h) ? h : 0m;
 
             // The key is modality name plus limit type, so a modality name appearing in several
             // rooms warns at most once per limit. Weight and waist warnings are sent as separate

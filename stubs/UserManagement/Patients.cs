@@ -57,6 +57,7 @@ namespace Melteria.UserManagement.Patient
         public string IdentityTypeValue { get; set; }
         public string Weight { get; set; }
         public string Height { get; set; }
+        public string WaistSize { get; set; }
         public List<PatientContactInfoDto> PatientContactInfoDto { get; set; } = new();
     }
 

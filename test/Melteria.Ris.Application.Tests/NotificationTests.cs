@@ -1,5 +1,9 @@
 using Dignite.Abp.Notifications;
 using Melteria.RequestsPortal.ApprovalRequests.Etos;
+using Melteria.Ris.Reservation;
+using Melteria.Stubs;
+using Melteria.UserManagement.Patient;
+using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
 using Xunit;
 using static Melteria.Ris.RisScenario;
@@ -21,6 +25,11 @@ public class NotificationTests : IClassFixture<RisTestFixture>
         var order = await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Mona, [CtLine(CtAbdomen)], paid: 500);
         var orderServiceId = order.Services.Single().OrderServiceId;
         await _fixture.PublishAsync(new ApprovalRequestApprovedEto { SourceModule = "RIS", SourceReferenceId = orderServiceId });
+        // Mona's waist (not her height of 165) is over the MRI's limit of 140.
+        _fixture.Services.GetRequiredService<SeedStore>().List<PatientDto>("patients").Single(p => p.Id == Mona).WaistSize = "150";
+        await _fixture.CreateReservationAsync(ClinicDay(2, 11), Mona, new ReservationServiceCreateUpdateDto(
+            MriRoom, "MRI Room 1", CashProvider, "Cash", CashPlan, "Cash", Guid.NewGuid(), MriKnee, "MRI Knee", 0, 2500, 2500,
+            false, 30, true, 100, null, null, null, null, 0, null, null));
 
         List<(string Name, NotificationData Data)> sent;
         lock (NotificationRecorder.Sent)
@@ -33,6 +42,8 @@ public class NotificationTests : IClassFixture<RisTestFixture>
         Assert.Equal("500.00", payment.Data.Placeholders["AmountPaid"]);
         Assert.Equal("1300.00", payment.Data.Placeholders["Balance"]);
         Assert.Contains(sent, n => n.Name == "Ris.OrderService.ApprovalApproved" && n.Data.Placeholders["OrderCode"] == order.Code);
+        var waist = Assert.Single(sent, n => n.Name == "Ris.Reservation.ModalityPatientLimitWarning" && n.Data.Placeholders["LimitType"] == "Waist");
+        Assert.Equal("150.00", waist.Data.Placeholders["PatientValue"]);
     }
 }
 
