@@ -178,8 +178,7 @@ public static class ExcelHelper
         var headerRowIndex = 0;
         int dataStartRowIndex = 1;
         var headerRow = sheet1.GetRow(headerRowIndex);
-        // LastCellNum is one past the last header cell, and the loop uses <=, so it also reads one
-        // extra column. That column has no header, so its key is "".
+        // LastCellNum is one past the last header cell, so the loop stops before it.
         var lastCellNum = headerRow.LastCellNum;
         var lastRowNum = sheet1.LastRowNum;
 
@@ -192,7 +191,7 @@ public static class ExcelHelper
             }
             var rowData = new Dictionary<string, object>();
             
-            for (var j = 0; j <= lastCellNum; j++)
+            for (var j = 0; j < lastCellNum; j++)
             {
                 // This unhides any hidden column in the in-memory workbook only; the uploaded
                 // stream is not changed.

@@ -62,14 +62,19 @@ public class DepreciationMonthlyWorker : AsyncPeriodicBackgroundWorkerBase {
                     var depreciationService =
                         sp.GetRequiredService<FixedAssetDepreciationAppService>();
                     var result = await depreciationService.RunDueDepreciationAsync(null);
-                    // Only sweeps that posted at least one period are logged; failed results and
-                    // zero postings pass silently.
+                    // Sweeps that posted at least one period and failed sweeps are logged; zero
+                    // postings pass silently.
                     if (result.IsSuccess && result.Value?.PeriodsPosted > 0) {
                         logger.LogInformation(
                             "Depreciation sweep posted {Periods} period(s) totalling {Amount} for tenant {TenantId}",
                             result.Value.PeriodsPosted,
                             result.Value.TotalAmountPosted,
                             tenantId);
+                    } else if (result.IsFailed) {
+                        logger.LogError(
+                            "Depreciation monthly sweep failed for tenant {TenantId}: {Errors}",
+                            tenantId,
+                            string.Join(", ", result.Errors.Select(e => e.Message)));
                     }
                 }
             } catch (Exception ex) {
