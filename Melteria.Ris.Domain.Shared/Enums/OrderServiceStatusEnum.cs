@@ -1,7 +1,7 @@
 namespace Melteria.Ris.Enums;
 
 /// <summary>
-/// The order is significant: handlers compare with &lt; and &gt;= AvailableForSchedule.
+/// The order is significant: handlers compare with &lt; and &gt;= Performed.
 /// Cancelled, CANCEL and CANCELLED are the spellings some callers use for ServiceCancelled.
 /// BUDGET_CANCELLED and NOT_DONE are the other terminal states: no revenue is recognized for them.
 /// </summary>

@@ -424,8 +424,9 @@ namespace Melteria.Ris.Notifications
         }
 
         /// <summary>
-        /// Day is an index where 0 is Saturday and 6 is Friday. Out-of-range entries are dropped
-        /// and the rest are sorted by day, so Day 2 with 08:00-16:00 gives "Monday 08:00-16:00".
+        /// Day follows DayOfWeek, where 0 is Sunday and 6 is Saturday, as the dashboards read it.
+        /// Out-of-range entries are dropped and the rest are sorted by day, so Day 1 with
+        /// 08:00-16:00 gives "Monday 08:00-16:00".
         /// </summary>
         private static string FormatWorkingHours(List<BranchWorkingTimeDto>? workingTimes)
         {
@@ -434,7 +435,7 @@ namespace Melteria.Ris.Notifications
                 return string.Empty;
             }
 
-            string[] dayNames = { "Saturday", "Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday" };
+            string[] dayNames = { "Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday" };
             return string.Join("; ", workingTimes
                 .Where(w => w.Day >= 0 && w.Day < dayNames.Length)
                 .OrderBy(w => w.Day)

@@ -56,7 +56,6 @@ namespace Melteria.UserManagement.Patient
         public DateTime DateOfBirth { get; set; }
         public string IdentityTypeValue { get; set; }
         public string Weight { get; set; }
-        public string Height { get; set; }
         public string WaistSize { get; set; }
         public List<PatientContactInfoDto> PatientContactInfoDto { get; set; } = new();
     }

@@ -25,7 +25,7 @@ public class NotificationTests : IClassFixture<RisTestFixture>
         var order = await _fixture.CreateOrderAsync(new DateTime(2026, 12, 14, 10, 15, 0), Mona, [CtLine(CtAbdomen)], paid: 500);
         var orderServiceId = order.Services.Single().OrderServiceId;
         await _fixture.PublishAsync(new ApprovalRequestApprovedEto { SourceModule = "RIS", SourceReferenceId = orderServiceId });
-        // Mona's waist (not her height of 165) is over the MRI's limit of 140.
+        // Mona's waist, set over the MRI's limit of 140, warns once.
         _fixture.Services.GetRequiredService<SeedStore>().List<PatientDto>("patients").Single(p => p.Id == Mona).WaistSize = "150";
         await _fixture.CreateReservationAsync(ClinicDay(2, 11), Mona, new ReservationServiceCreateUpdateDto(
             MriRoom, "MRI Room 1", CashProvider, "Cash", CashPlan, "Cash", Guid.NewGuid(), MriKnee, "MRI Knee", 0, 2500, 2500,
@@ -38,6 +38,8 @@ public class NotificationTests : IClassFixture<RisTestFixture>
         }
         Assert.Contains(sent, n => n.Name == "Ris.Reservation.Info" && n.Data.Placeholders["ServiceNames"] == "CT Abdomen with contrast");
         Assert.Contains(sent, n => n.Name == "Ris.Reservation.ServicePreparation" && n.Data.Placeholders["ServicePreparation"] == "Fast 6 hours");
+        Assert.Contains(sent, n => n.Name == "Ris.Reservation.ServicePrepLocationHours" && n.Data.Placeholders["WorkingHours"].StartsWith("Sunday 08:00-20:00")
+            && n.Data.Placeholders["WorkingHours"].EndsWith("Thursday 08:00-20:00; Saturday 09:00-14:00"));
         var payment = Assert.Single(sent, n => n.Name == "Ris.Order.PaymentInfo" && n.Data.Placeholders["OrderCode"] == order.Code);
         Assert.Equal("500.00", payment.Data.Placeholders["AmountPaid"]);
         Assert.Equal("1300.00", payment.Data.Placeholders["Balance"]);

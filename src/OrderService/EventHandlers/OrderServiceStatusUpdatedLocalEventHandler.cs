@@ -93,10 +93,10 @@ public class OrderServiceStatusUpdatedLocalEventHandler :
         }
 
         // Step 6: Publish OrderServicePerformedEto only when the service moves from a status
-        // below the threshold (or from cancelled) into a non-cancelled status at or above it.
+        // below Performed (or from cancelled) into Performed or Reported.
         bool crossedIntoPerformed =
             eventData.NewStatus >= OrderServiceStatusEnum.Performed
-            && eventData.NewStatus != OrderServiceStatusEnum.ServiceCancelled
+            && eventData.NewStatus <= OrderServiceStatusEnum.Reported
             && (eventData.PreviousStatus < OrderServiceStatusEnum.Performed
                 || eventData.PreviousStatus == OrderServiceStatusEnum.ServiceCancelled);
 
