@@ -398,12 +398,10 @@ public class OrderLedgerAppService : ApplicationService
         });
 
         // Revenue account entry, on the leg the sale credited (unearned revenue under deferral)
-        var deferRevenue = string.Equals(await SettingProvider.GetOrNullAsync("GeneralLedger.RevenueRecognitionMode"),
-            "Deferral", StringComparison.OrdinalIgnoreCase);
         createJournalDtos.Add(new CreateJournalDto
         {
             OrderId = order.Id,
-            AccountId = deferRevenue
+            AccountId = await LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.Order.EventHandlers.RevenueRecognitionService>().IsDeferralModeAsync()
                 ? await GetAccountId("UnearnedRevenue", "UnearnedRevenue", "UnearnedRevenue")
                 : await GetAccountId("RevenueAccount", "Revenue", "Revenue"),
             TransactionType = TransactionTypeEnum.Debit,
