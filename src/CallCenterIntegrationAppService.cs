@@ -95,8 +95,7 @@ public class CallCenterIntegrationAppService : ApplicationService, ICallCenterIn
                 Logger.LogWarning("Failed to get patient account for {PatientId}: {Errors}", patientId, string.Join(", ", accountResult.Errors));
                 return FluentResults.Result.Ok<decimal?>(null).ToResultDto();
             }
-            var acc = accountResult.Value;
-            var balance = acc.Balance;
+            var balance = accountResult.Value.Balance;
             // A negative balance counts as owed: -120.50 gives 120.50, while 0 or a credit gives
             // 0, which is then reported as null.
             var dueAmount = balance < 0 ? Math.Abs(balance) : 0;

@@ -24,7 +24,6 @@ public static class ExcelHelper
     /// </summary>
     public static void ExportListToExcel<T>(this IReadOnlyList<T> data, IStringLocalizer localizer, string filePath, IEnumerable<string>? ignoredColumns = null)
     {
-        MemoryStream memoryStream = new();
         IEnumerable<string> ignoredColumnsNonNull = ignoredColumns ?? Enumerable.Empty<string>();
         System.Reflection.PropertyInfo[] properties = typeof(T).GetProperties()
             .Where(p => !ignoredColumnsNonNull.Contains(p.Name))
@@ -41,7 +40,7 @@ public static class ExcelHelper
             // An empty list still yields a file with one sheet that holds only the header row.
             if (sheetCount == 0)
             {
-                ISheet sheet = workbook.CreateSheet($"Sheet {1}");
+                ISheet sheet = workbook.CreateSheet("Sheet 1");
                 CreateHeaderRow(properties, localizer, sheet);
             }
             for (int sheetIndex = 0; sheetIndex < sheetCount; sheetIndex++)
@@ -142,22 +141,22 @@ public static class ExcelHelper
             cell.SetCellValue(cellValue);
         }
     }
-    private static void CreateHeaderRow(System.Reflection.PropertyInfo[] properties, IStringLocalizer localizer, ISheet sheet1)
+    private static void CreateHeaderRow(System.Reflection.PropertyInfo[] properties, IStringLocalizer localizer, ISheet sheet)
     {
-        IRow headerRow = sheet1.CreateRow(0);
+        IRow headerRow = sheet.CreateRow(0);
         for (int i = 0; i < properties.Length; i++)
         {
             ICell cell = headerRow.CreateCell(i);
             cell.SetCellValue(localizer[properties[i].Name]);
         }
     }
-    private static void CreateDataRows<T>(IReadOnlyList<T> data, System.Reflection.PropertyInfo[] properties, int start, int end, ISheet sheet1, int chunkSize)
+    private static void CreateDataRows<T>(IReadOnlyList<T> data, System.Reflection.PropertyInfo[] properties, int start, int end, ISheet sheet, int chunkSize)
     {
         for (int i = start; i < end; i++)
         {
             // Row numbers restart on each sheet: item 50000 goes to row 1 of the second sheet,
             // just below that sheet's header.
-            IRow row = sheet1.CreateRow((i % chunkSize) + 1);
+            IRow row = sheet.CreateRow((i % chunkSize) + 1);
             CreateDataCells(data, properties, i, row);
         }
     }
@@ -306,7 +305,6 @@ public static class ExcelHelper
                 return cell.BooleanCellValue;
             case CellType.Error:
                 // Handle formula errors
-                var formulaEvaluator = workbook.GetCreationHelper().CreateFormulaEvaluator();
                 // Error results are returned as their display text, for example "#N/A", so they
                 // reach callers as strings rather than null.
                 return FormulaError.ForInt(cell.ErrorCellValue).String;

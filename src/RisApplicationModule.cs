@@ -13,7 +13,6 @@ using Microsoft.Extensions.Localization;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using RisResource = Melteria.Ris.Localization.RisResource;
 using Volo.Abp;
 using Volo.Abp.Application;
 using Volo.Abp.Application.Services;
@@ -104,18 +103,9 @@ public class RisApplicationModule : AbpModule
             context.Services.AddTransient<IOcrEngine, OcrStubEngine>();
         }
 
-        // Configure blob storage and automapper
-        var services = context.Services;
-        var configuration2 = services.GetConfiguration();
-        var azureBlobStorageConfig = configuration2.GetSection("AzureBlobStorage");
-        var awsBlobStorageConfig = configuration2.GetSection("AwsBlobStorage");
-        
-        // Configure AutoMapper
-        Configure<AbpAutoMapperOptions>(options =>
-        {
-            // Adds the same maps a second time.
-            options.AddMaps<RisApplicationModule>(validate: true);
-            });
+        // Configure blob storage
+        var azureBlobStorageConfig = configuration.GetSection("AzureBlobStorage");
+        var awsBlobStorageConfig = configuration.GetSection("AwsBlobStorage");
 
         // Each store is a named container ("Azure", "AWS", "Local"); callers must ask for a name
         // whose Enabled flag is set.
@@ -141,30 +131,30 @@ public class RisApplicationModule : AbpModule
             {
                 options.Containers.Configure("AWS", container =>
                 {
-                    container.UseAws(Aws =>
+                    container.UseAws(aws =>
                     {
-                        Aws.ContainerName = awsBlobStorageConfig.GetValue<string>("ContainerName");
-                        Aws.AccessKeyId = awsBlobStorageConfig.GetValue<string>("AccessKeyId");
-                        Aws.SecretAccessKey = awsBlobStorageConfig.GetValue<string>("SecretAccessKey");
-                        Aws.UseCredentials = awsBlobStorageConfig.GetValue<bool>("UseCredentials");
-                        Aws.UseTemporaryCredentials = awsBlobStorageConfig.GetValue<bool>("UseTemporaryCredentials");
-                        Aws.UseTemporaryFederatedCredentials = awsBlobStorageConfig.GetValue<bool>("UseTemporaryFederatedCredentials");
-                        Aws.ProfileName = awsBlobStorageConfig.GetValue<string>("ProfileName");
-                        Aws.ProfilesLocation = awsBlobStorageConfig.GetValue<string>("ProfilesLocation");
+                        aws.ContainerName = awsBlobStorageConfig.GetValue<string>("ContainerName");
+                        aws.AccessKeyId = awsBlobStorageConfig.GetValue<string>("AccessKeyId");
+                        aws.SecretAccessKey = awsBlobStorageConfig.GetValue<string>("SecretAccessKey");
+                        aws.UseCredentials = awsBlobStorageConfig.GetValue<bool>("UseCredentials");
+                        aws.UseTemporaryCredentials = awsBlobStorageConfig.GetValue<bool>("UseTemporaryCredentials");
+                        aws.UseTemporaryFederatedCredentials = awsBlobStorageConfig.GetValue<bool>("UseTemporaryFederatedCredentials");
+                        aws.ProfileName = awsBlobStorageConfig.GetValue<string>("ProfileName");
+                        aws.ProfilesLocation = awsBlobStorageConfig.GetValue<string>("ProfilesLocation");
                         // Holds the service address, not a region name, because the replaced
                         // client factory uses it as the endpoint.
-                        Aws.Region = awsBlobStorageConfig.GetValue<string>("Region");
+                        aws.Region = awsBlobStorageConfig.GetValue<string>("Region");
                         // Holds the signing region for the same reason.
-                        Aws.Name = awsBlobStorageConfig.GetValue<string>("Name");
-                        Aws.Policy = awsBlobStorageConfig.GetValue<string>("Policy");
-                        Aws.DurationSeconds = awsBlobStorageConfig.GetValue<int>("DurationSeconds");
-                        Aws.CreateContainerIfNotExists = true;
+                        aws.Name = awsBlobStorageConfig.GetValue<string>("Name");
+                        aws.Policy = awsBlobStorageConfig.GetValue<string>("Policy");
+                        aws.DurationSeconds = awsBlobStorageConfig.GetValue<int>("DurationSeconds");
+                        aws.CreateContainerIfNotExists = true;
                     });
                 });
             });
         }
 
-        var localBlobStorageConfig = configuration2.GetSection("LocalBlobStorage");
+        var localBlobStorageConfig = configuration.GetSection("LocalBlobStorage");
         if (localBlobStorageConfig.GetValue<bool>("Enabled"))
         {
             Configure<AbpBlobStoringOptions>(options =>

@@ -69,7 +69,7 @@ namespace Melteria.Ris.DoseUnit
             }
             catch (Exception ex)
             {
-                return Result.Fail<PagedResultDto<DoseUnitDto>>(ex.Message).ToResultDto<PagedResultDto<DoseUnitDto>>();
+                return Result.Fail<PagedResultDto<DoseUnitDto>>(ex.Message).ToResultDto();
             }
         }
 
@@ -85,7 +85,7 @@ namespace Melteria.Ris.DoseUnit
             }
             catch (Exception ex)
             {
-                return Result.Fail<DoseUnitDto>(ex.Message).ToResultDto<DoseUnitDto>();
+                return Result.Fail<DoseUnitDto>(ex.Message).ToResultDto();
             }
         }
 
@@ -102,7 +102,7 @@ namespace Melteria.Ris.DoseUnit
             }
             catch (Exception ex)
             {
-                return Result.Fail<DoseUnitDto>(ex.Message).ToResultDto<DoseUnitDto>();
+                return Result.Fail<DoseUnitDto>(ex.Message).ToResultDto();
             }
         }
 
@@ -120,7 +120,7 @@ namespace Melteria.Ris.DoseUnit
             }
             catch (Exception ex)
             {
-                return Result.Fail<DoseUnitDto>(ex.Message).ToResultDto<DoseUnitDto>();
+                return Result.Fail<DoseUnitDto>(ex.Message).ToResultDto();
             }
         }
 
@@ -159,7 +159,7 @@ namespace Melteria.Ris.DoseUnit
             }
             catch (Exception ex)
             {
-                return Result.Fail<List<DoseUnitDto>>(ex.Message).ToResultDto<List<DoseUnitDto>>();
+                return Result.Fail<List<DoseUnitDto>>(ex.Message).ToResultDto();
             }
         }
     }

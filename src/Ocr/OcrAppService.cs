@@ -70,7 +70,7 @@ public class OcrAppService : ApplicationService, IOcrAppService
         }
 
         // Trimming first and dropping empty entries means "  Ann   Lee " yields ("Ann", "Lee").
-        var tokens = fullName.Trim().Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
+        var tokens = fullName.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 
         return tokens.Length == 1
             ? (tokens[0], null)

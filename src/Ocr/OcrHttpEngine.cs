@@ -48,7 +48,7 @@ public class OcrHttpEngine : IOcrEngine
             }
             return result;
         }
-        catch (System.Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             _logger.LogWarning(ex, "OCR service call failed");
             return OcrEngineResult.Fail($"OCR service unavailable: {ex.Message}");

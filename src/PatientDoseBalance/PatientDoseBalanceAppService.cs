@@ -1,7 +1,6 @@
 namespace Melteria.Ris.PatientDoseBalance;
 
 using FluentResults;
-using global::Melteria.Ris.DoseUnit;
 using Melteria.Ris.DoseUnit;
 using Melteria.Shared.Common;
 using Microsoft.EntityFrameworkCore;
@@ -117,8 +116,7 @@ public class PatientDoseBalanceAppService : ApplicationService, IPatientDoseBala
             var entity = PatientDoseBalanceMapper.ToEntity(input, GuidGenerator.Create());
             var insertedEntity = await _repository.InsertAsync(entity, autoSave: true);
 
-            var result = await GetAsync(insertedEntity.Id);
-            return result;
+            return await GetAsync(insertedEntity.Id);
         }
         catch (Exception ex)
         {
@@ -135,8 +133,7 @@ public class PatientDoseBalanceAppService : ApplicationService, IPatientDoseBala
 
             await _repository.UpdateAsync(entity, autoSave: true);
 
-            var result = await GetAsync(id);
-            return result;
+            return await GetAsync(id);
         }
         catch (Exception ex)
         {
@@ -240,7 +237,7 @@ public class PatientDoseBalanceAppService : ApplicationService, IPatientDoseBala
         {
             var query = await _doseUnitRepository.GetQueryableAsync();
             var entities = await query.Where(x => x.IsActive).ToListAsync();
-            var dtos = global::Melteria.Ris.DoseUnit.DoseUnitMapper.ToDto(entities);
+            var dtos = DoseUnitMapper.ToDto(entities);
 
             return Result.Ok(dtos).ToResultDto();
         }
@@ -255,11 +252,11 @@ public class PatientDoseBalanceAppService : ApplicationService, IPatientDoseBala
         try
         {
             await _patientAppService.UpdateWeightAsync(patientId, input);
-            return ResultDtoExtensions.ToResultDto(Result.Ok());
+            return Result.Ok().ToResultDto();
         }
         catch (Exception ex)
         {
-            return ResultDtoExtensions.ToResultDto(Result.Fail(ex.Message));
+            return Result.Fail(ex.Message).ToResultDto();
         }
     }
 }

@@ -2,12 +2,8 @@ namespace Melteria.Ris.PatientRefund;
 
 using AbpEx.GeneralLedger.Account;
 using FluentResults;
-using global::AbpEx.GeneralLedger.Account;
-using global::Melteria.Ris.Args.PatientRefund;
-using global::Melteria.Ris.Order;
-using global::Melteria.Ris.RefundReasons;
-using global::Melteria.Ris.UserShift;
-using global::Melteria.Shared.Common;
+using Melteria.Ris.Args.PatientRefund;
+using Melteria.Ris.UserShift;
 using Melteria.Ris.Order;
 using Melteria.Ris.RefundReasons;
 using Melteria.Shared.Common;
@@ -118,13 +114,13 @@ public class PatientRefundAppService : ApplicationService, IPatientRefundAppServ
 
         var entity = PatientRefundReasonsEntity.Create(args);
 
-        var createdEntity = await RefundReasonManager.CreateAsync(entity);
+        var createResult = await RefundReasonManager.CreateAsync(entity);
 
-        if (createdEntity.IsFailed)
+        if (createResult.IsFailed)
 
-            return Result.Fail<PatientRefundReasonDto>(createdEntity.Errors).ToResultDto();
+            return Result.Fail<PatientRefundReasonDto>(createResult.Errors).ToResultDto();
 
-        return Result.Ok(createdEntity.ValueOrDefault.ToRefundReasonDto()).ToResultDto();
+        return Result.Ok(createResult.ValueOrDefault.ToRefundReasonDto()).ToResultDto();
 
     }
 

@@ -18,12 +18,10 @@ namespace Melteria.Ris.UserShift
     public class UserShiftAppService : RisAppService<UserShiftGetListDto, UserShiftDto>, IUserShiftAppService
     {
         private readonly UserShiftManager _userShiftManager;
-        private IStringLocalizer<RisResource> Localizer;
 
         public UserShiftAppService(UserShiftManager userShiftManager, IStringLocalizer<RisResource> localizer) : base(localizer)
         {
             _userShiftManager = userShiftManager;
-            this.Localizer = localizer;
         }
 
         public override async Task<ResultDto<PagedResultDto<UserShiftDto>>> GetListAsync(
@@ -53,26 +51,26 @@ namespace Melteria.Ris.UserShift
             if (userShiftResult.IsFailed)
                 return Result.Fail<UserShiftDto>(userShiftResult.Errors).ToResultDto();
 
-            var name = await LazyServiceProvider.LazyGetService<IAccountAppService>().GetOrCreateByIdentifierAsync(userShiftResult.Value.UserId.ToString(), usage: "ReceptionistAccount");
+            var accountResult = await LazyServiceProvider.LazyGetService<IAccountAppService>().GetOrCreateByIdentifierAsync(userShiftResult.Value.UserId.ToString(), usage: "ReceptionistAccount");
 
-            if (name.IsFailed)
-                return Result.Fail<UserShiftDto>(name.Errors).ToResultDto();
+            if (accountResult.IsFailed)
+                return Result.Fail<UserShiftDto>(accountResult.Errors).ToResultDto();
 
-            var _branch = LazyServiceProvider.LazyGetRequiredService<AbpExt.BranchAuthority.Abstractions.ICurrentAuthorityBranch>();
-            if (_branch == null || !_branch.Id.HasValue)
+            var branch = LazyServiceProvider.LazyGetRequiredService<ICurrentAuthorityBranch>();
+            if (branch == null || !branch.Id.HasValue)
                 return Result.Fail<UserShiftDto>("Failed to get branch").ToResultDto();
 
-            var result = await _userShiftManager.EndShiftAsync(userShiftResult.Value, name.Value.Balance, branchId: null, countedAmount: countedAmount, authorityBranchId: _branch.Id.Value);
+            var result = await _userShiftManager.EndShiftAsync(userShiftResult.Value, accountResult.Value.Balance, branchId: null, countedAmount: countedAmount, authorityBranchId: branch.Id.Value);
             if (result.IsFailed)
                 return Result.Fail<UserShiftDto>(result.Errors).ToResultDto();
 
             var journalCreatedResult = await LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>().CreateBranchJournalEntries(
                     userId: userShiftResult.Value.UserId,
-                    userName: name.Value.EnglishName,
-                    branchId: _branch.Id.Value,
-                    branchName: _branch.Name,
+                    userName: accountResult.Value.EnglishName,
+                    branchId: branch.Id.Value,
+                    branchName: branch.Name,
                     userShiftId: userShiftId,
-                    amount: name.Value.Balance
+                    amount: accountResult.Value.Balance
                 );
             if (journalCreatedResult.IsFailed)
             {
