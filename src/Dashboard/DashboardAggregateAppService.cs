@@ -198,7 +198,7 @@ public class DashboardAggregateAppService :
 
         // The key is (branch, hour of day), so the same hour on all seven days adds up into one
         // cell.
-        var cells = new Dictionary<(Guid, int), (string name, int reservations, decimal capacity)>();
+        var cells = new Dictionary<(Guid branchId, int hour), (string name, int reservations, decimal capacity)>();
 
         foreach (var day in weekDays)
         {
@@ -231,11 +231,11 @@ public class DashboardAggregateAppService :
         // mix their rows.
         dto.UtilizationHeatMap = cells
             .OrderBy(kv => kv.Value.name)
-            .ThenBy(kv => kv.Key.Item2)
+            .ThenBy(kv => kv.Key.hour)
             .Select(kv => new HeatMapCellDto
             {
                 BranchName = kv.Value.name,
-                HourSlot = $"{kv.Key.Item2:00}:00",
+                HourSlot = $"{kv.Key.hour:00}:00",
                 UtilizationPercentage = kv.Value.capacity > 0
                     ? Math.Round((decimal)kv.Value.reservations / kv.Value.capacity * 100, 2)
                     : 0
@@ -255,8 +255,7 @@ public class DashboardAggregateAppService :
         var roomIds = rooms.Select(r => r.Id).ToList();
         var roomNames = rooms.ToDictionary(r => r.Id, r => r.Name);
 
-        // acc: (targetCash, targetInsurance, achievedCash, achievedInsurance, reservations, sumUtil, countUtil)
-        var acc = new Dictionary<Guid, (decimal, decimal, decimal, decimal, int, decimal, int)>();
+        var acc = new Dictionary<Guid, (decimal targetCash, decimal targetInsurance, decimal achievedCash, decimal achievedInsurance, int reservations, decimal sumUtil, int countUtil)>();
 
         foreach (var day in weekDays)
         {
@@ -268,15 +267,15 @@ public class DashboardAggregateAppService :
                 // A missing room starts as the default tuple, all zeros. The tuple is a value
                 // type, so it has to be written back to the dictionary after the changes.
                 acc.TryGetValue(rt.RoomId, out var a);
-                a.Item1 += rt.TargetCash;
-                a.Item2 += rt.TargetInsurance;
+                a.targetCash += rt.TargetCash;
+                a.targetInsurance += rt.TargetInsurance;
                 // Convert percentage back to money for correct averaging
-                a.Item3 += rt.AchievedCashPercentage / 100 * rt.TargetCash;
-                a.Item4 += rt.AchievedInsurancePercentage / 100 * rt.TargetInsurance;
-                a.Item5 += rt.ReservationsCount;
+                a.achievedCash += rt.AchievedCashPercentage / 100 * rt.TargetCash;
+                a.achievedInsurance += rt.AchievedInsurancePercentage / 100 * rt.TargetInsurance;
+                a.reservations += rt.ReservationsCount;
                 // Days with 0% utilization do not count toward the average, so idle days do not
                 // lower the room's figure.
-                if (rt.RoomUtilizationPercentage > 0) { a.Item6 += rt.RoomUtilizationPercentage; a.Item7++; }
+                if (rt.RoomUtilizationPercentage > 0) { a.sumUtil += rt.RoomUtilizationPercentage; a.countUtil++; }
                 acc[rt.RoomId] = a;
             }
         }
@@ -285,12 +284,12 @@ public class DashboardAggregateAppService :
         {
             RoomId = kv.Key,
             RoomName = roomNames.TryGetValue(kv.Key, out var rn) ? rn : kv.Key.ToString(),
-            TargetCash = kv.Value.Item1,
-            TargetInsurance = kv.Value.Item2,
-            AchievedCashPercentage = kv.Value.Item1 > 0 ? Math.Round(kv.Value.Item3 / kv.Value.Item1 * 100, 2) : 0,
-            AchievedInsurancePercentage = kv.Value.Item2 > 0 ? Math.Round(kv.Value.Item4 / kv.Value.Item2 * 100, 2) : 0,
-            RoomUtilizationPercentage = kv.Value.Item7 > 0 ? Math.Round(kv.Value.Item6 / kv.Value.Item7, 2) : 0,
-            ReservationsCount = kv.Value.Item5
+            TargetCash = kv.Value.targetCash,
+            TargetInsurance = kv.Value.targetInsurance,
+            AchievedCashPercentage = kv.Value.targetCash > 0 ? Math.Round(kv.Value.achievedCash / kv.Value.targetCash * 100, 2) : 0,
+            AchievedInsurancePercentage = kv.Value.targetInsurance > 0 ? Math.Round(kv.Value.achievedInsurance / kv.Value.targetInsurance * 100, 2) : 0,
+            RoomUtilizationPercentage = kv.Value.countUtil > 0 ? Math.Round(kv.Value.sumUtil / kv.Value.countUtil, 2) : 0,
+            ReservationsCount = kv.Value.reservations
         }).ToList();
     }
 
@@ -320,24 +319,22 @@ public class DashboardAggregateAppService :
 
         if (queryable == null) return 0;
 
-        // Despite the "today" and "yesterday" names, these hold the current week and the previous
-        // week.
-        var todayQuery = queryable.Where(o => o.OrderDate >= weekStart && o.OrderDate < weekEnd);
-        var yesterdayQuery = queryable.Where(o => o.OrderDate >= prevWeekStart && o.OrderDate < weekStart);
+        var currentWeekQuery = queryable.Where(o => o.OrderDate >= weekStart && o.OrderDate < weekEnd);
+        var previousWeekQuery = queryable.Where(o => o.OrderDate >= prevWeekStart && o.OrderDate < weekStart);
 
         if (branchIds.Count > 0)
         {
             // An order matches if any of its services is in a selected branch, so an order
             // spanning branches is counted once.
-            todayQuery = todayQuery.Where(o => o.Services.Any(s => branchIds.Contains(s.BranchId)));
-            yesterdayQuery = yesterdayQuery.Where(o => o.Services.Any(s => branchIds.Contains(s.BranchId)));
+            currentWeekQuery = currentWeekQuery.Where(o => o.Services.Any(s => branchIds.Contains(s.BranchId)));
+            previousWeekQuery = previousWeekQuery.Where(o => o.Services.Any(s => branchIds.Contains(s.BranchId)));
         }
 
-        dto.TodayOrdersCount = await AsyncExecuter.CountAsync(todayQuery);
-        dto.YesterdayOrdersCount = await AsyncExecuter.CountAsync(yesterdayQuery);
+        dto.TodayOrdersCount = await AsyncExecuter.CountAsync(currentWeekQuery);
+        dto.YesterdayOrdersCount = await AsyncExecuter.CountAsync(previousWeekQuery);
 
         var ordersByStatus = await AsyncExecuter.ToListAsync(
-            todayQuery
+            currentWeekQuery
                 .GroupBy(o => o.Status)
                 .Select(g => new { Status = g.Key, Count = g.Count() }));
 
@@ -349,14 +346,14 @@ public class DashboardAggregateAppService :
 
         // Revenue is quantity x (insurance + patient amount) for each line item, summed for the
         // current week. Example: 2 x (150 + 50) = 400.
-        var todayOrdersValue = await AsyncExecuter.ToListAsync(
-            todayQuery.SelectMany(o => o.OrderMoney.OrderServiceLineItems
+        var lineItemRevenues = await AsyncExecuter.ToListAsync(
+            currentWeekQuery.SelectMany(o => o.OrderMoney.OrderServiceLineItems
                 .Select(li => li.Quantity * (li.UnitServicePrice.InsuranceAmount.Amount +
                               li.UnitServicePrice.PatientAmount.Amount))));
-        dto.TodayRevenue = todayOrdersValue.Sum();
+        dto.TodayRevenue = lineItemRevenues.Sum();
 
         var walkInsCount = await AsyncExecuter.CountAsync(
-            todayQuery.Where(o => o.Services.All(s => s.ReservationId == null)));
+            currentWeekQuery.Where(o => o.Services.All(s => s.ReservationId == null)));
 
         return walkInsCount;
     }
@@ -463,13 +460,13 @@ public class DashboardAggregateAppService :
         // The status is matched by its enum name as text, so renaming the enum member would make
         // this count 0.
         var completedCount = dto.OrdersByStatus.FirstOrDefault(s => s.Status == "Completed")?.Count ?? 0;
-        var totalTodayOrders = dto.OrdersByStatus.Sum(s => s.Count);
+        var totalOrders = dto.OrdersByStatus.Sum(s => s.Count);
         dto.OrderCompletionRate = new OrderCompletionRateDto
         {
             Completed = completedCount,
-            Total = totalTodayOrders,
-            Percentage = totalTodayOrders > 0
-                ? Math.Round((decimal)completedCount / totalTodayOrders * 100, 2)
+            Total = totalOrders,
+            Percentage = totalOrders > 0
+                ? Math.Round((decimal)completedCount / totalOrders * 100, 2)
                 : 0
         };
     }

@@ -204,7 +204,7 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
         // Only an explicit "false" (any case) disables the cutoff. A missing or null setting
         // leaves it enabled.
         if (string.Equals(enabledRaw, "false", StringComparison.OrdinalIgnoreCase))
-            return (false, $"Period-end cutoff is disabled (GeneralLedger.PeriodEndCutoffEnabled = false).");
+            return (false, "Period-end cutoff is disabled (GeneralLedger.PeriodEndCutoffEnabled = false).");
 
         return (true, null);
     }
@@ -219,11 +219,11 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
     {
         // 1+2. Resolve the revenue account and pull all cutoff-eligible journals, then net them per reference.
         var revenueId = await ResolveRootAsync("RevenueAccount");
-        var q0 = await _journalRepository.GetQueryableAsync();
+        var journalQueryable = await _journalRepository.GetQueryableAsync();
         // Earlier PeriodEndCutoff legs are excluded. Otherwise the reinstate legs dated the day
         // after a previous cutoff would count as revenue again, and the deferral legs would cancel
         // it out.
-        var netRows = await q0
+        var netRows = await journalQueryable
             .Where(j => j.AccountId == revenueId
                 && j.RequestDate < cutoffEnd.AddDays(1)
                 && j.EntryType != EntryTypeEnum.PeriodEndCutoff)
@@ -253,14 +253,14 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
         //
         // Batch into chunks of 1000 to stay well under SQL Server's 2100 parameter limit
         // while still using the translatable Contains filter.
-        var q1 = await _orderServiceRepository.GetQueryableAsync();
+        var orderServiceQueryable = await _orderServiceRepository.GetQueryableAsync();
         var candidates = new List<RevenueCutoffLineDto>();
 
         // Each chunk holds at most 1000 ids, so the generated IN list stays under the SQL Server
         // parameter cap. Example: 2500 orders take three round trips of 1000, 1000 and 500.
         foreach (var batch in orderIds.Chunk(1000).Select(c => c.ToList()))
         {
-            var services = await q1.Where(os => batch.Contains(os.Order.OrderId)
+            var services = await orderServiceQueryable.Where(os => batch.Contains(os.Order.OrderId)
                     && os.OrderServiceStatus != OrderServiceStatus.BUDGET_CANCELLED
                     && os.OrderServiceStatus != OrderServiceStatus.CANCELLED
                     && os.OrderServiceStatus != OrderServiceStatus.NOT_DONE

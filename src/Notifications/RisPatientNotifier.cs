@@ -370,8 +370,8 @@ namespace Melteria.Ris.Notifications
 
             // A missing or unparseable value becomes 0, and the "> 0" guards below then skip that
             // check entirely.
-            var patientWeight = decimal.TryParse(patient.Weight, NumberStyles.Number, CultureInfo.InvariantCulture, out var w) ? w : 0m;
-            var patientWaist = decimal.TryParse(patient.WaistSize, NumberStyles.Number, CultureInfo.InvariantCulture, out var h) ? h : 0m;
+            var patientWeight = decimal.TryParse(patient.Weight, NumberStyles.Number, CultureInfo.InvariantCulture, out var weight) ? weight : 0m;
+            var patientWaist = decimal.TryParse(patient.WaistSize, NumberStyles.Number, CultureInfo.InvariantCulture, out var waist) ? waist : 0m;
 
             // The key is modality name plus limit type, so a modality name appearing in several
             // rooms warns at most once per limit. Weight and waist warnings are sent as separate
@@ -493,7 +493,7 @@ namespace Melteria.Ris.Notifications
             data.WithPlaceholder("PatientName", reservation.Patient.Name)
                 .WithPlaceholder("PatientCode", reservation.Patient.Code)
                 .WithPlaceholder("BranchName", reservation.Branch.Name)
-                .WithPlaceholder("ReservationDate", reservation.ReservationDate.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture))
+                .WithPlaceholder("ReservationDate", reservation.ReservationDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
                 .WithPlaceholder(
                     "ServiceNames",
                     string.Join(", ", reservation.ResrvationServices.Select(s => s.ServiceName)));

@@ -202,16 +202,16 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         input.Services = updatedServices;
 
 
-        var servicesByRoom = await GetRoomServicesAsync(input);
+        var servicesByRoomResult = await GetRoomServicesAsync(input);
 
-        if (servicesByRoom.IsFailed)
-            return Result.Fail<List<ReservationDto>>(servicesByRoom.Errors).ToResultDto();
+        if (servicesByRoomResult.IsFailed)
+            return Result.Fail<List<ReservationDto>>(servicesByRoomResult.Errors).ToResultDto();
 
-        var BranchRoomsDictionary = new Dictionary<Guid, List<Guid>>();
-        BranchRoomsDictionary.Add(input.BranchId, input.Services.Select(z => z.RoomId).ToList());
+        var branchRoomsDictionary = new Dictionary<Guid, List<Guid>>();
+        branchRoomsDictionary.Add(input.BranchId, input.Services.Select(z => z.RoomId).ToList());
 
 
-        var workingHoursResult = await RoomAppService.HasAnyOpenRoomsInBranchesAsync(BranchRoomsDictionary, input.ReservationDate).ConfigureAwait(false);
+        var workingHoursResult = await RoomAppService.HasAnyOpenRoomsInBranchesAsync(branchRoomsDictionary, input.ReservationDate).ConfigureAwait(false);
         if (workingHoursResult.IsFailed)
             return Result.Fail<List<ReservationDto>>(workingHoursResult.Errors).ToResultDto();
         if (!workingHoursResult.Value)
@@ -350,14 +350,14 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         var existingReservation = existingReservationResult.Value;
 
         var reservedRoomId = existingReservation.ResrvationServices.FirstOrDefault()!.RoomId;
-        var firstRoom = servicesByRoom.FirstOrDefault(r => r.Key.Item1 == reservedRoomId);
+        var firstRoom = servicesByRoom.FirstOrDefault(r => r.Key.RoomId == reservedRoomId);
         var updateArgs = ReservationMapper.ToUpdateReservationArgs(id, input.PatientId, input.PatientName, input.PatientCode, input.VipPatient, input.Comment, existingReservation.Branch.Id, existingReservation.Branch.Name, input.Services.Where(s => firstRoom.Value!=null && firstRoom.Value.Contains(s.ServiceId)).ToList(), input.ReservationProviderDocuments.ToList(), input.ReferringPhysician,input.DoctorComments);
 
         reservations.Add((existingReservation, updateArgs));
 
 
         //delete existing room
-        servicesByRoom.Remove((firstRoom.Key.Item1, firstRoom.Key.Item2));
+        servicesByRoom.Remove((firstRoom.Key.RoomId, firstRoom.Key.RoomName));
 
         // Create additional reservations with other room services
         foreach (var roomServices in servicesByRoom)
@@ -499,7 +499,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
             // Calculate total refund amount we need to distribute
             decimal remainingRefund = input.RefundAmount;
-            var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.Order.OrderLedgerAppService>();
+            var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>();
             var guidGenerator = LazyServiceProvider.LazyGetRequiredService<IGuidGenerator>();
 
             foreach (var payment in activePayments.OrderBy(p => p.CreationTime))
@@ -674,7 +674,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         return new RemoteStreamContent(dataStream, "Reservations.xlsx");
     }
 
-    private async Task<FluentResults.Result<Dictionary<(Guid RoomId, string RoomName), List<Guid>>>> GetRoomServicesAsync(CreateUpdateReservationDto input)
+    private async Task<Result<Dictionary<(Guid RoomId, string RoomName), List<Guid>>>> GetRoomServicesAsync(CreateUpdateReservationDto input)
     {
         var servicesByRoom = input.Services
             .GroupBy(s => (s.RoomId, s.RoomName))
@@ -722,7 +722,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         var savedPayment = await paymentRepository.InsertAsync(payment, autoSave: true);
 
         // Create journal entries for the reservation downpayment
-        var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.Order.OrderLedgerAppService>();
+        var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>();
         var journalResult = await orderLedgerAppService.CreateReservationDownpaymentJournalEntriesAsync(
             reservationId,
             savedPayment,
@@ -777,7 +777,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         return Result.Ok(total).ToResultDto();
     }
 
-    private async Task<FluentResults.Result<ReservationDownpaymentResultDto>> RecordDownpaymentInternalAsync(
+    private async Task<Result<ReservationDownpaymentResultDto>> RecordDownpaymentInternalAsync(
         Guid reservationId,
         string patientName,
         string patientCode,
@@ -802,7 +802,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
         var savedPayment = await paymentRepository.InsertAsync(payment, autoSave: true);
 
         // Create journal entries for the reservation downpayment
-        var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.Order.OrderLedgerAppService>();
+        var orderLedgerAppService = LazyServiceProvider.LazyGetRequiredService<OrderLedgerAppService>();
         var journalResult = await orderLedgerAppService.CreateReservationDownpaymentJournalEntriesAsync(
             reservationId,
             savedPayment,

@@ -91,14 +91,14 @@ public static class ReservationMapper
     /// providerDocuments and services must not be null. Each service gets a fresh Id through
     /// ToCreateReservationServiceArgs.
     /// </summary>
-    public static UpdateReservationArgs ToUpdateReservationArgs(Guid reservationId, Guid patientId, string patientName, string PatientCode, bool VipPatient, string comment, Guid branchId, string branchName, List<ReservationServiceCreateUpdateDto> services, List<ReservationProviderDocumentDto> providerDocuments, ReservationValueObjectDto? referringPhysician = null, string doctorComments = null)
+    public static UpdateReservationArgs ToUpdateReservationArgs(Guid reservationId, Guid patientId, string patientName, string patientCode, bool vipPatient, string comment, Guid branchId, string branchName, List<ReservationServiceCreateUpdateDto> services, List<ReservationProviderDocumentDto> providerDocuments, ReservationValueObjectDto? referringPhysician = null, string doctorComments = null)
     {
         return new UpdateReservationArgs
         {
-            Patient = new ReservationValueObjectWithCodeArgs(patientId, patientName, PatientCode),
+            Patient = new ReservationValueObjectWithCodeArgs(patientId, patientName, patientCode),
             Branch = new ReservationValueObjectArgs(branchId, branchName),
             Services = services.Select(s => s.ToCreateReservationServiceArgs(reservationId)).ToList(),
-            VipPatient = VipPatient,
+            VipPatient = vipPatient,
             ProviderDocuments = providerDocuments.Select(x => x.ToReservationProviderDocumentArgs(reservationId)).ToList(),
             Comment = comment,
             ReferringPhysician = referringPhysician != null ? referringPhysician.ToReservationValueObjectArgs() : null,
@@ -310,11 +310,11 @@ public static class ReservationMapper
     /// <summary>
     /// The reservation Id is passed in rather than read from the dto.
     /// </summary>
-    public static ReservationProviderDocumentArgs ToReservationProviderDocumentArgs(this ReservationProviderDocumentDto source, Guid ReservationId)
+    public static ReservationProviderDocumentArgs ToReservationProviderDocumentArgs(this ReservationProviderDocumentDto source, Guid reservationId)
     {
         return new ReservationProviderDocumentArgs
         {
-            ReservationId = ReservationId,
+            ReservationId = reservationId,
             CoveragePlanId = source.CoveragePlanId,
             CoveragePlanName = source.CoveragePlanName,
             Text = source.Text,
@@ -332,7 +332,7 @@ public static class ReservationMapper
     /// </summary>
     public static List<ReservationExportDto> ToReservationExportDto(this ReservationDto source, IStringLocalizer localizer)
     {
-        List<ReservationExportDto> ReservationExportDtos = source.Services.Select(service =>new ReservationExportDto
+        return source.Services.Select(service =>new ReservationExportDto
         (
              source.ReservationDate,
              source.Code,
@@ -350,6 +350,5 @@ public static class ReservationMapper
              source.CancellationReason?.ReasonText ?? string.Empty,
              source.CancellationReason?.Comment ?? string.Empty
         )).ToList();
-        return ReservationExportDtos;
     }
 }

@@ -128,7 +128,7 @@ namespace Melteria.Ris.ScheduleEnforcement
             {
                 var line = context.Line;
                 var modality = context.Modality;
-                var hasPerformer = line.PerformerId is { } pid0 && pid0 != Guid.Empty;
+                var hasPerformer = line.PerformerId is { } performerId && performerId != Guid.Empty;
 
                 // A modality that explicitly allows a mixed on-and-off schedule booking
                 // may let this particular off-schedule line through — but only for a

@@ -19,9 +19,9 @@ namespace AbpEx.GeneralLedger
         PeriodEndCutoff = 7,
         Depreciation = 8,
         /// <summary>Stock received into inventory against a payable.</summary>
-        NinetySeven = 97,
+        StockReceipt = 97,
         /// <summary>Stock consumed into cost of goods sold, or its reversal.</summary>
-        Hundred = 100
+        StockConsumption = 100
     }
 
     public enum TransactionTypeEnum

@@ -78,7 +78,7 @@ public class InventoryGlBridgeHandler :
             {
                 await PostPairAsync(inventoryId, payablesId, eto.Amount, eto.ReceiptDate,
                     eto.ReferenceId, "PO receipt — perpetual stock-in",
-                    EntryTypeEnum.NinetySeven, TransactionTypeEnum.Wa);
+                    EntryTypeEnum.StockReceipt, TransactionTypeEnum.Wa);
             }
 
             // The payable has its own duplicate check by IncurReferenceId, so a retry after the
@@ -118,7 +118,7 @@ public class InventoryGlBridgeHandler :
 
             await PostPairAsync(cogsId, inventoryId, eto.CogsAmount, eto.ConsumptionDate,
                 eto.ReferenceId, "Stock consumption — COGS",
-                EntryTypeEnum.Hundred, TransactionTypeEnum.Wa);
+                EntryTypeEnum.StockConsumption, TransactionTypeEnum.Wa);
         }
     }
 
@@ -141,7 +141,7 @@ public class InventoryGlBridgeHandler :
             // credited, for example 40.00 debit InventoryAsset and 40.00 credit Cogs.
             await PostPairAsync(inventoryId, cogsId, eto.CogsAmount, eto.ReversalDate,
                 eto.ReferenceId, "Stock consumption reversal",
-                EntryTypeEnum.Hundred, TransactionTypeEnum.Reversal);
+                EntryTypeEnum.StockConsumption, TransactionTypeEnum.Reversal);
         }
     }
 
@@ -163,7 +163,7 @@ public class InventoryGlBridgeHandler :
         {
             // Thrown only when the account service reports failure or no account; this aborts the
             // handler before any journal leg is written.
-            throw new global::Volo.Abp.Domain.Entities.EntityNotFoundException(
+            throw new Volo.Abp.Domain.Entities.EntityNotFoundException(
                 "Ledger root account not found: " + identifier);
         }
         return result.Value.Id;
@@ -192,7 +192,7 @@ public class InventoryGlBridgeHandler :
         var result = await _journalAppService.CreateAsync(legs);
         if (result.IsFailed)
         {
-            throw new global::Volo.Abp.UserFriendlyException(string.Join(", ", result.Errors));
+            throw new Volo.Abp.UserFriendlyException(string.Join(", ", result.Errors));
         }
     }
 

@@ -50,9 +50,9 @@ public class OrderCreatedLocalEventHandler : LocalEventHandlerBase<OrderCreatedL
     /// </summary>
     protected override Dictionary<string, string> GetScopeInformation(OrderCreatedLocalEto eventData)
     {
-        Dictionary<string, string> dictionary = base.GetScopeInformation(eventData);
-        dictionary.Add("TenantId", eventData.TenantId.ToString());
-        dictionary.Add("OrderId", eventData.OrderId.ToString());
-        return dictionary;
+        Dictionary<string, string> scopeInfo = base.GetScopeInformation(eventData);
+        scopeInfo.Add("TenantId", eventData.TenantId.ToString());
+        scopeInfo.Add("OrderId", eventData.OrderId.ToString());
+        return scopeInfo;
     }
 }
