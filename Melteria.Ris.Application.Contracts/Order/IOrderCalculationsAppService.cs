@@ -7,7 +7,7 @@ public interface IOrderCalculationsAppService : IApplicationService
 {
     Task<LineItemCalculationResult> CalculateLineItem(LineItemCalculationRequest request);
 
-    Task<FluentResults.Result<(decimal patientPrice, decimal inicompcanyPrice, decimal servicePrice, bool discountable)>> GetServicePrice(Guid serviceId, Guid coveragePlanId);
+    Task<FluentResults.Result<(decimal patientPrice, decimal insurancePrice, decimal servicePrice, bool discountable)>> GetServicePrice(Guid serviceId, Guid coveragePlanId);
 
     Task<OrderCalculationResult> CalculateOrder(LineItemCalculationRequest[] services, decimal extraDiscount, bool IsPercentageDiscount);
 }

@@ -1,14 +1,11 @@
 namespace Melteria.Ris.Enums;
 
 /// <summary>
-/// Body side of a worklist entry. Na/None, RT/Right and LT/Left are the two spellings callers use.
+/// Body side of a worklist entry.
 /// </summary>
 public enum LateralityEnum
 {
     None = 0,
-    Na = None,
     Right = 1,
-    RT = Right,
-    Left = 2,
-    LT = Left
+    Left = 2
 }

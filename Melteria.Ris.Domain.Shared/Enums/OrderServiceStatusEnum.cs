@@ -2,7 +2,6 @@ namespace Melteria.Ris.Enums;
 
 /// <summary>
 /// The order is significant: handlers compare with &lt; and &gt;= Performed.
-/// Cancelled, CANCEL and CANCELLED are the spellings some callers use for ServiceCancelled.
 /// BUDGET_CANCELLED and NOT_DONE are the other terminal states: no revenue is recognized for them.
 /// </summary>
 public enum OrderServiceStatusEnum
@@ -15,9 +14,6 @@ public enum OrderServiceStatusEnum
     Performed = 5,
     Reported = 6,
     ServiceCancelled = 7,
-    Cancelled = ServiceCancelled,
-    CANCEL = ServiceCancelled,
-    CANCELLED = ServiceCancelled,
     BUDGET_CANCELLED = 8,
     NOT_DONE = 9
 }

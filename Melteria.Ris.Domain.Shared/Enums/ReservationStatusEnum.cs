@@ -2,7 +2,7 @@ namespace Melteria.Ris.Enums;
 
 /// <summary>
 /// Shares its values with ServiceStatusEnum, so a service status reads under the
-/// "ReservationStatusEnum:{n}" localization key. Order is the spelling some callers use for Ordered.
+/// "ReservationStatusEnum:{n}" localization key.
 /// </summary>
 public enum ReservationStatusEnum
 {
@@ -10,7 +10,6 @@ public enum ReservationStatusEnum
     Confirmed = 1,
     EXIST = 2,
     Ordered = 3,
-    Order = Ordered,
     Cancelled = 4,
     ServiceCancelled = 5
 }

@@ -345,7 +345,7 @@ namespace Melteria.Ris.Dashboard
                     if (workingHours <= 0) return null; // Skip modalities with no working hours
                     
                     // Cancelled services are excluded from the count.
-                    int modalityOrderServices = orderedServices.Count(os => os.Modality.Id == modality.Id && os.OrderServiceStatus != OrderServiceStatusEnum.Cancelled);
+                    int modalityOrderServices = orderedServices.Count(os => os.Modality.Id == modality.Id && os.OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled);
                     // Capacity for the day is working hours times hourly room capacity. For
                     // example, 8 hours × 3 gives 24, and 18 services gives 75.00 percent.
                     decimal total = workingHours * room.MaxCapcityPerHour;

@@ -7,6 +7,7 @@ using AbpEx.GeneralLedger;
 using AbpEx.GeneralLedger.Account;
 using AbpEx.GeneralLedger.Journal;
 using FluentResults;
+using Melteria.Ris.Enums;
 using Melteria.Ris.OrderService;
 using Melteria.Shared.Common;
 using Microsoft.AspNetCore.Authorization;
@@ -261,11 +262,11 @@ public class PeriodEndCutoffAppService : ApplicationService, IPeriodEndCutoffApp
         foreach (var batch in orderIds.Chunk(1000).Select(c => c.ToList()))
         {
             var services = await orderServiceQueryable.Where(os => batch.Contains(os.Order.OrderId)
-                    && os.OrderServiceStatus != OrderServiceStatus.BUDGET_CANCELLED
-                    && os.OrderServiceStatus != OrderServiceStatus.CANCELLED
-                    && os.OrderServiceStatus != OrderServiceStatus.NOT_DONE
-                    && os.OrderServiceStatus != OrderServiceStatus.Performed
-                    && os.OrderServiceStatus != OrderServiceStatus.Reported)
+                    && os.OrderServiceStatus != OrderServiceStatusEnum.BUDGET_CANCELLED
+                    && os.OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled
+                    && os.OrderServiceStatus != OrderServiceStatusEnum.NOT_DONE
+                    && os.OrderServiceStatus != OrderServiceStatusEnum.Performed
+                    && os.OrderServiceStatus != OrderServiceStatusEnum.Reported)
                 .Select(os => new
                 {
                     os.Order.OrderId,

@@ -39,7 +39,9 @@ namespace Melteria.Ris.Order;
 /// </summary>
 public class OrderAppService : ApplicationService, IOrderAppService
 {
-    private readonly IOrderManager OrderManager;private readonly IReservationAppService ReservationAppService;private readonly IReservationManager ReservationManager;
+    private readonly IOrderManager OrderManager;
+    private readonly IReservationAppService ReservationAppService;
+    private readonly IReservationManager ReservationManager;
     private readonly IOrderServiceManager OrderServiceManager;
     private readonly IOrderCalculationsAppService OrderCalculationsAppService;
     private readonly ICoveragePlanAppService CoveragePlanAppService;
@@ -261,15 +263,15 @@ public class OrderAppService : ApplicationService, IOrderAppService
         // input.Services so every later step sees the reserved ids.
         input.Services = reservationResult.Value;
 
-        var getOrderResult = await OrderManager.CreateAsync(orderObject);
-        if (getOrderResult.IsFailed)
+        var createOrderResult = await OrderManager.CreateAsync(orderObject);
+        if (createOrderResult.IsFailed)
         {
-            return Result.Fail<OrderDto>(getOrderResult.Errors).ToResultDto();
+            return Result.Fail<OrderDto>(createOrderResult.Errors).ToResultDto();
         }
 
         // All service entities are collected first and persisted in one CreateManyAsync call. The
         // order's value objects are then built from that same list.
-        var serviceEntities = new List<Ris.OrderService.OrderServiceEntity>();
+        var serviceEntities = new List<OrderServiceEntity>();
         foreach (var service in input.Services)
         {
             var modality = await CachedMasterdata.GetModalityAsync(service.ModalityId);
@@ -282,9 +284,9 @@ public class OrderAppService : ApplicationService, IOrderAppService
 
             // Order code, id and patient data are copied onto each service DTO, so the service row
             // carries its own snapshot of the order and patient.
-            service.OrderCode = getOrderResult.Value.Code;
+            service.OrderCode = createOrderResult.Value.Code;
 
-            service.OrderId = getOrderResult.Value.Id;
+            service.OrderId = createOrderResult.Value.Id;
 
             // New services always start as PendingApproval, whatever the client sent.
             service.OrderServiceStatus = OrderServiceStatusEnum.PendingApproval;
@@ -315,20 +317,20 @@ public class OrderAppService : ApplicationService, IOrderAppService
             var createOrderServiceArgs =
                 OrderServiceMapper.ToCreateOrderServiceArgs(service, GuidGenerator.Create(), userShiftId,
                     modality.AEtitle, modality.GroupId, modality.GroupName);
-            var orderService = Ris.OrderService.OrderServiceEntity.Create(createOrderServiceArgs);
+            var orderService = OrderServiceEntity.Create(createOrderServiceArgs);
 
             // Chooses which worklist sides to create. SplitToRTAndLTWorkList forces [LT, RT].
             // Otherwise Quantity 2 with RequireLTRT also gives [LT, RT]. RequireLTRT alone gives
             // the single chosen Side, and Side must then have a value or this throws. Everything
             // else gives [None].
-            LateralityEnum[] worklistItems = serviceDetails.SplitToRTAndLTWorkList ? [LateralityEnum.LT, LateralityEnum.RT] : (service?.Quantity == 2 && service.RequireLTRT)
-                ? [LateralityEnum.LT, LateralityEnum.RT]
+            LateralityEnum[] worklistItems = serviceDetails.SplitToRTAndLTWorkList ? [LateralityEnum.Left, LateralityEnum.Right] : (service.Quantity == 2 && service.RequireLTRT)
+                ? [LateralityEnum.Left, LateralityEnum.Right]
                 : service.RequireLTRT ? [service.Side!.Value] : [LateralityEnum.None];
 
             // When both sides are present, the side pair is repeated Quantity times. Otherwise one
             // pass is made. Example: Quantity 2 with both sides gives 2 × 2 = 4 items (LT/0, RT/0,
             // LT/1, RT/1). Quantity 3 with a single side gives 1 item.
-            var loopCount = worklistItems.Length == 2 && worklistItems.Contains(LateralityEnum.LT) && worklistItems.Contains(LateralityEnum.RT) ? service.Quantity : 1;
+            var loopCount = worklistItems.Length == 2 && worklistItems.Contains(LateralityEnum.Left) && worklistItems.Contains(LateralityEnum.Right) ? service.Quantity : 1;
 
             for (int i = 0; i < loopCount; i++)
             {
@@ -338,7 +340,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
                     // share the same index across their sides.
                     await OrderServiceManager.AddWorklistItemAsync(
                         orderService,
-                        OrderServiceWorklistValueObject.Create(laterality, getOrderResult.Value.Patient.Code, i),
+                        OrderServiceWorklistValueObject.Create(laterality, createOrderResult.Value.Patient.Code, i),
                         serviceDetails.ShowOnWorklist);
                 }
             }
@@ -359,11 +361,9 @@ public class OrderAppService : ApplicationService, IOrderAppService
             serviceEntities.Select(os =>
                     OrderServiceValueObject.Create(OrderMapper.ToOrderServiceValueObjectArgs(os))).ToList();
 
-        var orderEntity = getOrderResult;
-
         // The order's service list is attached only after the service rows were created. Its value
         // objects are built from the same entities, so their ids match.
-        var result = await OrderManager.AddServicesAsync(orderEntity.Value, orderServiceValueObjects);
+        var result = await OrderManager.AddServicesAsync(createOrderResult.Value, orderServiceValueObjects);
 
         if (result.IsFailed)
         {
@@ -383,7 +383,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
         AddOrderLog(result.Value, OrderActionType.Create);
 
         // Claims are published for every service now on the order, once per unit of quantity.
-        await PublishOrderServiceClaimsEventAsync(getOrderResult.ValueOrDefault.Id);
+        await PublishOrderServiceClaimsEventAsync(createOrderResult.ValueOrDefault.Id);
         // Runs last, so pre-authorisation requests refer to services and money that already exist.
         await PublishPreAuthApprovalRequestsAsync(result.Value, serviceEntities);
 
@@ -394,7 +394,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
     /// Marks the order pending approval and requests approval for each service flagged
     /// PreAuthorization. With no such service, nothing changes and nothing is published.
     /// </summary>
-    private async Task PublishPreAuthApprovalRequestsAsync(OrderEntity order, List<Ris.OrderService.OrderServiceEntity> orderServices)
+    private async Task PublishPreAuthApprovalRequestsAsync(OrderEntity order, List<OrderServiceEntity> orderServices)
     {
         var preAuthServices = orderServices.Where(os => os.PreAuthorization).ToList();
         if (preAuthServices.Count == 0) return;
@@ -418,7 +418,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
         // Money line items, payments and provider extra inputs are eagerly loaded because the
         // add-service DTO is built from them. A missing order returns a failure rather than
         // throwing.
-        var order = await (await OrderManager.GetQueryableAsync()).ValueOrDefault.Include(x => x.OrderMoney.OrderServiceLineItems).Include(o => o.OrderPayments).Include(o => o.ProviderExtraInputs).Include(o => o.OrderPayments).FirstOrDefaultAsync(x => x.Id == id);
+        var order = await (await OrderManager.GetQueryableAsync()).ValueOrDefault.Include(x => x.OrderMoney.OrderServiceLineItems).Include(o => o.OrderPayments).Include(o => o.ProviderExtraInputs).FirstOrDefaultAsync(x => x.Id == id);
         if (order is null)
             return Result.Fail<AddOrderServiceDto>("Failed to get order data").ToResultDto();
 
@@ -443,21 +443,21 @@ public class OrderAppService : ApplicationService, IOrderAppService
 
     public async Task<ResultDto<OrderDto>> CancelAsync(Guid id, CancellationReasonDto reason)
     {
-        var entity = await OrderManager.GetAsync(id);
-        if (entity.IsFailed)
+        var entityResult = await OrderManager.GetAsync(id);
+        if (entityResult.IsFailed)
         {
-            return Result.Fail<OrderDto>(entity.Errors).ToResultDto();
+            return Result.Fail<OrderDto>(entityResult.Errors).ToResultDto();
         }
 
         // Cancelling is allowed while the order date is inside the cancel window. Outside it,
         // cancelling needs the same bypass permission used for updates.
-        var canCancelInLimitation = await IsOrderDateWithinCancelLimitation(entity.Value.OrderDate) || await _authorizationService.IsGrantedAsync("Ris.Order.CanBypassUpdateOrderDateLimitation");
+        var canCancelInLimitation = await IsOrderDateWithinCancelLimitation(entityResult.Value.OrderDate) || await _authorizationService.IsGrantedAsync("Ris.Order.CanBypassUpdateOrderDateLimitation");
         if (!canCancelInLimitation)
         {
             return Result.Fail<OrderDto>(Localizer["CancelTimeExceededError"].Value).ToResultDto();
         }
 
-        var result = await OrderManager.CancelAsync(entity.Value, OrderMapper.ToOrderCancellationReasonValueObject(reason));
+        var result = await OrderManager.CancelAsync(entityResult.Value, OrderMapper.ToOrderCancellationReasonValueObject(reason));
         if (result.IsFailed)
         {
             return Result.Fail<OrderDto>(result.Errors).ToResultDto();
@@ -638,13 +638,13 @@ public class OrderAppService : ApplicationService, IOrderAppService
         var userShiftManager = LazyServiceProvider.LazyGetRequiredService<UserShiftManager>();
         var userShiftId = (await userShiftManager.EnsureActiveShiftAsync(CurrentUser.Id!.Value)).Id;
 
-        var orderEntity = await OrderManager.GetAsync(input.OrderId);
-        if (orderEntity.IsFailed)
-            return Result.Fail<OrderDto>(orderEntity.Errors).ToResultDto();
+        var orderResult = await OrderManager.GetAsync(input.OrderId);
+        if (orderResult.IsFailed)
+            return Result.Fail<OrderDto>(orderResult.Errors).ToResultDto();
 
         // The order money is updated once with the total of all payments before the individual
         // payment rows are added.
-        await orderMoneyManager.UpdateAsync(orderEntity.Value.Id, input.Payments.Sum(x => x.Amount), userShiftId);
+        await orderMoneyManager.UpdateAsync(orderResult.Value.Id, input.Payments.Sum(x => x.Amount), userShiftId);
 
         var orderPayments = new List<OrderPaymentEntity>();
         foreach (var payment in input.Payments)
@@ -654,7 +654,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
 
             // The method name is parsed case-insensitively, so "cash" and "Cash" match. An unknown
             // name throws and ends the request.
-            var result = await OrderManager.AddOrderPayment(new Money(payment.Amount, Currency.Egp), orderEntity.Value, userShiftId,
+            var result = await OrderManager.AddOrderPayment(new Money(payment.Amount, Currency.Egp), orderResult.Value, userShiftId,
                 (PaymentMethodEnum)Enum.Parse(typeof(PaymentMethodEnum), payment.Type, true), paymentType);
             if (result.IsFailed)
             {
@@ -677,9 +677,9 @@ public class OrderAppService : ApplicationService, IOrderAppService
             }
         }
 
-        AddOrderLog(orderEntity.Value, OrderActionType.Pay);
+        AddOrderLog(orderResult.Value, OrderActionType.Pay);
 
-        return Result.Ok(OrderMapper.ToOrderDto(orderEntity.Value)).ToResultDto();
+        return Result.Ok(OrderMapper.ToOrderDto(orderResult.Value)).ToResultDto();
     }
 
     public async Task<ResultDto<OrderMoneyDto>> GetOrderMoneyAsync(Guid orderId)
@@ -786,7 +786,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
     /// Builds and persists service entities for an existing order. It returns only the services
     /// that were actually added.
     /// </summary>
-    private async Task<Result<List<Ris.OrderService.OrderServiceEntity>>> AddOrderServicesEntitiesAsync(OrderEntity entity, AddOrderServiceDto input, Guid userShiftId)
+    private async Task<Result<List<OrderServiceEntity>>> AddOrderServicesEntitiesAsync(OrderEntity entity, AddOrderServiceDto input, Guid userShiftId)
     {
         HashSet<Guid> existingServiceIds;
         // The existing-ids read runs with tracking disabled, because only ids are needed and no
@@ -795,14 +795,14 @@ public class OrderAppService : ApplicationService, IOrderAppService
         {
             var orderServiceQuery = await OrderServiceManager.GetQueryableAsync();
             if (orderServiceQuery.IsFailed)
-                return Result.Fail<List<Ris.OrderService.OrderServiceEntity>>(orderServiceQuery.Errors);
+                return Result.Fail<List<OrderServiceEntity>>(orderServiceQuery.Errors);
 
             // A service already on the order is skipped silently. Sending the same ServiceId twice
             // in one order therefore adds it once at most.
             existingServiceIds = orderServiceQuery.Value.Where(x => x.Order.OrderId == entity.Id).Select(x => x.ServiceId).ToHashSet();
         }
 
-        var newServices = new List<Ris.OrderService.OrderServiceEntity>();
+        var newServices = new List<OrderServiceEntity>();
         foreach (var inputService in input.Services.Where(s => !existingServiceIds.Contains(s.ServiceId)))
         {
             var modality = await CachedMasterdata.GetModalityAsync(inputService.ModalityId);
@@ -838,17 +838,17 @@ public class OrderAppService : ApplicationService, IOrderAppService
             var createOrderServiceArgs =
                 OrderServiceMapper.ToCreateOrderServiceArgs(inputService, GuidGenerator.Create(), userShiftId,
                     modality.AEtitle, modality.GroupId, modality.GroupName);
-            var orderServiceEntity = Ris.OrderService.OrderServiceEntity.Create(createOrderServiceArgs);
+            var orderServiceEntity = OrderServiceEntity.Create(createOrderServiceArgs);
 
             // Same side rules as creation: split forces [LT, RT]; Quantity 2 with RequireLTRT
             // gives [LT, RT]; RequireLTRT alone gives the chosen Side; otherwise [None].
-            LateralityEnum[] worklistItems = serviceDetails.SplitToRTAndLTWorkList ? [LateralityEnum.LT, LateralityEnum.RT] : (inputService?.Quantity == 2 && inputService.RequireLTRT)
-                ? [LateralityEnum.LT, LateralityEnum.RT]
+            LateralityEnum[] worklistItems = serviceDetails.SplitToRTAndLTWorkList ? [LateralityEnum.Left, LateralityEnum.Right] : (inputService.Quantity == 2 && inputService.RequireLTRT)
+                ? [LateralityEnum.Left, LateralityEnum.Right]
                 : inputService.RequireLTRT ? [inputService.Side!.Value] : [LateralityEnum.None];
 
             // The repeat count comes from the created entity's Quantity. Both sides with Quantity
             // 3 gives 6 worklist items.
-            var loopCount = worklistItems.Length == 2 && worklistItems.Contains(LateralityEnum.LT) && worklistItems.Contains(LateralityEnum.RT) ? orderServiceEntity.Quantity : 1;
+            var loopCount = worklistItems.Length == 2 && worklistItems.Contains(LateralityEnum.Left) && worklistItems.Contains(LateralityEnum.Right) ? orderServiceEntity.Quantity : 1;
 
             for (int i = 0; i < loopCount; i++)
             {
@@ -869,7 +869,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
         var orderServicesResult = await OrderServiceManager.CreateManyAsync(newServices);
         if (orderServicesResult.IsFailed)
         {
-            return Result.Fail<List<Ris.OrderService.OrderServiceEntity>>(orderServicesResult.Errors);
+            return Result.Fail<List<OrderServiceEntity>>(orderServicesResult.Errors);
         }
 
         return Result.Ok(newServices);
@@ -883,15 +883,15 @@ public class OrderAppService : ApplicationService, IOrderAppService
     {
         if (input.Any(s => s.ReservationId == null))
         {
-            var reservationCreateionResult =
+            var reservationCreationResult =
                 await ReservationAppService.CreateAsync(
                     input.Where(x => x.ReservationId == null).ToList().ToCreateUpdateReservationDto(patient, orderDate, confirmScheduleOverride));
-            if (reservationCreateionResult.IsFailed)
-                return Result.Fail(reservationCreateionResult.Errors);
+            if (reservationCreationResult.IsFailed)
+                return Result.Fail(reservationCreationResult.Errors);
 
             // All services from all created reservations are flattened, so a match can come from
             // any of them.
-            var reservedServices = reservationCreateionResult.Value.SelectMany(s => s.Services).ToList();
+            var reservedServices = reservationCreationResult.Value.SelectMany(s => s.Services).ToList();
 
             foreach (var service in input.Where(s => s.ReservationId == null))
             {
@@ -925,7 +925,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
     /// <summary>
     /// Adds priced line items for newly added services to the order's existing money record.
     /// </summary>
-    private async Task<OrderMoneyEntity> AddOrderMoneyData(Guid orderId, AddOrderServiceDto input, List<Ris.OrderService.OrderServiceEntity> services, Guid? userShiftId)
+    private async Task<OrderMoneyEntity> AddOrderMoneyData(Guid orderId, AddOrderServiceDto input, List<OrderServiceEntity> services, Guid? userShiftId)
     {
         var orderMoneyManager = LazyServiceProvider.LazyGetRequiredService<OrderMoneyManager>();
 
@@ -934,12 +934,12 @@ public class OrderAppService : ApplicationService, IOrderAppService
         var servicesMap = new Dictionary<Guid, (decimal PatientPrice, decimal InsurancePrice, decimal TotalOrderServicePrice, bool PricingOverride)>();
 
         // Cache CoveragePlan lookups by ID to avoid repeated API calls for the same coverage plan
-        var coveragePlanCache = new Dictionary<Guid, Masterdata.CoveragePlan.CoveragePlanDto>();
+        var coveragePlanCache = new Dictionary<Guid, CoveragePlanDto>();
         foreach (var item in services)
         {
             var createServiceObject = input.Services.First(s => s.ServiceId == item.ServiceId);
 
-            Masterdata.CoveragePlan.CoveragePlanDto coveragePlan;
+            CoveragePlanDto coveragePlan;
             // The cache lives for this call only. It saves a lookup per service when several
             // services share one plan.
             if (!coveragePlanCache.TryGetValue(item.CoveragePlanId, out coveragePlan!))
@@ -1009,20 +1009,20 @@ public class OrderAppService : ApplicationService, IOrderAppService
     /// then moves reservation payments onto the order, records the wizard's payments, and writes
     /// the journal entries.
     /// </summary>
-    private async Task<Result> CreateMoneyData(OrderEntity orderEntity, CreateUpdateOrderDto input, List<Ris.OrderService.OrderServiceEntity> services, Guid? userShiftId)
+    private async Task<Result> CreateMoneyData(OrderEntity orderEntity, CreateUpdateOrderDto input, List<OrderServiceEntity> services, Guid? userShiftId)
     {
         var orderMoneyManager = LazyServiceProvider.LazyGetRequiredService<OrderMoneyManager>();
 
         var servicesMap = new Dictionary<Guid, (decimal PatientPrice, decimal InsurancePrice, decimal TotalOrderServicePrice, bool PricingOverride)>();
 
         // Cache CoveragePlan lookups by ID to avoid repeated API calls for the same coverage plan
-        var coveragePlanCache = new Dictionary<Guid, Masterdata.CoveragePlan.CoveragePlanDto>();
+        var coveragePlanCache = new Dictionary<Guid, CoveragePlanDto>();
         foreach (var item in services)
         {
             // First throws if a created service has no DTO with the same ServiceId.
             var createServiceObject = input.Services.First(s => s.ServiceId == item.ServiceId);
 
-            Masterdata.CoveragePlan.CoveragePlanDto coveragePlan;
+            CoveragePlanDto coveragePlan;
             if (!coveragePlanCache.TryGetValue(item.CoveragePlanId, out coveragePlan!))
             {
                 coveragePlan = (await CoveragePlanAppService.GetAsync(item.CoveragePlanId)).Value;
@@ -1092,15 +1092,15 @@ public class OrderAppService : ApplicationService, IOrderAppService
         if (reservationIdsToTransfer.Any())
         {
             // Find ALL reservations with same patient + branch
-            var orderCheckResult = await ReservationAppService.GetPatientReservedServicesInSameBranchIdsAsync(
+            var sameBranchReservationsResult = await ReservationAppService.GetPatientReservedServicesInSameBranchIdsAsync(
                 orderEntity.Patient.Id,
                 reservationIdsToTransfer.First());
 
             var distinctReservationIds = reservationIdsToTransfer;
             // If that lookup fails, only the reservations named on the services are transferred.
-            if (orderCheckResult.IsSuccess)
+            if (sameBranchReservationsResult.IsSuccess)
             {
-                distinctReservationIds = reservationIdsToTransfer.Union(orderCheckResult.Value.Keys).ToList();
+                distinctReservationIds = reservationIdsToTransfer.Union(sameBranchReservationsResult.Value.Keys).ToList();
             }
 
             var transferResult = await OrderManager.TransferReservationPaymentsToOrderAsync(
@@ -1401,7 +1401,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
         {
             // Downpayments were moved from reservations. This finds each source reservation by the
             // order payment it was moved to.
-            var reservationPaymentRepo = LazyServiceProvider.LazyGetRequiredService<Volo.Abp.Domain.Repositories.IRepository<Melteria.Ris.Reservation.ReservationPaymentEntity, Guid>>();
+            var reservationPaymentRepo = LazyServiceProvider.LazyGetRequiredService<IRepository<ReservationPaymentEntity, Guid>>();
             var sourceReservationPayments = await reservationPaymentRepo.GetListAsync(
                 rp => rp.TransferredToOrderPaymentId.HasValue && downpaymentIds.Contains(rp.TransferredToOrderPaymentId.Value));
 
@@ -1530,9 +1530,9 @@ public class OrderAppService : ApplicationService, IOrderAppService
     [Authorize("Ris.Order.CanViewOrderLog")]
     public async Task<ResultDto<PagedResultDto<OrderLogDto>>> GetOrderLogListAsync(GetOrderLogListDto input)
     {
-        var orderEntity = await OrderManager.GetQueryableAsync();
+        var orderQueryableResult = await OrderManager.GetQueryableAsync();
         // Log entries are read through the order, so only this order's logs are counted and paged.
-        var dbQuery = orderEntity.Value.Where(x => x.Id == input.OrderId).SelectMany(x => x.Logs);
+        var dbQuery = orderQueryableResult.Value.Where(x => x.Id == input.OrderId).SelectMany(x => x.Logs);
 
         var totalCount = await AsyncExecuter.CountAsync(dbQuery);
 

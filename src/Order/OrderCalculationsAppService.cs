@@ -6,9 +6,7 @@ using Volo.Abp.Application.Services;
 
 namespace Melteria.Ris.Order;
 
-public class OrderCalculationsAppService(
-
-) : ApplicationService, IOrderCalculationsAppService
+public class OrderCalculationsAppService : ApplicationService, IOrderCalculationsAppService
 {
     public Task<LineItemCalculationResult> CalculateLineItem(LineItemCalculationRequest request)
     {
@@ -17,13 +15,13 @@ public class OrderCalculationsAppService(
 
         return Task.FromResult(result);
     }
-    public async Task<FluentResults.Result<(decimal patientPrice, decimal inicompcanyPrice, decimal servicePrice, bool discountable)>> GetServicePrice(Guid serviceId, Guid coveragePlanId)
+    public async Task<FluentResults.Result<(decimal patientPrice, decimal insurancePrice, decimal servicePrice, bool discountable)>> GetServicePrice(Guid serviceId, Guid coveragePlanId)
     {
         var result = await LazyServiceProvider.LazyGetRequiredService<ICoveragePlanServiceAppService>().GetByServiceAndCoveragePlanIdAsync(serviceId, coveragePlanId);
 
         // A failed lookup keeps its own errors, so callers see why the price is missing. On
         // success the insurer share comes from InsuranceCoveragePrice.
-        return result.IsSuccess ?FluentResults.Result.Ok((result.Value.PatientPrice, result.Value.InsuranceCoveragePrice, result.Value.ServicePrice, result.Value.Discountable)) : FluentResults.Result.Fail<(decimal patientPrice, decimal inicompcanyPrice, decimal servicePrice, bool discountable)>(result.Errors);
+        return result.IsSuccess ?FluentResults.Result.Ok((result.Value.PatientPrice, result.Value.InsuranceCoveragePrice, result.Value.ServicePrice, result.Value.Discountable)) : FluentResults.Result.Fail<(decimal patientPrice, decimal insurancePrice, decimal servicePrice, bool discountable)>(result.Errors);
 
     }
     /// <summary>

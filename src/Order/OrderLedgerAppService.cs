@@ -114,10 +114,10 @@ public class OrderLedgerAppService : ApplicationService
 
         if (order.OrderMoney.ExtraDiscount.Value.Amount > 0)
         {
-            var discounAccount = await GetAccountId("DiscountAccount", "Discount", "Discount");
-            var patientAccountAccount = await GetAccountId(order.Patient.Id.ToString(), order.Patient.Name,
+            var discountAccountId = await GetAccountId("DiscountAccount", "Discount", "Discount");
+            var patientAccountId = await GetAccountId(order.Patient.Id.ToString(), order.Patient.Name,
                 order.Patient.Code, "PatientAccount");
-            createJournalDtos.AddRange(RecordDiscountJournalEntries(order.Id, discounAccount, patientAccountAccount,
+            createJournalDtos.AddRange(RecordDiscountJournalEntries(order.Id, discountAccountId, patientAccountId,
                 order.OrderMoney.ExtraDiscount.Value.Amount, order.Code, order.OrderDate, userShiftId));
         }
 
@@ -149,7 +149,7 @@ public class OrderLedgerAppService : ApplicationService
                     EntryType = EntryTypeEnum.Payment,
                     Credit = orderPayment.Amount.Amount,
                     Status = JournalStatusEnum.Completed,
-                    ReferenceId = order.Id.ToString() ?? "",
+                    ReferenceId = order.Id.ToString(),
                     Notes = notes,
                     RequestDate = DateTime.UtcNow,
                     UserShiftId = orderPayment.UserShiftId
@@ -164,7 +164,7 @@ public class OrderLedgerAppService : ApplicationService
                     EntryType = EntryTypeEnum.Payment,
                     Debit = orderPayment.Amount.Amount,
                     Status = JournalStatusEnum.Completed,
-                    ReferenceId = order.Id.ToString() ?? "",
+                    ReferenceId = order.Id.ToString(),
                     Notes = notes,
                     RequestDate = DateTime.UtcNow,
                     UserShiftId = orderPayment.UserShiftId
@@ -242,7 +242,7 @@ public class OrderLedgerAppService : ApplicationService
             Status = JournalStatusEnum.Completed,
             TransactionType = TransactionTypeEnum.Debit
 
-        }, Volo.Abp.Application.Dtos.PagedAndSortedResultRequestDto.Empty);
+        }, PagedAndSortedResultRequestDto.Empty);
 
         if(allJournals.Value.Items.Count > 0)
         {
@@ -358,7 +358,7 @@ public class OrderLedgerAppService : ApplicationService
         return result.IsSuccess ? Result.Ok() : Result.Fail(result.Errors);
     }
 
-    //= NEW CANCELLATION BALANCING ===
+    //= CANCELLATION BALANCING ===
 
     /// <summary>
     /// Creates journal entries for a refunded order service.
@@ -375,8 +375,8 @@ public class OrderLedgerAppService : ApplicationService
         // Calculate the remaining refundable amount for the patient
         if (serviceLine.DiscountedPatientAmount.Amount == 0) return Result.Ok();
         var refundPercentage = (orderService.RefundablePercentage / 100);
-        var refundableAmountRemainig = (serviceLine.DiscountedPatientAmount.Amount * (1 - refundPercentage));
-        if (refundableAmountRemainig <= 0) return Result.Ok();
+        var refundableAmountRemaining = (serviceLine.DiscountedPatientAmount.Amount * (1 - refundPercentage));
+        if (refundableAmountRemaining <= 0) return Result.Ok();
 
 
         var createJournalDtos = new List<CreateJournalDto>();
@@ -389,7 +389,7 @@ public class OrderLedgerAppService : ApplicationService
                 order.Patient.Code, "PatientAccount"),
             TransactionType = TransactionTypeEnum.Debit,
             EntryType = EntryTypeEnum.Refund,
-            Debit = refundableAmountRemainig,
+            Debit = refundableAmountRemaining,
             Status = JournalStatusEnum.Completed,
             ReferenceId = $"{order.Id.ToString()}_{serviceLine.ServiceId}",
             Notes = "Refund for " + orderService.ServiceName + " for order " + order.Code,
@@ -406,7 +406,7 @@ public class OrderLedgerAppService : ApplicationService
                 : await GetAccountId("RevenueAccount", "Revenue", "Revenue"),
             TransactionType = TransactionTypeEnum.Debit,
             EntryType = EntryTypeEnum.Consultation,
-            Credit = refundableAmountRemainig,
+            Credit = refundableAmountRemaining,
             Status = JournalStatusEnum.Completed,
             ReferenceId = $"{order.Id.ToString()}_{serviceLine.ServiceId}",
             Notes = "Refund for " + orderService.ServiceName + " for order " + order.Code,
@@ -462,7 +462,7 @@ public class OrderLedgerAppService : ApplicationService
     }
     //= END CANCELLATION BALANCING ===
 
-    //= ADD FULL JOURNALS ON REFUNDS ==
+    //= FULL JOURNALS ON REFUNDS ==
 
     private List<CreateJournalDto> RecordDiscountJournalEntries(Guid orderId, Guid discountAccountId, Guid patientAccountId, decimal discountAmount
         , string orderCode, DateTime orderDate, Guid? userShiftId, Guid? serviceId = null, string serviceName = null)
@@ -591,7 +591,7 @@ public class OrderLedgerAppService : ApplicationService
             EntryType = EntryTypeEnum.IntercompanyTransfer,
             Credit = orderPayment.Amount.Amount,
             Status = JournalStatusEnum.Reversed,
-            ReferenceId = order.Id.ToString() ?? "",
+            ReferenceId = order.Id.ToString(),
             Notes = $"reverse patient payment for order {order.Code}",
             RequestDate = DateTime.UtcNow,
             UserShiftId = userShiftId
@@ -606,7 +606,7 @@ public class OrderLedgerAppService : ApplicationService
             EntryType = EntryTypeEnum.Payment,
             Debit = orderPayment.Amount.Amount,
             Status = JournalStatusEnum.Completed,
-            ReferenceId = order.Id.ToString() ?? "",
+            ReferenceId = order.Id.ToString(),
             Notes = $"patient payment for order {order.Code}",
             RequestDate = DateTime.UtcNow,
             UserShiftId = userShiftId
@@ -651,7 +651,7 @@ public class OrderLedgerAppService : ApplicationService
             Status = JournalStatusEnum.Completed,
             TransactionType = TransactionTypeEnum.Debit
 
-        }, Volo.Abp.Application.Dtos.PagedAndSortedResultRequestDto.Empty);
+        }, PagedAndSortedResultRequestDto.Empty);
 
         if (allJournals.Value.Items.Count > 0)
         {
@@ -665,7 +665,7 @@ public class OrderLedgerAppService : ApplicationService
     }
 
 
-    //= END ADD FULL JOURNALS ON REFUNDS ==
+    //= END FULL JOURNALS ON REFUNDS ==
 
     //= ACCOUNTS HELPER ==
 
@@ -674,11 +674,11 @@ public class OrderLedgerAppService : ApplicationService
     /// </summary>
     private async Task<Guid> GetAccountId(string actorId, string? name, string? code, string? parentIdentifier = null)
     {
-        var _accountAppService = LazyServiceProvider.LazyGetRequiredService<IAccountAppService>();
-        var accountList = await _accountAppService.GetOrCreateByIdentifierAsync(actorId, name, code, parentIdentifier);
+        var accountAppService = LazyServiceProvider.LazyGetRequiredService<IAccountAppService>();
+        var accountResult = await accountAppService.GetOrCreateByIdentifierAsync(actorId, name, code, parentIdentifier);
 
-        if (!accountList.IsSuccess) throw new EntityNotFoundException("Ledger account not found " + actorId);
-        return accountList.Value.Id;
+        if (!accountResult.IsSuccess) throw new EntityNotFoundException("Ledger account not found " + actorId);
+        return accountResult.Value.Id;
     }
 
     /// <summary>
@@ -697,19 +697,15 @@ public class OrderLedgerAppService : ApplicationService
             switch (paymentMethodEnum)
             {
                 case PaymentMethodEnum.Card:
-                    var cardAccountList = await GetAccountId("CardAcquirerReceivable", "CardAcquirerReceivable", "CardAcquirerReceivable");
-                    return cardAccountList;
+                    return await GetAccountId("CardAcquirerReceivable", "CardAcquirerReceivable", "CardAcquirerReceivable");
                 case PaymentMethodEnum.BankTransfer:
-                    var bankTransferAccountList = await GetAccountId("BankTransfers", "Bank Transfers", "BankTransfers", "CashBankAccount");
-                    return bankTransferAccountList;
+                    return await GetAccountId("BankTransfers", "Bank Transfers", "BankTransfers", "CashBankAccount");
             }
 
         if (paymentMethodEnum is PaymentMethodEnum.Cash or PaymentMethodEnum.Card
             or PaymentMethodEnum.BankTransfer)
         {
-            var accountList = await GetAccountId(CurrentUser.Id.Value.ToString(), CurrentUser.Name, CurrentUser.UserName, "ReceptionistAccount");
-
-            return accountList;
+            return await GetAccountId(CurrentUser.Id.Value.ToString(), CurrentUser.Name, CurrentUser.UserName, "ReceptionistAccount");
         }
 
         var paymentMethodParent = paymentMethodEnum switch
@@ -719,9 +715,7 @@ public class OrderLedgerAppService : ApplicationService
             _ => null
         };
 
-        var paymentAccountList =
-            await GetAccountId(paymentMethodEnum.ToString(), paymentMethodEnum.ToString(), paymentMethodEnum.ToString(), paymentMethodParent);
-        return paymentAccountList;
+        return await GetAccountId(paymentMethodEnum.ToString(), paymentMethodEnum.ToString(), paymentMethodEnum.ToString(), paymentMethodParent);
     }
 
     //= END ACCOUNTS HELPER ==

@@ -369,7 +369,7 @@ namespace Melteria.Ris.Order
             var providerId = source.ProviderId;
             var providerName = source.ProviderName;
             var coveragePlanId = source.CoveragePlanId;
-            var coveragePlan = source.CoveragePlanName;
+            var coveragePlanName = source.CoveragePlanName;
             var coveragePlanServiceId = source.CoveragePlanServiceId;
             var serviceId = source.ServiceId;
             var serviceName = source.ServiceName;
@@ -397,7 +397,7 @@ namespace Melteria.Ris.Order
                 providerId,
                 providerName,
                 coveragePlanId,
-                coveragePlan,
+                coveragePlanName,
                 coveragePlanServiceId,
                 serviceId,
                 serviceName,

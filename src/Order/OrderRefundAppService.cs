@@ -1,6 +1,5 @@
 using FluentResults;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Order;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

@@ -30,7 +30,6 @@ using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.EventBus.Local;
 using Volo.Abp.Users;
 using Melteria.Ris.Reservation;
-using IReservationManager = Melteria.Ris.Reservation.IReservationManager;
 
 namespace Melteria.Ris.OrderService;
 
@@ -91,7 +90,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         // Cancelled services are left out, and each coverage plan id appears once even when
         // several services share it.
         var coveragePlanIds = queryable
-            .Where(s => s.Order.OrderId == orderId && s.OrderServiceStatus != OrderServiceStatusEnum.Cancelled)
+            .Where(s => s.Order.OrderId == orderId && s.OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled)
             .Select(s => s.CoveragePlanId)
             .Distinct()
             .ToList();
@@ -112,13 +111,13 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         var queryableResult = await OrderServiceManager.GetQueryableAsync();
         var queryable = queryableResult.Value;
 
-        var coveragePlanIds = queryable
-            .Where(s => s.Order.OrderId == orderId && s.OrderServiceStatus != OrderServiceStatusEnum.Cancelled)
+        var providerIds = queryable
+            .Where(s => s.Order.OrderId == orderId && s.OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled)
             .Select(s => s.ProviderId)
             .Distinct()
             .ToList();
 
-        var result = Result.Ok(coveragePlanIds);
+        var result = Result.Ok(providerIds);
         return result.ToResultDto();
     }
 
@@ -302,7 +301,7 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         new[] { LateralityEnum.Right, LateralityEnum.Left }
         : serviceDetails.RequireLTRT ?
         new[] { input.Side!.Value }
-        : new LateralityEnum[] { LateralityEnum.Na };
+        : new LateralityEnum[] { LateralityEnum.None };
 
         // A Right/Left pair already stands for the whole quantity, so the loop runs once. Any
         // other case repeats per unit: Quantity 3 with side Na gives three Na entries with indexes
@@ -527,9 +526,9 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
         // a false result; the exception is logged, not returned.
         try
         {
-            var entity = await OrderServiceManager.UpdateOrderServiceStartProcedureAsync(id);
+            var updateResult = await OrderServiceManager.UpdateOrderServiceStartProcedureAsync(id);
             // A null result or a false value both count as failure.
-            if (entity?.Value ?? false)
+            if (updateResult?.Value ?? false)
             {
                 var result = Result.Ok(true);
                 return result.ToResultDto();
@@ -548,8 +547,8 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto<bool>> UpdateOrderServiceEndProcedureAsync(Guid id)
     {
-        var entity = await OrderServiceManager.UpdateOrderServiceEndProcedureAsync(id);
-        if (entity?.Value ?? false)
+        var updateResult = await OrderServiceManager.UpdateOrderServiceEndProcedureAsync(id);
+        if (updateResult?.Value ?? false)
         {
             var result = Result.Ok(true);
             return result.ToResultDto();
@@ -561,8 +560,8 @@ public class OrderServiceAppService : ApplicationService , IOrderServiceAppServi
 
     public async Task<ResultDto<bool>> UpdateOrderServiceResetProcedureAsync(Guid id)
     {
-        var entity = await OrderServiceManager.UpdateOrderServiceResetProcedureAsync(id);
-        if (entity?.Value ?? false)
+        var updateResult = await OrderServiceManager.UpdateOrderServiceResetProcedureAsync(id);
+        if (updateResult?.Value ?? false)
         {
             var result = Result.Ok(true);
             return result.ToResultDto();

@@ -693,7 +693,7 @@ public class ReservationAppService : Volo.Abp.Application.Services.ApplicationSe
 
         var reservation = reservationResult.Value;
 
-        if (reservation.Status == ReservationStatusEnum.Order)
+        if (reservation.Status == ReservationStatusEnum.Ordered)
             return Result.Fail<ReservationDownpaymentResultDto>("Cannot record downpayment - reservation already converted to order").ToResultDto();
 
         if (reservation.Status == ReservationStatusEnum.Cancelled)

@@ -28,7 +28,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
     {
         // MRI Knee is split into a right and a left worklist item, whatever side is chosen.
         var knee = CtLine(MriKnee);
-        (knee.RoomId, knee.ModalityId, knee.ServiceName, knee.RequireLTRT, knee.Side) = (MriRoom, MriScanner, "MRI Knee", true, LateralityEnum.LT);
+        (knee.RoomId, knee.ModalityId, knee.ServiceName, knee.RequireLTRT, knee.Side) = (MriRoom, MriScanner, "MRI Knee", true, LateralityEnum.Left);
         var created = await _fixture.CreateOrderAsync(ClinicDay(1, 10), Omar, new[] { CtLine(CtChest, 10, percentage: true), knee }, paid: 500, extraDiscount: 50,
             configure: o =>
             {
@@ -43,7 +43,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
 
         var worklist = await _fixture.WithUnitOfWorkAsync(async sp =>
             (await sp.GetRequiredService<IOrderServiceManager>().GetByOrderIdAsync(created.Id)).SelectMany(s => s.WorklistItems).Select(w => w.Laterality).ToList());
-        Assert.Equal(new[] { LateralityEnum.None, LateralityEnum.RT, LateralityEnum.LT }, worklist.OrderBy(l => l));
+        Assert.Equal(new[] { LateralityEnum.None, LateralityEnum.Right, LateralityEnum.Left }, worklist.OrderBy(l => l));
 
         // 1200 less 10% and the knee's 1800, less 50 off the order.
         var money = (await _fixture.OrderAsync(s => s.GetOrderMoneyAsync(created.Id))).Ok();
@@ -203,7 +203,7 @@ public class OrderJobsTests : IClassFixture<RisTestFixture>
         Assert.Equal((OrderStatusEnum.Cancelled, "Patient left"), (cancelled.Status, cancelled.CancellationReason.ReasonText));
         var services = (await _fixture.OrderServiceAsync(s => s.GetListAsync(new OrderServiceGetListDto { OrderId = order.Id, MaxResultCount = 10 }))).Ok();
         Assert.Equal(3, services.Items.Count);
-        Assert.All(services.Items, s => Assert.Equal(OrderServiceStatusEnum.Cancelled, s.OrderServiceStatus));
+        Assert.All(services.Items, s => Assert.Equal(OrderServiceStatusEnum.ServiceCancelled, s.OrderServiceStatus));
         foreach (var reservationId in order.Services.Select(s => s.ReservationId!.Value))
         {
             Assert.Equal(ReservationStatusEnum.Pending, (await _fixture.ReservationAsync(s => s.GetAsync(reservationId))).Ok().Status);

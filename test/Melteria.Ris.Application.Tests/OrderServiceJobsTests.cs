@@ -105,7 +105,7 @@ public class OrderServiceJobsTests : IClassFixture<RisTestFixture>
         Assert.Equal(OrderServiceStatusEnum.Arrived, (await _fixture.OrderServiceAsync(s => s.GetAsync(created.Id))).Ok().OrderServiceStatus);
 
         var cancelled = (await _fixture.OrderServiceAsync(s => s.CancelAsync(created.Id, new CancellationReasonDto(Guid.NewGuid(), "Not needed", "")))).Ok();
-        Assert.Equal(OrderServiceStatusEnum.Cancelled, cancelled.OrderServiceStatus);
+        Assert.Equal(OrderServiceStatusEnum.ServiceCancelled, cancelled.OrderServiceStatus);
         Assert.Contains(events.Of<OrderServiceWorklistCancelledDistributedEventEto>(), e => e.OrderServiceId == created.Id);
     }
 

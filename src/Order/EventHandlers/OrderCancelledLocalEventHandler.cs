@@ -57,7 +57,7 @@ public class OrderCancelledLocalEventHandler
         // Services already cancelled are filtered out, so a repeated cancel event passes only the
         // services that are still active.
         var orderServices = orderServicesQuerable.Value
-            .Where(x => x.Order.OrderId == eventData.OrderId && x.OrderServiceStatus != OrderServiceStatus.Cancelled)
+            .Where(x => x.Order.OrderId == eventData.OrderId && x.OrderServiceStatus != OrderServiceStatusEnum.ServiceCancelled)
             .ToList();
 
         var cancelOrderServicesResult = await OrderServiceManager.CancelManyAsync(

@@ -51,11 +51,11 @@ public class OrderDeletedLocalEventHandler
         // available after the entities are removed.
         var orderServices = orderServicesQuerable.Value
             .Where(x => x.Order.OrderId == eventData.OrderId)
-            .Select(x => new { OrederServiceId = x.Id, ServiceId = x.ServiceId, ReservationId = x.ReservationId })
+            .Select(x => new { OrderServiceId = x.Id, ServiceId = x.ServiceId, ReservationId = x.ReservationId })
             .ToList();
 
         // The delete includes services in any status, cancelled ones as well.
-        var serviceOrderDeleteResult= await OrderServiceManager.DeleteManyAsync(orderServices.Select(s => s.OrederServiceId).ToList());
+        var serviceOrderDeleteResult= await OrderServiceManager.DeleteManyAsync(orderServices.Select(s => s.OrderServiceId).ToList());
 
         if (serviceOrderDeleteResult.IsFailed)
         {

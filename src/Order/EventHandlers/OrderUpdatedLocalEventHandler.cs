@@ -51,7 +51,7 @@ namespace Melteria.Ris.Order.EventHandlers
             var dict = base.GetScopeInformation(eventData);
             dict.Add("TenantId", eventData.TenantId.ToString());
             // Keys must be new to the base dictionary; Add throws on a duplicate key.
-            dict.Add("OrderId", eventData.OrderId.ToString()); ;
+            dict.Add("OrderId", eventData.OrderId.ToString());
             return dict;
         }
     }

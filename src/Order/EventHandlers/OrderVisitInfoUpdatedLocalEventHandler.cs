@@ -47,7 +47,7 @@ namespace Melteria.Ris.Order.EventHandlers
                 Comments = order.Comments,
                 Diagnosis = !string.IsNullOrWhiteSpace(order.Diagnosis)
                     ? new[] { order.Diagnosis }
-                    : System.Array.Empty<string>(),
+                    : Array.Empty<string>(),
                 ClinicalNotes = order.ClinicalNotes,
                 Priority = order.Priority,
                 ReferringPhysicianName = order.ReferringPhysician?.Name
@@ -58,7 +58,7 @@ namespace Melteria.Ris.Order.EventHandlers
                 eventData.OrderId);
         }
 
-        protected override System.Collections.Generic.Dictionary<string, string> GetScopeInformation(OrderVisitInfoUpdatedLocalEto eventData)
+        protected override Dictionary<string, string> GetScopeInformation(OrderVisitInfoUpdatedLocalEto eventData)
         {
             var dict = base.GetScopeInformation(eventData);
             dict.Add("TenantId", eventData.TenantId.ToString());

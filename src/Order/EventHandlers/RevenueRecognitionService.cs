@@ -26,7 +26,7 @@ namespace Melteria.Ris.Order.EventHandlers
         private readonly IAccountAppService _accountAppService;
         private readonly ISettingProvider _settingProvider;
         private readonly IRepository<JournalEntity, Guid> _journalRepository;
-        private readonly IRepository<global::Melteria.Ris.OrderService.OrderServiceEntity, Guid> _orderServiceRepository;
+        private readonly IRepository<OrderServiceEntity, Guid> _orderServiceRepository;
         private readonly IOrderManager _orderManager;
         private readonly ILogger<RevenueRecognitionService> _logger;
 
@@ -35,7 +35,7 @@ namespace Melteria.Ris.Order.EventHandlers
             IAccountAppService accountAppService,
             ISettingProvider settingProvider,
             IRepository<JournalEntity, Guid> journalRepository,
-            IRepository<global::Melteria.Ris.OrderService.OrderServiceEntity, Guid> orderServiceRepository,
+            IRepository<OrderServiceEntity, Guid> orderServiceRepository,
             IOrderManager orderManager,
             ILogger<RevenueRecognitionService> logger)
         {
@@ -63,7 +63,7 @@ namespace Melteria.Ris.Order.EventHandlers
             var service = await ResolveOrderServiceAsync(studyUid, accessionNumber);
             // Cancelled services are left to the cancellation trigger, not recognized on
             // verification.
-            if (service == null || service.OrderServiceStatus == OrderServiceStatusEnum.CANCEL) return;
+            if (service == null || service.OrderServiceStatus == OrderServiceStatusEnum.ServiceCancelled) return;
 
             await TryRecognizeAsync(service, "Revenue recognized — study verified");
         }
@@ -129,7 +129,7 @@ namespace Melteria.Ris.Order.EventHandlers
             };
             // Both legs go in one call and share the date and reference key.
             await _journalAppService.CreateAsync(legs);
-            _logger.LogInformation("T-1.4 revenue recognized for {Ref}: {Amount} — {Notes}", referenceId, amount, notes);
+            _logger.LogInformation("Revenue recognized for {Ref}: {Amount} — {Notes}", referenceId, amount, notes);
         }
 
         private async Task<OrderServiceEntity?> ResolveOrderServiceAsync(string studyUid, string accessionNumber)

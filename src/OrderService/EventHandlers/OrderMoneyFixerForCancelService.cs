@@ -28,7 +28,7 @@ public class OrderMoneyFixerForCancelService : LocalEventHandlerBase<OrderServic
     {
 
         // Both managers are resolved lazily, per event.
-        var orderMoneyManager = LazyServiceProvider.LazyGetRequiredService<Melteria.Ris.OrderMoneyManager>();
+        var orderMoneyManager = LazyServiceProvider.LazyGetRequiredService<OrderMoneyManager>();
         var orderServiceManager = LazyServiceProvider.LazyGetRequiredService<OrderServiceManager>();
 
 

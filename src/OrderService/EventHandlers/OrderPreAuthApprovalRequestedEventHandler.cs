@@ -95,7 +95,7 @@ public class OrderPreAuthApprovalRequestedEventHandler
                 ReferringPhysicianId = order.ReferringPhysician.Id,
                 VisitType = ApprovalVisitTypeEnum.Visit,
                 Priority = order.Priority,
-                RequestDate = System.DateTime.UtcNow,
+                RequestDate = DateTime.UtcNow,
                 Services = new List<ServiceSelectionDto>
                 {
                     new()

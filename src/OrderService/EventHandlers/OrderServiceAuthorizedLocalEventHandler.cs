@@ -44,7 +44,6 @@ public class OrderServiceAuthorizedLocalEventHandler :
 
         //for each service in order, check if service not preauthorized or preauthorized and authorized by user 
         // if all service are ok then change pendingApproval status
-#pragma warning disable CS0472 // The result of the expression is always the same since a value of this type is never equal to 'null'
         var allServicesAuthorized = orderServicesQuerable.Value.Where(x => x.Order.OrderId == eventData.OrderId)
             .All(s => (s.PreAuthorization == true && s.IsAuthorized == true) || s.PreAuthorization == false);
 

@@ -2,7 +2,6 @@ using FluentResults;
 
 using Melteria.Ris.LocalEventArgs;
 using Melteria.Ris.Order;
-using Melteria.Ris.OrderService;
 
 using Microsoft.Extensions.Logging;
 
@@ -21,14 +20,14 @@ public class OrderServiceCancelledLocalEventHandler :
     LocalEventHandlerBase<OrderServiceCancelledLocalEventHandler, OrderServiceCancelledLocalEto>
 {
     private readonly IOrderServiceManager OrderServiceManager;
-    private readonly Melteria.Ris.Order.IOrderManager OrderManager;
+    private readonly IOrderManager OrderManager;
     private readonly Melteria.Ris.Reservation.IReservationManager ReservationManager;
     private readonly ICurrentUser CurrentUser;
 
     private readonly IDistributedEventBus _distributedEventBus;
 
     public OrderServiceCancelledLocalEventHandler(
-        IOrderServiceManager orderServiceManager, Melteria.Ris.Order.IOrderManager orderManager,
+        IOrderServiceManager orderServiceManager, IOrderManager orderManager,
         Melteria.Ris.Reservation.IReservationManager reservationManager,
         ICurrentUser currentUser,
         IDistributedEventBus distributedEventBus)

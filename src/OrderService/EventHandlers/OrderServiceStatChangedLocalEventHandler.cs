@@ -19,11 +19,11 @@ public class OrderServiceStatChangedLocalEventHandler :
     LocalEventHandlerBase<OrderServiceStatChangedLocalEventHandler,OrderServiceStatChangedLocalEto>
 {
     private readonly IOrderServiceManager OrderServiceManager;
-    private readonly Melteria.Ris.Order.IOrderManager OrderManager;
+    private readonly IOrderManager OrderManager;
     private readonly ICurrentUser CurrentUser;
 
     public OrderServiceStatChangedLocalEventHandler(
-        IOrderServiceManager orderServiceManager, Melteria.Ris.Order.IOrderManager orderManager, 
+        IOrderServiceManager orderServiceManager, IOrderManager orderManager, 
         ICurrentUser currentUser)
     {
         OrderServiceManager = orderServiceManager;
