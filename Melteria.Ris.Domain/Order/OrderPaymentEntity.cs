@@ -1,6 +1,5 @@
 using System;
 using Melteria.Ris.Enums;
-using Melteria.Ris.Enums;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.MultiTenancy;
 

@@ -662,7 +662,7 @@ public class OrderAppService : ApplicationService, IOrderAppService
                 return Result.Fail<OrderDto>(result.Errors).ToResultDto();
             }
 
-            orderPayments.Add(result.Value.Item2);
+            orderPayments.Add(result.Value.Payment);
         }
 
         // Ledger entries are written only when the payments add up to more than zero. A zero total
